@@ -1,0 +1,20 @@
+using Newtonsoft.Json;
+using MicroscopeCommon.Models.Arguments;
+using MicroscopeCommon.Models.Settings;
+
+namespace FilterWheel.Services.Drivers.Models.Settings;
+
+/// <summary>
+/// Settings for the networked driver. Both fields are required in the JSON.
+/// </summary>
+internal class MAC6000FilterWheelDriverSettings : BaseDriverSettings<MAC6000FilterWheelDriver>
+{
+    [JsonRequired]
+    public string IPAddress { get; set; }
+
+    /// <summary>
+    /// Selects which wheel on the controller this device drives.
+    /// </summary>
+    [JsonRequired]
+    public int FilterWheel { get; set; }
+}
