@@ -58,7 +58,8 @@ namespace MicroscopeCommon.Utilities
             socket.NoDelay = true;
             byte[] inOptionValues = BitConverter.GetBytes(1);
             // SIO_LOOPBACK_FAST_PATH
-            socket.IOControl(-1744830448, inOptionValues, null);
+            if (OperatingSystem.IsWindows())
+                socket.IOControl(-1744830448, inOptionValues, null);
             // Send gives up after 500 ms; a timeout surfaces as an exception that Send turns into
             // false.
             socket.SendTimeout = 500;

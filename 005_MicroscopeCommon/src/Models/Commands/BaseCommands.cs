@@ -19,6 +19,8 @@ namespace MicroscopeCommon.Models.Commands {
 		public double? Time { get; protected set; }
 
 
+		// Preferred for a null argument, which the other constructors would also take.
+		[System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
 		public BaseResponse(string errorMessage = null) {
 			Success = errorMessage == null;
 			ErrorMessage = errorMessage;

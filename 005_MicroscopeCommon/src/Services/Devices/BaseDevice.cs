@@ -157,7 +157,8 @@ namespace MicroscopeCommon.Services.Devices {
 			}
 
 			_deviceThread = new Thread(Run) {
-				Priority = ThreadPriority.AboveNormal
+				Priority = ThreadPriority.AboveNormal,
+				IsBackground = true
 			};
 			_deviceThread.Start();
 		}
@@ -165,7 +166,8 @@ namespace MicroscopeCommon.Services.Devices {
 
 		/// <summary>
 		/// Runs Disconnect through the device thread first, so the driver is released before the
-		/// thread stops. If the thread does not exit within the timeout it is aborted.
+		/// thread stops. A background thread that does not exit within the timeout is left to the
+		/// end of the process.
 		/// </summary>
 		public virtual void Dispose() {
 			lock (ObjectLock) {
@@ -181,9 +183,7 @@ namespace MicroscopeCommon.Services.Devices {
 			
 			_stopEvent.Set();
 
-			if (_deviceThread?.Join(ThreadTerminationTimeoutMS) != true) {
-				_deviceThread?.Abort();
-			}
+			_deviceThread?.Join(ThreadTerminationTimeoutMS);
 		}
 
 		
@@ -195,7 +195,7 @@ namespace MicroscopeCommon.Services.Devices {
 		/// Blocks until the task has run on the device thread. When no statuses are given, the task
 		/// runs only while the device is Ready.
 		/// </summary>
-		protected DeviceTaskResult InvokeTask(Func<string> task, string taskName, ReadOnlyCollection<DeviceStatus> supportedStatus = null, int timeout = 0) {
+		protected DeviceTaskResult InvokeTask(Func<string> task, [System.Runtime.CompilerServices.CallerMemberName] string taskName = null, ReadOnlyCollection<DeviceStatus> supportedStatus = null, int timeout = 0) {
 			if (supportedStatus == null) {
 				supportedStatus = new List<DeviceStatus> {DeviceStatus.Ready}.AsReadOnly();
 			}
@@ -207,7 +207,7 @@ namespace MicroscopeCommon.Services.Devices {
 		/// Queues the task and returns at once. The returned result carries an error only when the
 		/// queue stayed busy past the timeout.
 		/// </summary>
-		protected DeviceTaskResult BeginInvokeTask(Func<string> task, string taskName, ReadOnlyCollection<DeviceStatus> supportedStatus = null, int timeout = 0) {
+		protected DeviceTaskResult BeginInvokeTask(Func<string> task, [System.Runtime.CompilerServices.CallerMemberName] string taskName = null, ReadOnlyCollection<DeviceStatus> supportedStatus = null, int timeout = 0) {
 			if (supportedStatus == null) {
 				supportedStatus = new List<DeviceStatus> {DeviceStatus.Ready}.AsReadOnly();
 			}

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using MicroscopeCommon.Utilities;
-using SoftwareCommon.Extensions;
 using NLog;
 using System.IO.Ports;
 using System.Net;

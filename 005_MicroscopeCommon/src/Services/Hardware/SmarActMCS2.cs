@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using MicroscopeCommon.Utilities;
-using SoftwareCommon.Extensions;
 using NLog;
 using System.IO.Ports;
 namespace MicroscopeCommon.Services.Hardware
