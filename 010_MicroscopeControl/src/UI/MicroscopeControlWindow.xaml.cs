@@ -37,16 +37,17 @@ namespace MicroscopeControl.UI
             InitializeComponent();
 
             // Order matters: the first panel of a tab name creates the tab, a later one with the
-            // same name is put beside it, so Column1Left comes before Column1Right1 and
-            // Column3Left2 before Column3Left3.
-            AddPanelToTab(TabControlColumn1, panels, PanelLocation.Column1Left);
-            AddPanelToTab(TabControlColumn1, panels, PanelLocation.Column1Right1);
-            AddPanelToTab(TabControlColumn1, panels, PanelLocation.Column1Right2);
-            AddPanelToTab(TabControlColumn1, panels, PanelLocation.Column1Right3);
-            AddPanelToTab(TabControlColumn2, panels, PanelLocation.Column2Left);
-            AddPanelToTab(TabControlColumn3, panels, PanelLocation.Column3Left1);
-            AddPanelToTab(TabControlColumn3, panels, PanelLocation.Column3Left2);
-            AddPanelToTab(TabControlColumn3, panels, PanelLocation.Column3Left3);
+            // same name is put beside it, so IlluminationModuleTabLeft comes before
+            // IlluminationModuleTabRight and EmissionFilterWheelTabLeft before
+            // EmissionFilterWheelTabRight.
+            AddPanelToTab(TabControlColumn1, panels, PanelLocation.IlluminationModuleTabLeft);
+            AddPanelToTab(TabControlColumn1, panels, PanelLocation.IlluminationModuleTabRight);
+            AddPanelToTab(TabControlColumn1, panels, PanelLocation.PhotomanipulationTab);
+            AddPanelToTab(TabControlColumn1, panels, PanelLocation.IlluminationFilterWheelTab);
+            AddPanelToTab(TabControlColumn2, panels, PanelLocation.AcquisitionControllerTab);
+            AddPanelToTab(TabControlColumn3, panels, PanelLocation.StageXYZTab);
+            AddPanelToTab(TabControlColumn3, panels, PanelLocation.EmissionFilterWheelTabLeft);
+            AddPanelToTab(TabControlColumn3, panels, PanelLocation.EmissionFilterWheelTabRight);
             AddTimeLapseControllerPanel(panels);
 
             foreach (var menuItemInfo in menuItems) AddMenuItem(menuItemInfo.Location, menuItemInfo.MenuItem);
@@ -149,11 +150,11 @@ namespace MicroscopeControl.UI
 
         private void AddTimeLapseControllerPanel(ReadOnlyCollection<PanelInfo> panels)
         {
-            var panelInfos = panels.Where(p => p.Location == PanelLocation.TimeLapseController).ToList();
+            var panelInfos = panels.Where(p => p.Location == PanelLocation.TimeLapseControllerSection).ToList();
             if (panelInfos.Count == 0) return;
 
             if (panelInfos.Count >= 2)
-                throw new Exception($"Cannot have two panels at same location {PanelLocation.TimeLapseController}.");
+                throw new Exception($"Cannot have two panels at same location {PanelLocation.TimeLapseControllerSection}.");
 
             TimeLapseControllerContainer.Content = panelInfos[0].Panel;
         }
@@ -201,17 +202,17 @@ namespace MicroscopeControl.UI
         {
             switch (location)
             {
-                case PanelLocation.Column1Left: return "Light Sheet 1 and 2";
-                case PanelLocation.Column1Right1: return "Light Sheet 1 and 2";
-                case PanelLocation.Column1Right2: return "Photomanipulation";
-                case PanelLocation.Column1Right3: return "Illumination Filter";
-                case PanelLocation.Column3Left2: return "Emission Filter";
-                case PanelLocation.Column3Left3: return "Emission Filter";
-                case PanelLocation.Column2Left: return "Illumination and Exposure";
-                case PanelLocation.Column3Left1: return "Position and Z-Stack";
+                case PanelLocation.IlluminationModuleTabLeft: return "Light Sheet 1 and 2";
+                case PanelLocation.IlluminationModuleTabRight: return "Light Sheet 1 and 2";
+                case PanelLocation.PhotomanipulationTab: return "Photomanipulation";
+                case PanelLocation.IlluminationFilterWheelTab: return "Illumination Filter";
+                case PanelLocation.EmissionFilterWheelTabLeft: return "Emission Filter";
+                case PanelLocation.EmissionFilterWheelTabRight: return "Emission Filter";
+                case PanelLocation.AcquisitionControllerTab: return "Illumination and Exposure";
+                case PanelLocation.StageXYZTab: return "Position and Z-Stack";
             }
             
-            // TimeLapseController and any other location with no tab name end up here; that
+            // TimeLapseControllerSection and any other location with no tab name end up here; that
             // location is handled by AddTimeLapseControllerPanel instead.
             throw new Exception($"Unexpected panel location {location}.");
         }
@@ -224,9 +225,9 @@ namespace MicroscopeControl.UI
         {
             switch (location)
             {
-                case PanelLocation.Column1Right3:
-                case PanelLocation.Column3Left2:
-                case PanelLocation.Column3Left3:
+                case PanelLocation.IlluminationFilterWheelTab:
+                case PanelLocation.EmissionFilterWheelTabLeft:
+                case PanelLocation.EmissionFilterWheelTabRight:
                     return true;
             }
 

@@ -1,0 +1,130 @@
+using System;
+using System.IO;
+using System.Linq;
+using MicroscopeControl.UI;
+using Newtonsoft.Json.Linq;
+using PyMCSLauncher;
+using SoftwareCommon.Services.Prompt;
+using Xunit;
+
+namespace MicroscopeTests
+{
+    /// <summary>
+    /// Starts MicroscopeControl's components through MicroscopeControlViewModel, as the App does,
+    /// over a copy of the shipped Settings folder with its default settings sets.
+    /// </summary>
+    public class MicroscopeControlStartTests : IDisposable
+    {
+        private readonly string _settingsDirectory =
+            Path.Combine(Path.GetTempPath(), "MicroscopeControlStart_" + Guid.NewGuid().ToString("N"));
+        private readonly MicroscopeControlViewModel _viewModel;
+
+        public MicroscopeControlStartTests()
+        {
+            CopyDirectory(Path.Combine(AppContext.BaseDirectory, "Settings"), _settingsDirectory);
+            _viewModel = new MicroscopeControlViewModel(_settingsDirectory, new QuietPromptService(), false);
+        }
+
+        public void Dispose()
+        {
+            _viewModel.Stop();
+            Directory.Delete(_settingsDirectory, true);
+        }
+
+        [Fact]
+        public void ShippedSettingsStartEveryListedComponentAndStop()
+        {
+            Assert.Null(_viewModel.LoadApplicationSettings(out var settings));
+            Assert.Contains(settings.DefaultMicroscope, _viewModel.GetSettingsNames(MicroscopeControlViewModel.MicroscopeSettingsDirectory));
+            Assert.Contains(settings.DefaultObjective, _viewModel.GetSettingsNames(MicroscopeControlViewModel.ObjectiveSettingsDirectory));
+            Assert.Contains(settings.DefaultDrivers, _viewModel.GetSettingsNames(MicroscopeControlViewModel.DriverSettingsDirectory));
+            Assert.Contains(settings.DefaultUser, _viewModel.GetSettingsNames(MicroscopeControlViewModel.UserSettingsDirectory));
+
+            double lastProgress = -1;
+            var message = _viewModel.Start(settings.DefaultMicroscope, settings.DefaultObjective,
+                                           settings.DefaultDrivers, settings.DefaultUser,
+                                           (progress, text) => lastProgress = progress);
+
+            Assert.Null(message);
+            Assert.Equal(100, lastProgress);
+            var microscopeDirectory = Path.Combine(_settingsDirectory, "Microscope", settings.DefaultMicroscope);
+            var listed = JObject.Parse(File.ReadAllText(Path.Combine(microscopeDirectory, "MicroscopeSettings.json")))["Components"]
+                                .Select(t => (string) t).ToList();
+            Assert.Equal(listed, _viewModel.Components.Select(c => c.Name));
+            foreach (var component in _viewModel.Components)
+            {
+                var componentFile = JObject.Parse(File.ReadAllText(Path.Combine(microscopeDirectory, component.Name + "_Component.json")));
+                Assert.Equal((string) componentFile["ComponentLabel"], component.Label);
+            }
+            Assert.IsType<PyMCSLauncherComponent>(_viewModel.Components.Single(c => c.Name == "PYMCS"));
+
+            Assert.Null(_viewModel.Stop());
+            Assert.Empty(_viewModel.Components);
+        }
+
+        [Fact]
+        public void UnknownComponentTypeStopsTheStart()
+        {
+            EditPyMCSComponentFile(json => json["ComponentType"] = "NoSuchInstrument");
+
+            var message = StartWithDefaults();
+
+            Assert.Equal("Unknown component type 'NoSuchInstrument' of component 'PYMCS'.", message);
+            Assert.Null(_viewModel.Stop());
+        }
+
+        [Fact]
+        public void FailingInitializeStopsTheStartWithItsMessage()
+        {
+            EditPyMCSComponentFile(json => json.Remove("PythonInterpreter"));
+
+            var message = StartWithDefaults();
+
+            Assert.StartsWith("Could not initialize component 'PYMCS'. Settings are not valid.", message);
+            Assert.Null(_viewModel.Stop());
+        }
+
+        private string StartWithDefaults()
+        {
+            Assert.Null(_viewModel.LoadApplicationSettings(out var settings));
+            return _viewModel.Start(settings.DefaultMicroscope, settings.DefaultObjective,
+                                    settings.DefaultDrivers, settings.DefaultUser);
+        }
+
+        private void EditPyMCSComponentFile(Action<JObject> edit)
+        {
+            Assert.Null(_viewModel.LoadApplicationSettings(out var settings));
+            var file = Path.Combine(_settingsDirectory, "Microscope", settings.DefaultMicroscope, "PYMCS_Component.json");
+            var json = JObject.Parse(File.ReadAllText(file));
+            edit(json);
+            File.WriteAllText(file, json.ToString());
+        }
+
+        private static void CopyDirectory(string source, string destination)
+        {
+            Directory.CreateDirectory(destination);
+            foreach (var file in Directory.GetFiles(source))
+            {
+                File.Copy(file, Path.Combine(destination, Path.GetFileName(file)));
+            }
+            foreach (var directory in Directory.GetDirectories(source))
+            {
+                CopyDirectory(directory, Path.Combine(destination, Path.GetFileName(directory)));
+            }
+        }
+
+        /// <summary>
+        /// Headless prompts: nothing is shown and every question is answered no.
+        /// </summary>
+        private class QuietPromptService : IPromptService
+        {
+            public void ShowError(string message) { }
+
+            public void ShowWarning(string message) { }
+
+            public void ShowInfo(string message) { }
+
+            public bool AskYesNoQuestion(string question) => false;
+        }
+    }
+}
