@@ -294,8 +294,8 @@ namespace EnvironmentControl
         }
 
         /// <summary>
-        /// Shows the error first, then appends a timestamped entry to Log/Exceptions.log. The Log
-        /// folder is not created here and must already exist.
+        /// Shows the error first, then appends a timestamped entry to Log/Exceptions.log, creating
+        /// the Log folder if needed.
         /// </summary>
         private void AppDomainOnUnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
@@ -309,6 +309,8 @@ namespace EnvironmentControl
                 "Exception: " + ex.Message + "\r\n" +
                 "Debug information:\r\n" +
                 ex + "\r\n";
+
+            Directory.CreateDirectory(logFolder);
 
             // create file with title
             if (!File.Exists(exceptionFile))

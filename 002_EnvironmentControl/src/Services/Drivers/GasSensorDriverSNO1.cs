@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 
@@ -67,7 +68,7 @@ namespace EnvironmentControl.Services.Drivers
 			
 			double o2Conc;
 
-			if (matchO2.Success && double.TryParse(matchO2.Groups["O2Conc"].Value, out o2Conc))
+			if (matchO2.Success && double.TryParse(matchO2.Groups["O2Conc"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out o2Conc))
 			{
 				// The sample list is touched only on the reading thread, so only the published
 				// average needs the lock.

@@ -150,9 +150,8 @@ namespace EnvironmentControl.Services.Drivers
 				// Wait 500 ms for driver queue thread to finish
 				if (!driverThread.Join(500))
 				{
-					// Falls back to aborting when the loop does not notice the terminate flag
-					// within 500 ms.
-					driverThread.Abort();
+					// The loop sees the terminate flag on its next pass; threads cannot be
+					// aborted on .NET, so it is waited for.
 					driverThread.Join();
 				}
 				

@@ -167,10 +167,9 @@ namespace EnvironmentControl.Services.EnvironmentController
 
             _stopEvent.Set();
 
-            // The thread gets one second to leave its wait, then it is aborted. Flow is stopped
-            // after the polling thread is gone, and the drivers are disposed last.
-            if (executionThread?.Join(TheadTerminationTimeoutMS) != true)
-                executionThread?.Abort();
+            // The thread gets one second to leave its wait (threads cannot be aborted on .NET).
+            // Flow is stopped after the polling thread is gone, and the drivers are disposed last.
+            executionThread?.Join(TheadTerminationTimeoutMS);
 
             StopFlow();
 

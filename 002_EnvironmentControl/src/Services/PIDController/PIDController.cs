@@ -350,10 +350,9 @@ namespace EnvironmentControl.Services.PIDController
             // loop takes the same lock on every pass.
             _stopEvent.Set();
 
-            // The thread gets one second to leave its wait. If it is still running after that, it
-            // is aborted so Stop cannot hang.
-            if (executionThread?.Join(TheadTerminationTimeoutMS) != true)
-                executionThread?.Abort();
+            // The thread gets one second to leave its wait. Threads cannot be aborted on .NET, so
+            // after that it is left to end on its own and Stop cannot hang.
+            executionThread?.Join(TheadTerminationTimeoutMS);
 
             ResetPID();
         }

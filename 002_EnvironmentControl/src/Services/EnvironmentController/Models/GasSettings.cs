@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using SoftwareCommon.ExtensionMethods;
 using SoftwareCommon.Models.Settings.UserSettings;
 
 namespace EnvironmentControl.Services.EnvironmentController.Models
