@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Windows.Media;
 using ImageIO.Models;
 using ImageIO.Services.ImageProviders;
 using ImageViewer.Models;
@@ -25,6 +24,7 @@ namespace ImageViewer.UI {
         /// </summary>
         private int _imageBufferAcquisitionVersion = -1;
         private int _imageBufferSavedVersion = -1;
+        private DatasetPosition _percentagesDatasetPosition;
         private readonly int _channelIndex;
         private int _channelDataVersion;
         private int _statsVersion;
@@ -378,12 +378,14 @@ namespace ImageViewer.UI {
                 return;
             }
             if (_imageBuffer.ImageAcquisitionVersion == _imageBufferAcquisitionVersion &&
-                _imageBuffer.ImageSavedVersion == _imageBufferSavedVersion)
+                _imageBuffer.ImageSavedVersion == _imageBufferSavedVersion &&
+                datasetPosition.Equals(_percentagesDatasetPosition))
             {
                 return;
             } 
             _imageBufferAcquisitionVersion = _imageBuffer.ImageAcquisitionVersion;
             _imageBufferSavedVersion = _imageBuffer.ImageSavedVersion;
+            _percentagesDatasetPosition = datasetPosition;
 
             // Counts apply only when the buffer holds this position; otherwise the channel counts
             // as fully acquired and saved if it is available, and as none if not.

@@ -73,6 +73,7 @@ namespace ImageViewer.UI {
                 return;
             }
             Overlays.Add(overlay);
+            ImageCanvas.Children.Add(overlay.Visual);
             foreach (var menuItem in overlay.MenuItems) {
                 ImageContextMenu.Items.Add(menuItem);
             }

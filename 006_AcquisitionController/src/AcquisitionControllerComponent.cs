@@ -93,7 +93,7 @@ namespace AcquisitionController
                 throw new Exception(error);
             }
 
-            var panel = new PanelInfo(new AcquisitionControllerPanel(DeviceViewModel, image), PanelLocation.Left);
+            var panel = new PanelInfo(new AcquisitionControllerPanel(DeviceViewModel, image), PanelLocation.AcquisitionControllerTab);
 
             ReadOnlyCollection<MenuItemInfo> menuItems = null;
             // The pulsed illumination item is only created for service users; for everyone else

@@ -1,6 +1,5 @@
 using MicroscopeCommon.Services.Components;
 using MicroscopeCommon.UI.ComponentUIBundle;
-using MicroscopeCommon.UI.Components;
 using SoftwareCommon.Resources.Converters;
 using SoftwareCommon.UI.Core;
 using StageXYZ.Services.Devices;
@@ -82,6 +81,9 @@ namespace StageXYZ
         {
             ComponentUIBundle ui = base.GetUI();
 
+            // The range marker icon converters look their icons up in the application resources.
+            Application.Current.Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("pack://application:,,,/StageXYZ;component/src/Resources/Icons.xaml") });
+
             ControlsMenuItem showVirtualHandControllerMenuItem = new System.Windows.Controls.MenuItem { Header = "Virtual Hand Controller", IsCheckable = true };
             MenuItemInfo showVirtualHandControllerMenuItemInfo = new MenuItemInfo(showVirtualHandControllerMenuItem, new List<string> { "_View" }.AsReadOnly());
             // A new window is built every time the item is checked, so closing it and checking
@@ -107,7 +109,7 @@ namespace StageXYZ
             {
                 throw new Exception(error);
             }
-            PanelInfo panelInfo = new PanelInfo(new StageXYZPanel(ViewModel, image), PanelLocation.Right);
+            PanelInfo panelInfo = new PanelInfo(new StageXYZPanel(ViewModel, image), PanelLocation.StageXYZTab);
 
             // A speed of 0 is the "Maximum" choice; 10000 and 1000 match the 10mm/s and 1mm/s
             // headers.

@@ -64,11 +64,11 @@ namespace FilterWheel {
         private static PanelLocation GetPanelType(FilterWheelPanelLocation location) {
             switch (location) {
                 case FilterWheelPanelLocation.Illumination:
-                    return PanelLocation.Illumination;
+                    return PanelLocation.IlluminationFilterWheelTab;
                 case FilterWheelPanelLocation.Emission1:
-                    return PanelLocation.Emission1;
+                    return PanelLocation.EmissionFilterWheelTabLeft;
                 case FilterWheelPanelLocation.Emission2:
-                    return PanelLocation.Emission2;
+                    return PanelLocation.EmissionFilterWheelTabRight;
                 default:
                     throw new Exception(string.Format("Unexpected enum value {0}", location));
             }

@@ -103,9 +103,9 @@ namespace IlluminationModule
             switch (location)
             {
                 case IlluminationModulePanelLocation.Illumination1:
-                    return PanelLocation.Bottom;
+                    return PanelLocation.IlluminationModuleTabLeft;
                 case IlluminationModulePanelLocation.Illumination2:
-                    return PanelLocation.Right;
+                    return PanelLocation.IlluminationModuleTabRight;
                 default:
                     throw new Exception(string.Format("Unexpected enum value {0}", location));
             }

@@ -176,6 +176,10 @@ namespace Photomanipulation
 
             OffsetsBaseInternal = _settings.OffsetsBaseInternal;
             OffsetsBaseExternal = _settings.OffsetsBaseExternal;
+            OffsetInternalX = _settings.InternalOffsetX;
+            OffsetInternalY = _settings.InternalOffsetY;
+            OffsetExternalX = _settings.ExternalOffsetX;
+            OffsetExternalY = _settings.ExternalOffsetY;
 
             result = services.SettingsManager.LoadUserSettingsList(name, RegionSettingsName, _pendingRegionSettings);
             if (result != null)
@@ -233,7 +237,7 @@ namespace Photomanipulation
             if (error != null)
                 throw new Exception(error);
 
-            var panelInfo = new PanelInfo(new PhotomanipulationPanel(_viewModel, image), PanelLocation.RIGHT_TOP);
+            var panelInfo = new PanelInfo(new PhotomanipulationPanel(_viewModel, image), PanelLocation.PhotomanipulationTab);
 
             var componentTitle = Label + " (" + Name + ")";
 

@@ -4,6 +4,7 @@ using System.Linq;
 using MicroscopeControl.UI;
 using Newtonsoft.Json.Linq;
 using PyMCSLauncher;
+using StageXYZ;
 using SoftwareCommon.Services.Prompt;
 using Xunit;
 
@@ -58,7 +59,11 @@ namespace MicroscopeTests
             }
             Assert.IsType<PyMCSLauncherComponent>(_viewModel.Components.Single(c => c.Name == "PYMCS"));
 
-            Assert.Null(_viewModel.Stop());
+            // StageXYZComponent.Dispose closes its WPF window, which can't load headless: Stop reports
+            // it and still disposes the others; the stage's device is disposed here instead.
+            var stage = (StageXYZComponent) _viewModel.Components.Single(c => c.Name == "STAGE");
+            Assert.StartsWith("Could not dispose component 'STAGE'.", _viewModel.Stop());
+            stage.Device.Dispose();
             Assert.Empty(_viewModel.Components);
         }
 

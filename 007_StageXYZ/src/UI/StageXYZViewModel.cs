@@ -2,7 +2,6 @@ using MicroscopeCommon.Models.Settings;
 using MicroscopeCommon.Services.Devices;
 using MicroscopeCommon.Services.SettingsConverter;
 using MicroscopeCommon.UI.Core;
-using SoftwareCommon.Exceptions;
 using SoftwareCommon.Resources.Converters;
 using SoftwareCommon.Services;
 using SoftwareCommon.Services.SettingsConverter;
@@ -347,7 +346,7 @@ namespace StageXYZ.UI
             // When the device has no named position, the text shows "Undefined"; when it has no
             // plane, the text shows "N/A".
             CurrentPosition = _stageXYZDevice.CurrentPosition ?? "Undefined";
-            CurrentZStack = _stageXYZDevice.CurrentZStack;
+            CurrentZStack = _stageXYZDevice.CurrentZStack ?? "N/A";
             CurrentPlane = _stageXYZDevice.CurrentPlane?.ToString() ?? "N/A";
             MinTileOverlap = _stageXYZDevice.MinTileOverlap;
             // Editing is allowed only while the device does not report MinTileOverlap as frozen.
@@ -393,7 +392,7 @@ namespace StageXYZ.UI
             // Check first if we are at symetric middle
             if (currPosition != null && currPlaneStack == null || //We are not at the middle yet
                 (currPosition != null && currPlaneStack != null && currPlane.HasValue
-                && currPlaneStackFromDevice.Planes % 2 == 1 && currPlane == (currPlaneStackFromDevice.Planes + 1) / 2)) //We are at the middle
+                && currPlaneStackFromDevice != null && currPlaneStackFromDevice.Planes % 2 == 1 && currPlane == (currPlaneStackFromDevice.Planes + 1) / 2)) //We are at the middle
             {
                 // An even stack has no middle plane, so up and down land on the two planes either
                 // side of the centre. With 4 planes, up goes to 3 and down to 2.
@@ -426,11 +425,11 @@ namespace StageXYZ.UI
             if (!stepHasBeenPerformed && currStackSelection != null)
             {
                 // The Z move is made only when all three coordinates are known; it moves Z by one
-                // stack Step per plane.
+                // stack Step per plane, in the direction the plane numbers run (ZStackDirection).
                 double? posXMicrons = _stageXYZDevice.CurrentPositionX, posYMicrons = _stageXYZDevice.CurrentPositionY, posZMicrons = _stageXYZDevice.CurrentPositionZ;
                 if (posXMicrons.HasValue && posYMicrons.HasValue && posZMicrons.HasValue)
                 {
-                    MoveTo(posXMicrons.Value, posYMicrons.Value, posZMicrons.Value + step * currStackSelection.Step);
+                    MoveTo(posXMicrons.Value, posYMicrons.Value, posZMicrons.Value - _stageXYZDevice.ZStackDirection * step * currStackSelection.Step);
                 }
             }
         }

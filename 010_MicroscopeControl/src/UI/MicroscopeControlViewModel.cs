@@ -3,17 +3,23 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using AcquisitionController;
+using FilterWheel;
+using IlluminationModule;
+using ImageViewer;
 using MicroscopeCommon.Models.Settings;
 using MicroscopeCommon.Services;
 using MicroscopeCommon.Services.Components;
 using MicroscopeCommon.Services.SettingsManager;
 using MicroscopeControl.Models.Settings;
+using Photomanipulation;
 using PyMCSLauncher;
 using SoftwareCommon.Services.PermissionManager;
 using SoftwareCommon.Services.Prompt;
 using SoftwareCommon.Services.SettingsConverter;
 using SoftwareCommon.Services.SettingsManager;
 using SoftwareCommon.UI.Core;
+using StageXYZ;
 
 namespace MicroscopeControl.UI
 {
@@ -39,7 +45,13 @@ namespace MicroscopeControl.UI
         /// </summary>
         private static readonly ReadOnlyCollection<Type> ComponentsType = new List<Type>
         {
-            typeof(PyMCSLauncherComponent)
+            typeof(PyMCSLauncherComponent),
+            typeof(ImageViewerComponent),
+            typeof(StageXYZComponent),
+            typeof(FilterWheelComponent),
+            typeof(IlluminationModuleComponent),
+            typeof(AcquisitionControllerComponent),
+            typeof(PhotomanipulationComponent)
         }.AsReadOnly();
 
         /// <summary>
@@ -275,15 +287,25 @@ namespace MicroscopeControl.UI
                 }
             }
 
-            // Dependents come after what they use in the list, so they go first.
-            for (var i = _initializedComponents.Count - 1; i >= 0; i--)
-            {
-                _initializedComponents[i].Dispose();
-            }
-
+            // Dependents come after what they use in the list, so they go first. The program is
+            // stopped before any component is disposed, so one that fails to dispose is reported and
+            // the others are still disposed, once.
+            var initializedComponents = _initializedComponents;
             _isStarted = false;
             _components = new List<IComponent>();
             _initializedComponents = new List<IComponent>();
+            for (var i = initializedComponents.Count - 1; i >= 0; i--)
+            {
+                try
+                {
+                    initializedComponents[i].Dispose();
+                }
+                catch (Exception exception)
+                {
+                    error = error ?? "Could not dispose component '" + initializedComponents[i].Name + "'. " + exception.Message;
+                }
+            }
+
             return error;
         }
     }

@@ -92,8 +92,9 @@ namespace Photomanipulation.UI
             Model.OffsetX = Number.ParseDoubleArithmetic(OffsetXEdit);
             Model.OffsetY = Number.ParseDoubleArithmetic(OffsetYEdit);
             Model.OffsetZ = Number.ParseDoubleArithmetic(OffsetZEdit);
-            // The position stores the region by name; clearing the selection stores null.
-            Model.Region = RegionEdit?.Name;
+            // The position stores the region by name; with none selected it stores "", as a new
+            // position has (the name is required in the saved file).
+            Model.Region = RegionEdit?.Name ?? "";
 
             base.SaveToModel();
         }

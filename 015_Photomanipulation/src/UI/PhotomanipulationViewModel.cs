@@ -225,10 +225,11 @@ namespace Photomanipulation.UI
                 double offsetX = (i == 0) ? _photomanipulationComponent.OffsetInternalX : _photomanipulationComponent.OffsetExternalX;
                 double offsetY = internalLaser ? _photomanipulationComponent.OffsetInternalY : _photomanipulationComponent.OffsetExternalY;
 
-                // X is added to Scanner1 and Y is subtracted from Scanner2. For example with
-                // factor 2, X 1.4 and Y 0.6, Scanner1 rises by 2.8 and Scanner2 falls by 1.2.
-                offsetsBases[i].Scanner1Offset += offsetX * _photomanipulationComponent.ScannerFactor.Value;
-                offsetsBases[i].Scanner2Offset -= offsetY * _photomanipulationComponent.ScannerFactor.Value;
+                // Folded as the acquisition controller applies them: Y is added to Scanner1 and X
+                // is subtracted from Scanner2. For example with factor 2, X 1.4 and Y 0.6, Scanner1
+                // rises by 1.2 and Scanner2 falls by 2.8.
+                offsetsBases[i].Scanner1Offset += offsetY * _photomanipulationComponent.ScannerFactor.Value;
+                offsetsBases[i].Scanner2Offset -= offsetX * _photomanipulationComponent.ScannerFactor.Value;
             }
 
             // Offsets are zeroed once they are folded into the bases; running this again would

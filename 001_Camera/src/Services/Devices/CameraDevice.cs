@@ -561,7 +561,7 @@ namespace Camera.Services.Devices
             // throws if ChannelNames is empty.
             if (parameters.ChannelNames.First() == "Photomanipulation")
             {
-                type = ImageType.Manipulation;
+                type = ImageType.Photomanipulation;
             }
 
             var imageMetadata = new ImageMetadata(parameters.TimePoint,
@@ -607,7 +607,7 @@ namespace Camera.Services.Devices
                 experimentDirectory = Path.Combine(StoragePath, parameters.ExperimentDirectoryName);
                 var storageProject = StorageProject;
                 // Project will break manipulation metadata, so force disable it
-                if (type == ImageType.Manipulation) storageProject = false;
+                if (type == ImageType.Photomanipulation) storageProject = false;
 
                 _imageSaver.StartSavingImages(
                         experimentDirectory,

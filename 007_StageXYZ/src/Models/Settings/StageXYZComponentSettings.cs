@@ -42,7 +42,7 @@ namespace StageXYZ.Models.Settings
         public List<double> PositionZLimit { get; set; }
 
         /// <summary>
-        /// The acquire tiling direction when using the high precision stage, 0 for old standard stage, 1 for right to left and 2 for left to right.
+        /// The direction the Z-stack planes run in: 1 or -1, the factor of every plane and Z-offset computation.
         /// </summary>
         [JsonRequired]
         public int StackDirection { get; set; }

@@ -598,9 +598,9 @@ namespace StageXYZ.Services.Devices
             // The top of the stack is the last plane when the direction is 1, and the first plane
             // otherwise. BeginMoveBottom picks the opposite plane.
             if (ZStackDirection == 1)
-                return InvokeTask(() => MoveTask(position, zStack, zStackSettings.Planes), "MoveTop");
+                return BeginInvokeTask(() => MoveTask(position, zStack, zStackSettings.Planes), "MoveTop");
             else
-                return InvokeTask(() => MoveTask(position, zStack, 1), "MoveTop");
+                return BeginInvokeTask(() => MoveTask(position, zStack, 1), "MoveTop");
         }
 
         public DeviceTaskResult BeginMoveBottom(string position, string zStack)
@@ -610,9 +610,9 @@ namespace StageXYZ.Services.Devices
                 return new DeviceTaskResult($"Z-Stack setting '{zStack}' does not exit.");
 
             if (ZStackDirection == 1)
-                return InvokeTask(() => MoveTask(position, zStack, 1), "MoveBottom");
+                return BeginInvokeTask(() => MoveTask(position, zStack, 1), "MoveBottom");
             else
-                return InvokeTask(() => MoveTask(position, zStack, zStackSettings.Planes), "MoveBottom");
+                return BeginInvokeTask(() => MoveTask(position, zStack, zStackSettings.Planes), "MoveBottom");
         }
 
         private string MoveTask(string position, string zStack, int? plane, List<double> offset = null)

@@ -1,4 +1,3 @@
-using MicroscopeCommon.Models.Exceptions;
 using MicroscopeCommon.Services;
 using MicroscopeCommon.Services.Drivers;
 using MicroscopeCommon.Services.Hardware;
@@ -344,7 +343,7 @@ namespace StageXYZ.Services.Drivers
             }
             else
             {
-                return "The filter wheel device is not connected.";
+                return "The stage device is not connected.";
             }
         }
     }

@@ -1,4 +1,3 @@
-using MicroscopeCommon.Models.Exceptions;
 using MicroscopeCommon.Services;
 using MicroscopeCommon.Services.Drivers;
 using MicroscopeCommon.Services.Hardware;

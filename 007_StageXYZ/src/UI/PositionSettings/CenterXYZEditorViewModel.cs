@@ -1,8 +1,6 @@
 using System;
 using MicroscopeCommon.Services;
-using MicroscopeCommon.UI.CenterXY;
 using StageXYZ.Models.Settings;
-using SoftwareCommon.UI.WorkspaceTree;
 using SoftwareCommon.UI.Core;
 using SoftwareCommon.Utilities;
 using SoftwareCommon.Services;

@@ -11,7 +11,6 @@ using MicroscopeCommon.Models.Commands;
 using MicroscopeCommon.Models.Commands.Executors;
 using MicroscopeCommon.Services;
 using MicroscopeCommon.Services.Devices;
-using MicroscopeCommon.Services.Settings;
 using MicroscopeCommon.Utilities;
 using SoftwareCommon.Models.Core;
 using SoftwareCommon.Models.Settings;
@@ -295,9 +294,20 @@ public class FilterWheelDevice : BaseDevice<IFilterWheelDriver>, ISettableDevice
         return null;
     }
 
+    /// <summary>
+    /// The filter set at the reached slot, if any, becomes CurrentFilter.
+    /// </summary>
     public DeviceTaskResult MoveTo( int position, bool force = false )
     {
-        return InvokeTask( () => MoveToTask( position, force ) );
+        return InvokeTask( () =>
+        {
+            string Error = MoveToTask( position, force );
+            lock ( ObjectLock )
+            {
+                CurrentFilter = Error == null ? _activeFilterUserSettings.GetItems().FirstOrDefault( f => f.Position == position )?.Name : null;
+            }
+            return Error;
+        } );
     }
 
     private string MoveToTask( int position, bool force )

@@ -2,7 +2,6 @@ using System.Threading;
 using FilterWheel.Services.Drivers.Models.Settings;
 using MicroscopeCommon.Services;
 using MicroscopeCommon.Services.Drivers;
-using MicroscopeCommon.Services.Settings;
 using Newtonsoft.Json;
 
 namespace FilterWheel.Services.Drivers;

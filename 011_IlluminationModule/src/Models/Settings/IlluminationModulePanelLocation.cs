@@ -1,9 +1,6 @@
 using IlluminationModule.Models;
 using MicroscopeCommon.Models.Settings;
 using SoftwareCommon.Models.Settings;
-using SoftwareCommon.Services.Parsers;
-using SoftwareCommon.Services.ObjectManager;
-using StageXYZComponent.Services.Devices.Models.Settings;
 
 namespace IlluminationModule.Models.Settings
 {

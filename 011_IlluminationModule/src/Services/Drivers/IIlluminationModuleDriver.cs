@@ -2,11 +2,6 @@ using IlluminationModule.Models;
 using IlluminationModule.Models.Settings;
 using MicroscopeCommon.Services.Drivers;
 using SoftwareCommon.Models.Settings;
-using SoftwareCommon.Services.ObjectManager;
-using StageXYZComponent.Services.Devices.Models.Settings;
-using MicroscopeCommon.Services.Parsers;
-using SoftwareCommon.Services.Logger;
-using SoftwareCommon.Services.Parsers;
 
 namespace IlluminationModule.Services.Drivers
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using IlluminationModule.Services.Drivers.Models;
-using MicroscopeCommon.Models.Devices;
 using MicroscopeCommon.Services;
 using MicroscopeCommon.Services.Drivers;
 using MicroscopeCommon.Services.Hardware;

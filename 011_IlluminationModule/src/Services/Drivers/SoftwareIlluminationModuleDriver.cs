@@ -1,6 +1,5 @@
 using System.Threading;
 using IlluminationModule.Services.Drivers.Models;
-using MicroscopeCommon.Models.Devices;
 using MicroscopeCommon.Services;
 using MicroscopeCommon.Services.Drivers;
 

@@ -19,11 +19,11 @@ namespace ImageIO.Services.ImageWriters
 		public const string PhotomanipulationSettingsPlaceholderValue = "Photomanipulation";
 
 		/// <summary>
-		/// Shared by all instances; set once by InitializeJetraw, and a null error means Jetraw is
-		/// usable.
+		/// Shared by all instances; set by InitializeJetraw, and a null error means Jetraw is
+		/// usable. Until then Jetraw counts as not installed.
 		/// </summary>
 		private static string _jetrawDevice;
-		private static string _jetrawError;
+		private static string _jetrawError = "Jetraw compression is not installed.";
 
 		private bool _initialized;
 		private List<string> _channelPaths = new List<string>();
@@ -220,8 +220,7 @@ namespace ImageIO.Services.ImageWriters
 				return null;
 			if (compression == "None")
 				return null;
-			// Jetraw is accepted only when InitializeJetraw left no error; before it is called the
-			// error is null and Jetraw passes.
+			// Jetraw is accepted only when InitializeJetraw left no error.
 			if (compression == "Jetraw")
 				return _jetrawError;
 
@@ -241,6 +240,7 @@ namespace ImageIO.Services.ImageWriters
 		{
 			_jetrawDevice = jetrawDevice;
 
+			_jetrawError = null;
 			if (!jetrawEnable || jetrawLicenseKey == null || jetrawDevice == null || !Dpcore.LibraryInstalled() || !JetrawTiff.LibraryInstalled())
 				_jetrawError = "Jetraw compression is not installed.";
 
@@ -372,7 +372,7 @@ namespace ImageIO.Services.ImageWriters
 				else
 					tiffFile.SetField(TiffTag.COMPRESSION, Compression.NONE);
 				tiffFile.SetField(TiffTag.FILLORDER, FillOrder.MSB2LSB);
-				tiffFile.SetField(TiffTag.FILETYPE, FileType.PAGE);
+				tiffFile.SetField(TiffTag.SUBFILETYPE, FileType.PAGE);
 				// Page numbers are 0-based and stored as UInt16, so a stack of more than 65535
 				// planes throws.
 				tiffFile.SetField(TiffTag.PAGENUMBER, Convert.ToUInt16(plane - 1), Convert.ToUInt16(planeCount));

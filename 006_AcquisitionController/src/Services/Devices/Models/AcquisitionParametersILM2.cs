@@ -649,7 +649,7 @@ namespace AcquisitionController.Services.Devices.Models
             double scanFieldY = 0;
 
             // calculate photoman voltages.
-            if (PhotomanRegionType == RegionType.Rectangle)
+            if (PhotomanRegionType == RegionType.Line)
             {
                 // The width is split between scanners 1 and 2 by the rotation angle. Example: a
                 // rotation of 0 degrees puts the whole width on scanner 2, and 90 degrees puts it
@@ -739,7 +739,7 @@ namespace AcquisitionController.Services.Devices.Models
             double height = 0;
 
             // calculate photoman voltages.
-            if (PhotomanRegionType == RegionType.Rectangle)
+            if (PhotomanRegionType == RegionType.Line)
             {
                 width = PhotomanWidth * settings.PhotomanScannerFactor * Math.Sin(PhotomanRotation * Math.PI / 180);
                 height = PhotomanWidth * settings.PhotomanScannerFactor * Math.Cos(PhotomanRotation * Math.PI / 180);

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using MicroscopeCommon.Models.Arguments;
 using MicroscopeCommon.Utilities;
 using SoftwareCommon.Models.Settings.UserSettings;
 

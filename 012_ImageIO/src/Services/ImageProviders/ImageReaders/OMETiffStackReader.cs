@@ -1,14 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Windows.Documents;
 using System.Xml.Linq;
 using BitMiracle.LibTiff.Classic;
 using ImageIO.Models;
 using NLog;
-using SoftwareCommon.Extensions;
 using Color = ImageIO.Models.ImageColor;
 using IO = System.IO;
 
@@ -350,9 +349,9 @@ namespace ImageIO.Services.ImageProviders.ImageReaders
 				var stageLabel = image.Element(ns + "StageLabel");
 				if (stageLabel != null)
 				{
-					if (!double.TryParse(stageLabel.Attribute("X")?.Value, out double tileXd))
+					if (!double.TryParse(stageLabel.Attribute("X")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double tileXd))
 						return $"Could not parse tile X.";
-					if (!double.TryParse(stageLabel.Attribute("Y")?.Value, out double tileYd))
+					if (!double.TryParse(stageLabel.Attribute("Y")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double tileYd))
 						return $"Could not parse tile Y.";
 
 					var stageLabelName = stageLabel.Attribute("Name")?.Value;
@@ -407,17 +406,17 @@ namespace ImageIO.Services.ImageProviders.ImageReaders
 					return $"Could not parse size Z.";
 				if (!int.TryParse(imagePixels.Attribute("SizeC")?.Value, out channelCount))
 					return $"Could not parse size C.";
-				if (!double.TryParse(imagePixels.Attribute("PhysicalSizeX")?.Value, out pixelSizeX))
+				if (!double.TryParse(imagePixels.Attribute("PhysicalSizeX")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out pixelSizeX))
 					return $"Could not parse physical size X.";
-				if (!double.TryParse(imagePixels.Attribute("PhysicalSizeY")?.Value, out pixelSizeY))
+				if (!double.TryParse(imagePixels.Attribute("PhysicalSizeY")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out pixelSizeY))
 					return $"Could not parse physical size Y.";
 				zInterval = null;
 				timeIncrement = null;
 
-				if (double.TryParse(imagePixels.Attribute("PhysicalSizeZ")?.Value, out double physicalSizeZ))
+				if (double.TryParse(imagePixels.Attribute("PhysicalSizeZ")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double physicalSizeZ))
 					zInterval = physicalSizeZ;
 
-				if (double.TryParse(imagePixels.Attribute("TimeIncrement")?.Value, out double ti))
+				if (double.TryParse(imagePixels.Attribute("TimeIncrement")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double ti))
 					timeIncrement = ti;
 
 				if (imagePixels.Attribute("PhysicalSizeXUnit")?.Value != "µm")
@@ -530,7 +529,7 @@ namespace ImageIO.Services.ImageProviders.ImageReaders
 						var firstPlane = planesAtT.First();
 						var lastPlane = planesAtT.Last();
 
-						if (!double.TryParse(firstPlane.Attribute("DeltaT")?.Value, out double deltaT))
+						if (!double.TryParse(firstPlane.Attribute("DeltaT")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double deltaT))
 							return $"Could not parse plane time delta T at time point {timePoint}.";
 						if (firstPlane.Attribute("DeltaTUnit")?.Value != "s")
 							return $"Invalid delta T unit at time point {timePoint}.";
@@ -538,13 +537,13 @@ namespace ImageIO.Services.ImageProviders.ImageReaders
 						timeIntervals[timePoint] = deltaT;
 
 						bool centerSuccess = true;
-						if (!double.TryParse(firstPlane.Attribute("PositionX")?.Value, out double centerX))
+						if (!double.TryParse(firstPlane.Attribute("PositionX")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double centerX))
 							centerSuccess = false;
-						if (!double.TryParse(firstPlane.Attribute("PositionY")?.Value, out double centerY))
+						if (!double.TryParse(firstPlane.Attribute("PositionY")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double centerY))
 							centerSuccess = false;
-						if (!double.TryParse(firstPlane.Attribute("PositionZ")?.Value, out double centerZ1))
+						if (!double.TryParse(firstPlane.Attribute("PositionZ")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double centerZ1))
 							centerSuccess = false;
-						if (!double.TryParse(lastPlane.Attribute("PositionZ")?.Value, out double centerZ2))
+						if (!double.TryParse(lastPlane.Attribute("PositionZ")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double centerZ2))
 							centerSuccess = false;
 
 						if (centerSuccess)

@@ -22,7 +22,8 @@ namespace AcquisitionController.Services.Devices.Models.Commands
         public string? ExposureSettings { get; set; }
         public override IResponse Apply(AcquisitionControllerDevice source, CancellationToken ct)
         {
-            return new BaseResponse(source.Acquire(IlluminationSettings, ExposureSettings));
+            // Both camera lines are triggered; an absent camera 2 only toggles an unused line.
+            return new BaseResponse(source.Acquire(IlluminationSettings, ExposureSettings, true, true));
         }
     }
 

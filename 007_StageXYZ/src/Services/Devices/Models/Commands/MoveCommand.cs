@@ -30,6 +30,12 @@ namespace StageXYZ.Services.Devices.Models.Commands
 
         public override IResponse Apply(StageXYZDevice source, CancellationToken ct)
         {
+            // The move applies Offset as X, Y and Z; another length would fail on the device thread.
+            if (Offset != null && Offset.Count != 3)
+            {
+                return new BaseResponse("Offset must contain 3 values (X, Y, Z).");
+            }
+
             // The device returns null on success or an error message, which becomes the response.
             return new BaseResponse(source.Move(Name, ZStackName, Plane, Offset));
         }

@@ -1,6 +1,6 @@
 using MicroscopeCommon.Models.Commands;
 using Newtonsoft.Json;
-using SoftwareCommon.Models.Settings.UserSettings;
+using StageXYZ.Models.Settings;
 using System.ComponentModel;
 using System.Threading;
 
@@ -37,7 +37,7 @@ namespace StageXYZ.Services.Devices.Models.Commands
             // The new name is validated against the existing names before anything is written.
             if (NewName != null)
             {
-                string result = UserSettingsItem.ValidateName(source.PositionSettings.Names, Name, NewName);
+                string result = PositionUserSettings.ValidateName(source.PositionSettings.Names, Name, NewName);
                 if (result != null)
                 {
                     return new BaseResponse(result);

@@ -6,7 +6,8 @@ using Newtonsoft.Json;
 namespace FilterWheel.Services.Devices.Models.Commands;
 
 /// <summary>
-/// Moves to a raw position, bypassing named filter settings. CurrentFilter is not updated.
+/// Moves to a raw position, bypassing named filter settings. CurrentFilter becomes the filter set at that
+/// position, if any.
 /// </summary>
 internal class MoveToCommand : BaseCommand<FilterWheelDevice>
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using MicroscopeCommon.Models.Arguments;
 using MicroscopeCommon.Models.Settings;
 
 namespace FilterWheel.Services.Drivers.Models.Settings;

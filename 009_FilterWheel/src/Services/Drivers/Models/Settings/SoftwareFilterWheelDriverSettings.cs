@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using MicroscopeCommon.Models.Arguments;
 using MicroscopeCommon.Models.Settings;
 
 namespace FilterWheel.Services.Drivers.Models.Settings;
