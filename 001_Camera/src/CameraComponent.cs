@@ -27,7 +27,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using C2 = MicroscopeCommon.GlobalConstants;
 using Microscope = MicroscopeCommon;
 #endregion
 

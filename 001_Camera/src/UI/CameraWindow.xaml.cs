@@ -2,7 +2,6 @@ using ImageViewer.UI;
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using C2 = MicroscopeCommon.GlobalConstants;
 using Com = SoftwareCommon.UI;
 
 namespace Camera.UI

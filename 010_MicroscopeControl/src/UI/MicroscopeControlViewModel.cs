@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using AcquisitionController;
+using Camera;
 using FilterWheel;
 using IlluminationModule;
 using ImageViewer;
@@ -51,7 +52,8 @@ namespace MicroscopeControl.UI
             typeof(FilterWheelComponent),
             typeof(IlluminationModuleComponent),
             typeof(AcquisitionControllerComponent),
-            typeof(PhotomanipulationComponent)
+            typeof(PhotomanipulationComponent),
+            typeof(CameraComponent)
         }.AsReadOnly();
 
         /// <summary>

@@ -31,9 +31,9 @@ namespace Camera.Models.Settings
             Path = "C:\\Temp";
             // Bracketed tokens are placeholders in the directory name pattern; they are kept as
             // text here and not expanded by this class.
-            Directory = "[P]_[S]_[CH]";
-            File = "[T]_[Z]";
-            Format = "TIFF Image";
+            Directory = "[P]_[S]";
+            File = "[CH]_[T]";
+            Format = "OME-TIFF Stack";
             Compression = "None";
             Project = false;
             Autosave = false;

@@ -36,9 +36,11 @@ namespace Camera.Services.Devices.Models.Commands
         public override IResponse Apply(CameraDevice source, CancellationToken ct)
         {
             ImageMetadata metadata = source.Buffer.Metadata;
+            if (metadata == null)
+                return new ImageGetResponse("No image available!");
             ImageSize size = metadata.ImageSize;
             DatasetPosition position = new DatasetPosition(metadata.TimePoint, metadata.SettingsProfile,
-                metadata.Position, metadata.TileId, Plane, ViewIndex, ChannelIndex - 1);
+                metadata.Position, metadata.TileId, Plane, ViewIndex, ChannelIndex - 1, metadata.ImageType);
 
             // Sized for one full frame of one channel, so the crop below can index any row.
             byte[] dataBuffer = new byte[size.Width * size.Height * size.BytesPerPixel];

@@ -37,7 +37,7 @@ namespace Camera.Services.Devices.Models.Commands
         /// <summary>
         /// Raw pixel bytes, row-major, Width x Height x bytes per pixel, with no header.
         /// </summary>
-        [JsonProperty(Required = Required.Always)]
+        [JsonProperty(Required = Required.AllowNull)]
         public string ImageData { get; }
 
         #endregion Properties

@@ -54,26 +54,26 @@ namespace Camera.Services.Devices.Models.Commands
         [JsonRequired]
         public int Views { get; }
 
-        [JsonProperty(Required = Required.Always)]
+        [JsonProperty(Required = Required.AllowNull)]
         public string Position { get; }
 
-        [JsonProperty(Required = Required.Always)]
+        [JsonProperty(Required = Required.AllowNull)]
         public string Settings { get; }
 
         /// <summary>
-        /// Required.Always requires the key to be present but still allows a null value, so
-        /// TimePoint and the voxel sizes may serialize as null.
+        /// Required.AllowNull requires the key to be present but allows a null value, so the error
+        /// response, TimePoint and the voxel sizes may serialize as null.
         /// </summary>
-        [JsonProperty(Required = Required.Always)]
+        [JsonProperty(Required = Required.AllowNull)]
         public int? TimePoint { get; }
 
-        [JsonProperty(Required = Required.Always)]
+        [JsonProperty(Required = Required.AllowNull)]
         public double? VoxelX { get; }
 
-        [JsonProperty(Required = Required.Always)]
+        [JsonProperty(Required = Required.AllowNull)]
         public double? VoxelY { get; }
 
-        [JsonProperty(Required = Required.Always)]
+        [JsonProperty(Required = Required.AllowNull)]
         public double? VoxelZ { get; }
 
         [JsonRequired]

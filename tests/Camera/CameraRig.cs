@@ -1,0 +1,105 @@
+using System;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+using Camera;
+using Camera.Models;
+using Camera.Services.Devices;
+using ImageIO.Models;
+using MicroscopeCommon.Services.Components;
+using MicroscopeControl.UI;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace MicroscopeTests
+{
+    /// <summary>
+    /// The camera as the program starts it: MicroscopeControlViewModel starts a copy of the shipped settings, whose
+    /// camera (CAM) saves its images into a temporary folder and may be given another driver. Only the devices are
+    /// disposed: StageXYZComponent.Dispose closes a WPF window.
+    /// </summary>
+    internal sealed class CameraRig : IDisposable
+    {
+        public const string Position = "P1";
+        public const string Settings = "S1";
+
+        private readonly string _settingsDirectory = Path.Combine(Path.GetTempPath(), "Camera_" + Guid.NewGuid().ToString("N"));
+        private readonly MicroscopeControlViewModel _viewModel;
+
+        /// <param name="driver">CAM's driver settings, or null for the shipped software camera.</param>
+        /// <param name="editComponent">Changes CAM's component settings.</param>
+        public CameraRig(string driver = null, Action<JObject> editComponent = null)
+        {
+            CopyDirectory(Path.Combine(AppContext.BaseDirectory, "Settings"), _settingsDirectory);
+            if (driver != null)
+                File.WriteAllText(Path.Combine(_settingsDirectory, "Drivers", "Software", "CAM_Driver.json"), driver);
+            Edit(Path.Combine("Microscope", "Default", "CAM_Component.json"), json => editComponent?.Invoke(json));
+            Edit(Path.Combine("User", "Default", "CAM_StorageSettings.json"), json => json["Items"][0]["Path"] = StoragePath);
+
+            _viewModel = new MicroscopeControlViewModel(_settingsDirectory, new TestPromptService(), false);
+            Assert.Null(_viewModel.LoadApplicationSettings(out var settings));
+            Assert.Null(_viewModel.Start(settings.DefaultMicroscope, settings.DefaultObjective,
+                                         settings.DefaultDrivers, settings.DefaultUser));
+            Camera = (CameraComponent)_viewModel.Components.Single(c => c.Name == "CAM");
+        }
+
+        public CameraComponent Camera { get; }
+
+        public CameraDevice Device => Camera.Device;
+
+        public string StoragePath => Path.Combine(_settingsDirectory, "Images");
+
+        public string ObjectiveFile => Path.Combine(_settingsDirectory, "Objective", "Water immersion 20X", "CAM_Objective.json");
+
+        /// <summary>
+        /// Acquires a stack of the planes in every channel (one after the other in each plane) at position P1 with
+        /// settings S1 as a new experiment "Experiment", and waits until its images are taken and saved.
+        /// </summary>
+        public void Acquire(int planes, bool view2, params string[] channels)
+        {
+            var channelSequence = new ReadOnlyCollection<ReadOnlyCollection<int>>(
+                new[] { Enumerable.Range(0, channels.Length).ToList().AsReadOnly() });
+            var cameraSequence = new ReadOnlyCollection<ReadOnlyCollection<int>>(
+                new[] { Enumerable.Repeat(0, channels.Length).ToList().AsReadOnly() });
+            var colors = new[] { ImageColor.Green, ImageColor.Red, ImageColor.Blue };
+            var parameters = new AcquisitionParameters(planes, Position, Settings, 1, Tuple.Create(1, 1), Tuple.Create(1, 1),
+                channels.ToList().AsReadOnly(), colors.Take(channels.Length).ToList().AsReadOnly(),
+                channelSequence, cameraSequence, true, view2, "Experiment", 0.0, null, Tuple.Create(0.0, 0.0, 0.0), 2.0);
+
+            Assert.Null(Device.AcquireStart(parameters, new AcquisitionContext(AcquisitionContext.AcquisitionMode.Experiment, true)).Error);
+            Assert.Null(Device.WaitReady(30000).Error);
+        }
+
+        public JObject Send(string commandName, object arguments = null) => LightSheetRig.Send(Camera, commandName, arguments);
+
+        public void Dispose()
+        {
+            foreach (var component in _viewModel.Components.OfType<IDeviceComponent>().Reverse())
+            {
+                component.Device.Dispose();
+            }
+            Directory.Delete(_settingsDirectory, true);
+        }
+
+        private void Edit(string file, Action<JObject> edit)
+        {
+            var path = Path.Combine(_settingsDirectory, file);
+            var json = JObject.Parse(File.ReadAllText(path));
+            edit(json);
+            File.WriteAllText(path, json.ToString());
+        }
+
+        private static void CopyDirectory(string source, string destination)
+        {
+            Directory.CreateDirectory(destination);
+            foreach (var file in Directory.GetFiles(source))
+            {
+                File.Copy(file, Path.Combine(destination, Path.GetFileName(file)));
+            }
+            foreach (var directory in Directory.GetDirectories(source))
+            {
+                CopyDirectory(directory, Path.Combine(destination, Path.GetFileName(directory)));
+            }
+        }
+    }
+}
