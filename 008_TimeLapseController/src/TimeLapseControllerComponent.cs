@@ -1,5 +1,7 @@
 using System.Collections.Immutable;
+using System.Collections.ObjectModel;
 using MicroscopeCommon.Models.Commands.Executors;
+using MicroscopeCommon.Models.Settings;
 using MicroscopeCommon.Services;
 using MicroscopeCommon.Services.Components;
 using MicroscopeCommon.UI.ComponentUIBundle;
@@ -43,19 +45,19 @@ public class TimeLapseControllerComponent : BaseComponent, IUserSettingsOwner, I
         return null;
     }
 
-    public override string? LoadDependencies(IImmutableList<IComponent> components)
+    public override string? LoadDependencies(ReadOnlyCollection<IComponent> components)
     {
         var message = base.LoadDependencies(components);
         if (message != null)
             return message;
 
-        message = TimeLapseController.LoadDependencies(components);
+        message = TimeLapseController.LoadDependencies(components.ToImmutableList());
         if (message != null)
             return message;
 
         // The view model is built only after the controller has loaded its dependencies. GetUI and
         // UpdateUI use it, so they need LoadDependencies to have succeeded.
-        _viewModel = new TimeLapseControllerViewModel(TimeLapseController, components, Services);
+        _viewModel = new TimeLapseControllerViewModel(TimeLapseController, components.ToImmutableList(), Services);
 
         return null;
     }
@@ -68,8 +70,10 @@ public class TimeLapseControllerComponent : BaseComponent, IUserSettingsOwner, I
 
     public override ComponentUIBundle GetUI()
     {
-        return base.GetUI().AddPanels(ImmutableList.Create(
-            new PanelInfo(new TimeLapseControllerPanel(_viewModel), PanelLocation.DevicePanels)));
+        return base.GetUI().Add(null, new List<PanelInfo>
+        {
+            new PanelInfo(new TimeLapseControllerPanel(_viewModel), PanelLocation.TimeLapseControllerSection)
+        }.AsReadOnly(), null);
     }
 
     public override void UpdateUI()

@@ -61,9 +61,13 @@ namespace MicroscopeTests
 
             // StageXYZComponent.Dispose closes its WPF window, which can't load headless: Stop reports
             // it and still disposes the others; the stage's device is disposed here instead.
+            // Stop saves every component's user settings into the chosen User set.
+            var zStacksFile = Path.Combine(_settingsDirectory, "User", settings.DefaultUser, "STAGE_ZStackSettings.json");
+            File.Delete(zStacksFile);
             var stage = (StageXYZComponent) _viewModel.Components.Single(c => c.Name == "STAGE");
             Assert.StartsWith("Could not dispose component 'STAGE'.", _viewModel.Stop());
             stage.Device.Dispose();
+            Assert.True(File.Exists(zStacksFile));
             Assert.Empty(_viewModel.Components);
         }
 

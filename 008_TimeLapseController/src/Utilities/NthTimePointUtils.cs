@@ -9,7 +9,7 @@ public static class NthTimePointUtils
     /// The order matters: Labels is built in this order, and the two lookups map by shared index. 0
     /// means never acquire.
     /// </summary>
-    private static readonly IImmutableList<int> Values = ImmutableList.Create(1, 2, 3, 4, 6, 8, 10, 12, 18, 24,
+    public static readonly IImmutableList<int> Values = ImmutableList.Create(1, 2, 3, 4, 6, 8, 10, 12, 18, 24,
         0);
 
     public static readonly IImmutableList<string> Labels;

@@ -21,6 +21,7 @@ using SoftwareCommon.Services.SettingsConverter;
 using SoftwareCommon.Services.SettingsManager;
 using SoftwareCommon.UI.Core;
 using StageXYZ;
+using TimeLapseController;
 
 namespace MicroscopeControl.UI
 {
@@ -53,7 +54,8 @@ namespace MicroscopeControl.UI
             typeof(IlluminationModuleComponent),
             typeof(AcquisitionControllerComponent),
             typeof(PhotomanipulationComponent),
-            typeof(CameraComponent)
+            typeof(CameraComponent),
+            typeof(TimeLapseControllerComponent)
         }.AsReadOnly();
 
         /// <summary>
@@ -272,10 +274,9 @@ namespace MicroscopeControl.UI
                     owner.FreezeUserSettings();
                 }
 
+                // HasPendingChanges only tells of edits made while frozen, so every owner saves.
                 foreach (var owner in owners)
                 {
-                    if (!owner.HasPendingChanges) { continue; }
-
                     var message = owner.SaveUserSettings(_settingsManager.UserDirectory);
                     if (message != null && error == null)
                     {

@@ -245,16 +245,19 @@ namespace AcquisitionController.Services.Devices
             }
         }
 
-        public DeviceTaskResult Acquire(string illuminationSettings, string exposureSettings, bool camera1, bool camera2, bool? illumination1 = null, bool? illumination2 = null)
+        /// <summary>
+        /// exposureTime [ms] and scanRange replace the exposure preset's values when given (a snap's overrides).
+        /// </summary>
+        public DeviceTaskResult Acquire(string illuminationSettings, string exposureSettings, bool camera1, bool camera2, bool? illumination1 = null, bool? illumination2 = null, int? exposureTime = null, int? scanRange = null)
         {
-            return InvokeTask(() => AcquireTask(illuminationSettings, exposureSettings, camera1, camera2, illumination1, illumination2));
+            return InvokeTask(() => AcquireTask(illuminationSettings, exposureSettings, camera1, camera2, illumination1, illumination2, exposureTime, scanRange));
         }
 
         /// <summary>
         /// Returns null on success, otherwise an error message. Presets are looked up by name in
         /// the active (possibly frozen) lists under the lock, so an edit cannot swap them midway.
         /// </summary>
-        private string AcquireTask(string illuminationSettings, string exposureSettings, bool camera1, bool camera2, bool? illumination1 = null, bool? illumination2 = null)
+        private string AcquireTask(string illuminationSettings, string exposureSettings, bool camera1, bool camera2, bool? illumination1 = null, bool? illumination2 = null, int? exposureTime = null, int? scanRange = null)
         {
             AcquisitionCommand acquireCommand;
             lock (ObjectLock)
@@ -278,9 +281,9 @@ namespace AcquisitionController.Services.Devices
                     // acquisition settings
                     var acquisitionParameters = new AcquisitionParameters()
                     {
-                        ExposureTime = exposure.ExposureTime,
+                        ExposureTime = exposureTime ?? exposure.ExposureTime,
                         ScanNumber = exposure.Scans,
-                        ScanRange = exposure.Range,
+                        ScanRange = scanRange ?? exposure.Range,
                         Camera1Enabled = camera1,
                         Camera2Enabled = camera2,
                         DelayBefore = _deviceSettings.CameraReadoutTime,
@@ -353,8 +356,8 @@ namespace AcquisitionController.Services.Devices
                     // acquisition settings
                     AcquisitionParametersILM2 acquisitionParameters = new AcquisitionParametersILM2()
                     {
-                        ScanRange = exposure.Range,
-                        ExposureTime = exposure.ExposureTime,
+                        ScanRange = scanRange ?? exposure.Range,
+                        ExposureTime = exposureTime ?? exposure.ExposureTime,
                         Camera1Enabled = camera1,
                         Camera2Enabled = camera2,
                         IlluminIntensities = new Dictionary<string, double>(illumin.IlluminIntensities),

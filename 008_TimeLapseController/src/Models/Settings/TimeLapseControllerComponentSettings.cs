@@ -6,10 +6,10 @@ using MicroscopeCommon.Models.Settings;
 namespace TimeLapseController.Models.Settings;
 
 /// <summary>
-/// Names of the devices this component drives. The four required names must be given at
+/// Names of the devices this component drives. The three required names must be given at
 /// initialisation, and the optional ones default to null.
 /// </summary>
-public record TimeLapseControllerComponentSettings : BaseComponentSettings<TimeLapseControllerComponent>
+public class TimeLapseControllerComponentSettings : BaseComponentSettings<TimeLapseControllerComponent>
 {
 	#region Properties
 
@@ -19,7 +19,8 @@ public record TimeLapseControllerComponentSettings : BaseComponentSettings<TimeL
 	public required string StageXYZName { get; init; }
 	public required string CameraName { get; init; }
 	public required string AcquisitionControllerName { get; init; }
-	public required string ObjectiveBlockName { get; init; }
+	[DefaultValue(null)]
+	public string? ObjectiveBlockName { get; init; }
     [DefaultValue(null)]
     public IImmutableList<string>? SettableDevices { get; init; }
 

@@ -36,8 +36,8 @@ public class AcquisitionSettingsConverterV3_0_0 : IUserSettingsConverter
             var photomanipulation = jsonObject["Photomanipulation"];
             if (photomanipulation == null)
             {
-                // Without photomanipulation, the original input text is returned as it came.
-                convertedJsonSettings = jsonSettings;
+                // Without photomanipulation, only the renamed views are written.
+                convertedJsonSettings = JsonSerializer.Serialize(jsonObject, Json.DefaultJsonOptions);
                 return null;
             }
 

@@ -31,7 +31,7 @@ internal class GetAcquisitionSettingsCommand : BaseCommand<TimeLapseController>
     }
 }
 
-internal record GetAcquisitionSettingsResponse : BaseResponse
+internal class GetAcquisitionSettingsResponse : BaseResponse
 {
     public required double                        TimeInterval          { get; init; }
     public required int                           Repetitions           { get; init; }

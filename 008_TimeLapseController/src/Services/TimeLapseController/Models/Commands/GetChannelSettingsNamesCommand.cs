@@ -39,7 +39,7 @@ internal class GetChannelSettingsNamesCommand : BaseCommand<TimeLapseController>
     }
 }
 
-internal record GetChannelSettingsNamesResponse : BaseResponse
+internal class GetChannelSettingsNamesResponse : BaseResponse
 {
     /// <summary>
     /// Names keep the profile's channel order and include disabled channels.

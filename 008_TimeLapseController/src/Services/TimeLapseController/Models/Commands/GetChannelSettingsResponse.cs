@@ -1,12 +1,11 @@
 using System.Collections.Immutable;
 using System.Text.Json.Serialization;
 using ImageIO.Models;
-using MicroscopeCommon.Extensions;
 using MicroscopeCommon.Models.Commands;
 
 namespace TimeLapseController.Services.TimeLapseController.Models.Commands;
 
-internal record GetChannelSettingsResponse : BaseResponse
+internal class GetChannelSettingsResponse : BaseResponse
 {
     public required string Name { get; init; }
     public required bool Enabled { get; init; }
@@ -17,6 +16,7 @@ internal record GetChannelSettingsResponse : BaseResponse
     /// changes the serialized output.
     /// </summary>
     [JsonConverter(typeof(JsonStringEnumConverter))]
+    [Newtonsoft.Json.JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
     public required ImageColor Color { get; init; }
     
     public required string Illumination { get; init; }

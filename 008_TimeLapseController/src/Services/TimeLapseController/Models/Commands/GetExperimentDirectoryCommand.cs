@@ -17,7 +17,7 @@ internal class GetExperimentDirectoryCommand
         };
 }
 
-internal record GetExperimentDirectoryResponse : BaseResponse
+internal class GetExperimentDirectoryResponse : BaseResponse
 {
     public required string ExperimentDirectory { get; init; }
 }

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using System.Threading;
-using MicroscopeCommon.Extensions;
 using MicroscopeCommon.Models.Commands;
 
 namespace TimeLapseController.Services.TimeLapseController.Models.Commands;
@@ -25,7 +24,7 @@ internal class GetPhotomanipulationSettingsCommand
     }
 }
 
-internal record GetPhotomanipulationSettingsResponse : BaseResponse
+internal class GetPhotomanipulationSettingsResponse : BaseResponse
 {
     public required bool IlluminationInternal { get; init; }
     public required string Illumination { get; init; }

@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Linq;
 using System.Threading;
 using System.Runtime.InteropServices;
-using MicroscopeCommon.Extensions;
 using MicroscopeCommon.Models;
 using MicroscopeCommon.Models.Commands;
 

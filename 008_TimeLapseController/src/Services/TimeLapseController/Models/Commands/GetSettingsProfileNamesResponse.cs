@@ -3,7 +3,7 @@ using MicroscopeCommon.Models.Commands;
 
 namespace TimeLapseController.Services.TimeLapseController.Models.Commands;
 
-internal record GetSettingsProfileNamesResponse : BaseResponse
+internal class GetSettingsProfileNamesResponse : BaseResponse
 {
     public required IImmutableList<string> Names { get; init; }
 }

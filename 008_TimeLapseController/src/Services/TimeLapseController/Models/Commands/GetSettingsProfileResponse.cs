@@ -5,7 +5,7 @@ using MicroscopeCommon.Models.Commands;
 
 namespace TimeLapseController.Services.TimeLapseController.Models.Commands;
 
-internal record GetSettingsProfileResponse : BaseResponse
+internal class GetSettingsProfileResponse : BaseResponse
 {
     public required string Name { get; init; }
     public required bool Enabled { get; init; }
@@ -16,6 +16,7 @@ internal record GetSettingsProfileResponse : BaseResponse
     /// Views is serialized by enum name rather than number.
     /// </summary>
     [JsonConverter(typeof(JsonStringEnumConverter))]
+    [Newtonsoft.Json.JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
     public required ViewOptions Views { get; init; }
 
     public required IImmutableDictionary<string, string> SettableDeviceSettings { get; init; }

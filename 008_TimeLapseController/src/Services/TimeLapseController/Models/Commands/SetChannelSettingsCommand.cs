@@ -7,6 +7,7 @@ using System.Collections.Immutable;
 using System.ComponentModel;
 using System.Text.Json.Serialization;
 using TimeLapseController.Models.Settings;
+using TimeLapseController.Utilities;
 
 namespace TimeLapseController.Services.TimeLapseController.Models.Commands
 {
@@ -76,6 +77,9 @@ namespace TimeLapseController.Services.TimeLapseController.Models.Commands
                 // snapshot.
                 if (channelNames.Contains(NewName)) return new BaseResponse($"Channel '{NewName}' already exists.");
             }
+
+            if (AcquireNthTimePoint is not null && !NthTimePointUtils.Values.Contains((int)AcquireNthTimePoint))
+                return new BaseResponse($"AcquireNthTimePoint must be one of {string.Join(", ", NthTimePointUtils.Values)}.");
 
             if (Illumination is not null &&
                 !source.AcquisitionControllerComponent.Device.IlluminationSettings.Names.Contains(Illumination))

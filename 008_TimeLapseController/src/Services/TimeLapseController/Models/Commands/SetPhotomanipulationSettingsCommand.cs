@@ -38,12 +38,11 @@ namespace TimeLapseController.Services.TimeLapseController.Models.Commands
                 return new BaseResponse($"Illumination '{Illumination}' does not exist.");
 
             if (IlluminationFilter is not null &&
-                !source.IlluminationFilterWheelDevice.Settings.Names.Contains(IlluminationFilter))
+                source.IlluminationFilterWheelDevice?.Settings.Names.Contains(IlluminationFilter) != true)
                 return new BaseResponse($"Illumination filter '{IlluminationFilter}' does not exist.");
 
-            // The error message says 0 is allowed, but this range check rejects 0; only 1 to 100
-            // inclusive passes.
-            if (IlluminationIntensityExternal is < 1.0 or > 100.0)
+            // 0 (no external intensity, the default) or 1 to 100 inclusive passes.
+            if (IlluminationIntensityExternal is not 0.0 and (< 1.0 or > 100.0))
                 return new BaseResponse(
                     "External illumination intensity must be between 1 and 100 or equal to 0.");
 
@@ -76,7 +75,7 @@ namespace TimeLapseController.Services.TimeLapseController.Models.Commands
             }
 
             // Set settings ...
-            lock (source.AcquisitionSettings.Photomanipulation)
+            lock (source.AcquisitionSettings.Photomanipulation.ObjectLock)
             {
                 if (IlluminationInternal is not null)
                     source.AcquisitionSettings.Photomanipulation.IlluminationInternal =

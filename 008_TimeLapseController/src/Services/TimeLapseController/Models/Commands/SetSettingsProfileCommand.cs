@@ -6,6 +6,7 @@ using System.Collections.Immutable;
 using System.ComponentModel;
 using System.Text.Json.Serialization;
 using SoftwareCommon.Utilities;
+using TimeLapseController.Models.Settings;
 
 namespace TimeLapseController.Services.TimeLapseController.Models.Commands
 {
@@ -38,7 +39,7 @@ namespace TimeLapseController.Services.TimeLapseController.Models.Commands
         public override IResponse Apply(TimeLapseController source, CancellationToken ct)
         {
             // Check profile exists and copy names to prevent deadlocks
-            SettingsProfileSettings settingsProfileSettings;
+            SettingsProfile settingsProfileSettings;
             IImmutableList<string> profileNames;
             // The profile and all profile names are captured under the acquisition lock. Later
             // validation calls device code without holding that lock, and the profile's own lock

@@ -12,7 +12,7 @@ namespace TimeLapseController.Services.TimeLapseController.Models.Commands;
 /// Remote command that takes one snapshot. Each nullable setting left out of the command reaches
 /// SnapAndWait as null, and Fast defaults to false.
 /// </summary>
-internal class SnapCommand : BaseCommand<global::TimeLapseController.Services.TimeLapseController.Models.TimeLapseController>
+internal class SnapCommand : BaseCommand<TimeLapseController>
 {
     [DefaultValue(null)]
     public bool? Illumination1 { get; init; }
@@ -42,7 +42,7 @@ internal class SnapCommand : BaseCommand<global::TimeLapseController.Services.Ti
     /// <summary>
     /// The response wraps whatever SnapAndWait returns; the cancellation token is not passed on.
     /// </summary>
-    public override IResponse Apply(global::TimeLapseController.Services.TimeLapseController.Models.TimeLapseController source, CancellationToken ct)
+    public override IResponse Apply(TimeLapseController source, CancellationToken ct)
     {
         return new BaseResponse(
             source.SnapAndWait(Illumination1, Illumination2, ExposureTime, ScanRange, ScanFullFOV, Views, SettableDeviceSettings, Fast));

@@ -1,12 +1,11 @@
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
-using System.Text;
 using System.Threading;
 using MicroscopeCommon.Models.Commands;
 
 namespace TimeLapseController.Services.TimeLapseController.Models.Commands;
 
-internal class WaitForPauseCommand : BaseCommand<global::TimeLapseController.Services.TimeLapseController.Models.TimeLapseController>
+internal class WaitForPauseCommand : BaseCommand<TimeLapseController>
 {
     /// <summary>
     /// -1 is the only negative value accepted; anything below it is rejected before the controller
@@ -15,7 +14,7 @@ internal class WaitForPauseCommand : BaseCommand<global::TimeLapseController.Ser
     [DefaultValue(-1)]
     public int Timeout { get; init; } = -1;
 
-    public override IResponse Apply(global::TimeLapseController.Services.TimeLapseController.Models.TimeLapseController source, CancellationToken ct)
+    public override IResponse Apply(TimeLapseController source, CancellationToken ct)
     {
         if (Timeout < -1)
         {
@@ -34,7 +33,7 @@ internal class WaitForPauseCommand : BaseCommand<global::TimeLapseController.Ser
     }
 }
 
-internal record WaitForPauseResponse : BaseResponse
+internal class WaitForPauseResponse : BaseResponse
 {
     /// <summary>
     /// Used for error responses. It sets every required member: Position is null, TimePoint is 0
@@ -54,38 +53,4 @@ internal record WaitForPauseResponse : BaseResponse
     public required int TimePoint { get; init; }
 
     public required bool Timeout { get; init; }
-
-    public override string ToString()
-    {
-        var stringBuilder = new StringBuilder();
-        stringBuilder.Append("WaitForPauseResponse");
-        stringBuilder.Append(" { ");
-        if (PrintMembers(stringBuilder))
-        {
-            stringBuilder.Append(' ');
-        }
-
-        stringBuilder.Append('}');
-        return stringBuilder.ToString();
-    }
-
-    /// <summary>
-    /// Prints the base members first, then a comma only if the base printed anything, then this
-    /// record's three members.
-    /// </summary>
-    protected override bool PrintMembers(StringBuilder builder)
-    {
-        if (base.PrintMembers(builder))
-        {
-            builder.Append(", ");
-        }
-
-        builder.Append("Position = ");
-        builder.Append((object?)Position);
-        builder.Append(", TimePoint = ");
-        builder.Append(TimePoint.ToString());
-        builder.Append(", Timeout = ");
-        builder.Append(Timeout.ToString());
-        return true;
-    }
 }
