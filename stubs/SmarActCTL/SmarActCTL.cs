@@ -1,6 +1,7 @@
 // Stand-in for the SmarActCTL binding of the MCS2 positioning controller, which can't be had here. It keeps the
 // members SmarActMCS2 calls and simulates a controller per locator in memory: three channels whose moves and
-// referencing finish at once and report their events. The values of the constants are this stand-in's own.
+// referencing finish at once and report their events. A controller outlives its handles, so reopening its locator
+// finds the channels as they were. The values of the constants are this stand-in's own.
 using System.Collections.Generic;
 using System.Threading;
 
@@ -30,14 +31,21 @@ namespace MicroscopeCommon.Services.Hardware
         }
 
         private static readonly Dictionary<uint, Controller> Controllers = new Dictionary<uint, Controller>();
+        private static readonly Dictionary<string, Controller> ControllersByLocator = new Dictionary<string, Controller>();
         private static uint _nextHandle;
 
         public static uint Open(ref uint handle, string locator)
         {
             lock (Controllers)
             {
+                if (!ControllersByLocator.TryGetValue(locator, out var controller))
+                {
+                    controller = new Controller();
+                    ControllersByLocator[locator] = controller;
+                }
+
                 handle = ++_nextHandle;
-                Controllers[handle] = new Controller();
+                Controllers[handle] = controller;
                 return ERROR_NONE;
             }
         }

@@ -248,12 +248,19 @@ namespace MicroscopeCommon.Services.Hardware
             int receivedBytes = 0;
 
             byte[] received = new byte[100];
-            // Repeats the request until the reply has at least 4 bytes, since the number starts at
-            // offset 4. No limit on attempts.
+            // Repeats the request while the reply is shorter than 4 bytes, since the number starts
+            // at offset 4. A timeout or a closed connection (-1) ends it.
             while (receivedBytes < 4)
             {
                 connection.Send(request);
                 receivedBytes = connection.ReceiveCount(received, Bytes.LF, 45000);
+
+                if (receivedBytes < 0)
+                {
+                    connection.Disconnect();
+                    connected = false;
+                    return false;
+                }
 
                 if (receivedBytes > 0)
                 {
@@ -285,8 +292,8 @@ namespace MicroscopeCommon.Services.Hardware
             byte[] received = new byte[100];
             connection.Receive(received, Bytes.LF, 45000);
 
-            // Fails only when all four checks mismatch, since they are joined by &&.
-            if (received[1] != 80 && received[2] != 80 && received[3] != 75 && received[4] != 48+channel)
+            // The reply must start ":PPK<channel>"; any mismatching byte fails.
+            if (received[1] != 80 || received[2] != 80 || received[3] != 75 || received[4] != 48+channel)
             {
                 connection.Disconnect();
                 connected = false;
@@ -315,7 +322,7 @@ namespace MicroscopeCommon.Services.Hardware
 
                 if (received[1] != 67)
                 {
-                    log.Warn("Error during command execution (SmarAct MCS1 at " + this.ipAddress + "). " + string.Format("Attempt {0}, command {1}, response {2}", a, command, Encoding.ASCII.GetString(received, 0, receivedBytes)));
+                    log.Warn("Error during command execution (SmarAct MCS1 at " + this.ipAddress + "). " + string.Format("Attempt {0}, command {1}, response {2}", a, command, Encoding.ASCII.GetString(received, 0, Math.Max(0, receivedBytes))));
                 }
                 if (received[1] != 67 && a == 3)
                 {

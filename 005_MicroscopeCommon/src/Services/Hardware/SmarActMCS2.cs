@@ -150,11 +150,11 @@ namespace MicroscopeCommon.Services.Hardware
                 SmarActCTL.SetProperty_i32(dHandle, 1, SmarActCTL.PKEY_MOVE_MODE, SmarActCTL.MOVE_MODE_CL_ABSOLUTE);
                 SmarActCTL.SetProperty_i32(dHandle, 2, SmarActCTL.PKEY_MOVE_MODE, SmarActCTL.MOVE_MODE_CL_ABSOLUTE);
 
-                // Speed is scaled by 1000, e.g. 5 becomes 5000 device units. Only values set
-                // through SetSpeed are used, so they are 0 before then.
-                SmarActCTL.SetProperty_i64(dHandle, 0, SmarActCTL.PKEY_MOVE_VELOCITY, speed[0] * 1000);
-                SmarActCTL.SetProperty_i64(dHandle, 1, SmarActCTL.PKEY_MOVE_VELOCITY, speed[1] * 1000);
-                SmarActCTL.SetProperty_i64(dHandle, 2, SmarActCTL.PKEY_MOVE_VELOCITY, speed[2] * 1000);
+                // Speed is scaled by 1000 in long, e.g. 5 becomes 5000 device units. Only values
+                // set through SetSpeed are used, so they are 0 before then.
+                SmarActCTL.SetProperty_i64(dHandle, 0, SmarActCTL.PKEY_MOVE_VELOCITY, (long)speed[0] * 1000);
+                SmarActCTL.SetProperty_i64(dHandle, 1, SmarActCTL.PKEY_MOVE_VELOCITY, (long)speed[1] * 1000);
+                SmarActCTL.SetProperty_i64(dHandle, 2, SmarActCTL.PKEY_MOVE_VELOCITY, (long)speed[2] * 1000);
 
                 SmarActCTL.SetProperty_i32(dHandle, 0, SmarActCTL.PKEY_HOLD_TIME, holdTime0);
                 SmarActCTL.SetProperty_i32(dHandle, 1, SmarActCTL.PKEY_HOLD_TIME, holdTime1);
@@ -236,7 +236,7 @@ namespace MicroscopeCommon.Services.Hardware
         public string SetSpeed(int speed, int axis)
         {
             this.speed[axis] = speed;
-            SmarActCTL.SetProperty_i64(dHandle, (byte)axis, SmarActCTL.PKEY_MOVE_VELOCITY, speed * 1000);
+            SmarActCTL.SetProperty_i64(dHandle, (byte)axis, SmarActCTL.PKEY_MOVE_VELOCITY, (long)speed * 1000);
             return null;
         }
 

@@ -64,8 +64,8 @@ namespace FilterWheel.Services.Drivers {
                     socket.SendTimeout = 500; // 0.5 seconds
 
                     try {
-                        // Port 23 is the telnet port.
-                        socket.Connect(new IPEndPoint(ipAddress, 23));
+                        // The telnet port, 23 unless the settings name another.
+                        socket.Connect(new IPEndPoint(ipAddress, settings.Port));
                     }
                     catch (SocketException) {
                         return "Cannot connect to the MAC6000 filter wheel controller at IP address " + settings.IPAddress + ".";
@@ -252,14 +252,12 @@ namespace FilterWheel.Services.Drivers {
                 sendData = Bytes.Combine(Encoding.ASCII.GetBytes("ROTAT S A " + position), Bytes.CR);
             }
             if (!SendSocket(socket, sendData)) {
-                Disconnect();
                 return "Cannot send data to the filter wheel controller.";
             }
 
             byte[] buffer = new byte[1024];
             // Reads up to the line feed; the reply's second byte must be 'A' to count as accepted.
             if (!ReadSocket(socket, buffer, Bytes.LF)) {
-                Disconnect();
                 return "Filter wheel controller did not respond.";
             }
 
@@ -277,11 +275,9 @@ namespace FilterWheel.Services.Drivers {
             // other byte is an error.
             do {
                 if (!SendSocket(socket, sendData)) {
-                    Disconnect();
                     return "Cannot send data to the filter wheel controller.";
                 }
                 if (!ReadSocket(socket, readBuffer)) {
-                    Disconnect();
                     return "Filter wheel controller does not respond.";
                 }
             } while (readBuffer[0] == Encoding.ASCII.GetBytes("B")[0]);
@@ -290,7 +286,6 @@ namespace FilterWheel.Services.Drivers {
                 return null;
             }
 
-            Disconnect();
             return "Received unexpected response from the filter wheel controller.";
         }
 

@@ -48,7 +48,8 @@ namespace AcquisitionController.Services.Drivers.Models
             commandBytes.Add(Encoding.ASCII.GetBytes("RCDA"));
             // A placeholder, overwritten once the total size is known.
             commandBytes.Add(BitConverter.GetBytes((uint)(0)));
-            for (byte channel = 0; channel < command.AO.Count; channel++)
+            // Only the controller's AOCount outputs have a range, so channels beyond it are not sent.
+            for (byte channel = 0; channel < command.AO.Count && channel < settings.AOCount; channel++)
             {
                 int voltageRange = voltageRanges[settings.AOVoltages[channel]];
                 // Ranges that start at 0 volts use the unsigned encoding. For example, with

@@ -12,6 +12,11 @@ internal class MAC6000FilterWheelDriverSettings : BaseDriverSettings<MAC6000Filt
     public string IPAddress { get; set; }
 
     /// <summary>
+    /// The controller's telnet port; 23 when not given.
+    /// </summary>
+    public int Port { get; set; } = 23;
+
+    /// <summary>
     /// Selects which wheel on the controller this device drives.
     /// </summary>
     [JsonRequired]
