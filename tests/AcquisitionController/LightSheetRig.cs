@@ -39,6 +39,7 @@ namespace MicroscopeTests
         public LightSheetRig(string component = null, Action<JObject> edit = null)
         {
             CopyDirectory(Path.Combine(AppContext.BaseDirectory, "Settings"), _settingsDirectory);
+            CommandServerRig.RemoveCommandServer(_settingsDirectory);
             if (component != null)
             {
                 var file = Path.Combine(_settingsDirectory, "Microscope", "Default", component + "_Component.json");

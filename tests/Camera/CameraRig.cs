@@ -31,6 +31,7 @@ namespace MicroscopeTests
         public CameraRig(string driver = null, Action<JObject> editComponent = null)
         {
             CopyDirectory(Path.Combine(AppContext.BaseDirectory, "Settings"), _settingsDirectory);
+            CommandServerRig.RemoveCommandServer(_settingsDirectory);
             if (driver != null)
                 File.WriteAllText(Path.Combine(_settingsDirectory, "Drivers", "Software", "CAM_Driver.json"), driver);
             Edit(Path.Combine("Microscope", "Default", "CAM_Component.json"), json => editComponent?.Invoke(json));

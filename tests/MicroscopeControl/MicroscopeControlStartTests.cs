@@ -12,8 +12,10 @@ namespace MicroscopeTests
 {
     /// <summary>
     /// Starts MicroscopeControl's components through MicroscopeControlViewModel, as the App does,
-    /// over a copy of the shipped Settings folder with its default settings sets.
+    /// over a copy of the shipped Settings folder with its default settings sets. The start opens the command
+    /// server's port.
     /// </summary>
+    [Collection(CommandServerCollection.Name)]
     public class MicroscopeControlStartTests : IDisposable
     {
         private readonly string _settingsDirectory =

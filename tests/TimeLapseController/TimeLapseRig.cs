@@ -45,6 +45,7 @@ namespace MicroscopeTests
         public TimeLapseRig(Action<TimeLapseRig> edit = null)
         {
             CopyDirectory(Path.Combine(AppContext.BaseDirectory, "Settings"), _settingsDirectory);
+            CommandServerRig.RemoveCommandServer(_settingsDirectory);
             WriteUserSettings("STAGE_PositionSettings.json", @"{ ""Items"": [
                 { ""Name"": ""Position 1"", ""PositionX"": 0.0, ""PositionY"": 0.0, ""PositionZ"": 0.0, ""SkipPosition"": false },
                 { ""Name"": ""Position 2"", ""PositionX"": 100.0, ""PositionY"": 50.0, ""PositionZ"": 10.0, ""SkipPosition"": false } ],

@@ -8,11 +8,13 @@ using Camera;
 using FilterWheel;
 using IlluminationModule;
 using ImageViewer;
+using JsonCommandServer;
 using MicroscopeCommon.Models.Settings;
 using MicroscopeCommon.Services;
 using MicroscopeCommon.Services.Components;
 using MicroscopeCommon.Services.SettingsManager;
 using MicroscopeControl.Models.Settings;
+using MicroscopeControl.Services.SettingsConverters;
 using Photomanipulation;
 using PyMCSLauncher;
 using SoftwareCommon.Services.PermissionManager;
@@ -55,14 +57,19 @@ namespace MicroscopeControl.UI
             typeof(AcquisitionControllerComponent),
             typeof(PhotomanipulationComponent),
             typeof(CameraComponent),
-            typeof(TimeLapseControllerComponent)
+            typeof(TimeLapseControllerComponent),
+            typeof(JsonCommandServerComponent)
         }.AsReadOnly();
 
         /// <summary>
-        /// The settings converters join with the parts they need (Camera, TimeLapseController).
+        /// Converts settings of older versions, oldest step first.
         /// </summary>
         private static readonly SettingsConversionManager SettingsConversionManager =
-            new SettingsConversionManager(new List<ISettingsConverter>().AsReadOnly());
+            new SettingsConversionManager(new List<ISettingsConverter>
+            {
+                new SettingsConverterV2_2_0_0(),
+                new SettingsConverterV2_2_1_0()
+            }.AsReadOnly());
 
         private readonly IPromptService _promptService;
         private readonly bool _isService;

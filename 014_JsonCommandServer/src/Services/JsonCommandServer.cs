@@ -29,7 +29,7 @@ namespace JsonCommandServer.Services
         private const string CommandSuffix = "Command";
 
         private readonly Thread _serverThread;
-        private bool _stopServerThread;
+        private volatile bool _stopServerThread;
         private readonly ReadOnlyDictionary<string, ICommandExecutor> _commandExecutors;
         private readonly ReadOnlyDictionary<Tuple<string, string>, Type> _commandTypes;
 
@@ -57,7 +57,7 @@ namespace JsonCommandServer.Services
 
             _commandTypes = new ReadOnlyDictionary<Tuple<string, string>, Type>(commandTypes);
 
-            _serverThread = new Thread(Run) {Priority = ThreadPriority.AboveNormal};
+            _serverThread = new Thread(Run) {Priority = ThreadPriority.AboveNormal, IsBackground = true};
         }
 
         /// <summary>
@@ -78,12 +78,14 @@ namespace JsonCommandServer.Services
         /// </summary>
         public void Dispose()
         {
-            // Ask the thread to stop first; it notices the flag within one poll timeout, and Abort
-            // is only the fallback after 500 ms.
+            // The thread notices the flag within one poll timeout and closes its sockets. A thread
+            // still waiting for a command after the timeout is a background thread and ends with the
+            // process; a server that was never started has no thread to wait for.
             _stopServerThread = true;
-            _serverThread.Join(500);
-            _serverThread.Abort();
-            _serverThread.Join(TimeSpan.FromSeconds(1));
+            if (_serverThread.IsAlive)
+            {
+                _serverThread.Join(TimeSpan.FromSeconds(1.5));
+            }
         }
 
         /// <summary>
@@ -102,11 +104,14 @@ namespace JsonCommandServer.Services
                 // enable the TCP loopback fast path
                 var enableFastPath = BitConverter.GetBytes(1);
                 // The buffer is the 32-bit value 1 to enable the option; this has to be set before
-                // Bind and Listen.
-                server.IOControl(
-                    -1744830448,
-                    enableFastPath,
-                    null);
+                // Bind and Listen. The option exists on Windows only.
+                if (OperatingSystem.IsWindows())
+                {
+                    server.IOControl(
+                        -1744830448,
+                        enableFastPath,
+                        null);
+                }
 
                 server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 
@@ -226,8 +231,17 @@ namespace JsonCommandServer.Services
         /// <returns>The response from the command server.</returns>
         private string ProcessMessage(string message, Socket socket)
         {
-            // parse the message to check if it is a valid command
-            var commandInfo = GetCommandInfo(message);
+            // parse the message to check if it is a valid command; text that is not JSON has no
+            // names either
+            Tuple<string, string> commandInfo;
+            try
+            {
+                commandInfo = GetCommandInfo(message);
+            }
+            catch (JsonException)
+            {
+                commandInfo = null;
+            }
             if (commandInfo == null)
             {
                 return ErrorResponse("JSON representation of command is not valid or required fields 'ComponentName' or " +

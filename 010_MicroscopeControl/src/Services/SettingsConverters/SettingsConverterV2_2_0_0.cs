@@ -23,7 +23,7 @@ namespace MicroscopeControl.Services.SettingsConverters
             Tuple.Create(ImageViewerName, "ImageViewer", "Image Viewer"),
         };
         // Application
-        private const string ApplicationSettingsFile = "Microscope\\ApplicationSettings.json";
+        private static readonly string ApplicationSettingsFile = Path.Combine(MicroscopeDirectory, "ApplicationSettings.json");
         // Microscope
         private const string PhotomanipulationDriverSettingsFile = "PHMAN_Driver.json";
         private const string MicroscopeSettingsFile = "MicroscopeSettings.json";
@@ -415,7 +415,7 @@ namespace MicroscopeControl.Services.SettingsConverters
                         {
                             var serialization = File.ReadAllText(layoutFile);
                             string newSerialization = null;
-                            var errorMessage = new MicroscopeCommon.Services.SettingsConverter.UserSettingsListConverterV2_2_0_0().Convert(serialization, ref newSerialization);
+                            var errorMessage = new MicroscopeCommon.Services.SettingsConverter.UserSettingsListConverterV2_2_0_0().Convert(serialization, out newSerialization);
                             if (errorMessage != null)
                             {
                                 // Files converted before this point stay converted, and the
@@ -435,7 +435,7 @@ namespace MicroscopeControl.Services.SettingsConverters
                     // that stops the whole conversion with the exception message.
                     var originalSerialization = File.ReadAllText(acquisitionSettingsOldPath);
                     string newSerialization = null;
-                    var errorMessage = new TimeLapseController.Services.SettingsConverters.AcquisitionSettingsConverterV2_2_0_0().Convert(originalSerialization, ref newSerialization);
+                    var errorMessage = new TimeLapseController.Services.SettingsConverters.AcquisitionSettingsConverterV2_2_0_0().Convert(originalSerialization, out newSerialization, null);
                     if (errorMessage != null)
                     {
                         return errorMessage;
@@ -456,7 +456,7 @@ namespace MicroscopeControl.Services.SettingsConverters
                         {
                             var originalSerialization = File.ReadAllText(path);
                             string newSerialization = null;
-                            var errorMessage = new Camera.Services.SettingsConverters.StorageSettingsConverterV2_2_0_0().Convert(originalSerialization, ref newSerialization);
+                            var errorMessage = new Camera.Services.SettingsConverters.StorageSettingsConverterV2_2_0_0().Convert(originalSerialization, out newSerialization);
                             if (errorMessage != null)
                             {
                                 return errorMessage;
