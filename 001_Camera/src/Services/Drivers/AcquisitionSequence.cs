@@ -5,26 +5,36 @@ using System.Threading;
 namespace Camera.Services.Drivers
 {
     /// <summary>
-    /// The order in which a camera driver takes the frames of an acquisition, as HamamatsuCameraDriver
-    /// takes them: per element of the channel sequence, every frame of each of its channels in turn;
-    /// view 1 takes the frame from the element's camera (0: view 1's camera, 1: view 2's camera) into
-    /// view slot 0, view 2 from its own camera into slot 1 (slot 0 without view 1).
+    /// The rules that the camera drivers follow as HamamatsuCameraDriver does: how the area of
+    /// interest fits the sensor, and the order in which they take the frames of an acquisition: per
+    /// element of the channel sequence, every frame of each of its channels in turn; view 1 takes the
+    /// frame from the element's camera (0: view 1's camera, 1: view 2's camera) into view slot 0,
+    /// view 2 from its own camera into slot 1 (slot 0 without view 1).
     /// </summary>
     internal static class AcquisitionSequence
     {
+        /// <summary>
+        /// Shrinks the area of interest to fit the sensor beside its offsets. Returns null or the error
+        /// when less than 10 pixels would be left.
+        /// </summary>
+        public static string FitAOI(ref int width, ref int height, int offsetX, int offsetY, int sensorWidth, int sensorHeight)
+        {
+            width = Math.Min(width, sensorWidth - Math.Abs(offsetX));
+            height = Math.Min(height, sensorHeight - Math.Abs(offsetY));
+            return width < 10 || height < 10 ? "Offsets result in image less than 10px." : null;
+        }
+
         /// <summary>
         /// Checks that the camera sequence matches the channel sequence, that the channels count up
         /// from 0 and that two cameras are used with view 1 only. Returns null or the error.
         /// </summary>
         public static string Check(ReadOnlyCollection<ReadOnlyCollection<int>> channelSequence,
-                                   ReadOnlyCollection<ReadOnlyCollection<int>> cameraSequence,
-                                   bool view1, bool view2, out bool camera1Used, out bool camera2Used)
+                                   ReadOnlyCollection<ReadOnlyCollection<int>> cameraSequence, bool view1, bool view2)
         {
-            camera1Used = false;
-            camera2Used = false;
             if (cameraSequence.Count != channelSequence.Count)
                 return "First dimension of channelSequence not equal to cameraSequence!";
 
+            bool camera2Used = false;
             int nextChannel = 0;
             for (int i = 0; i < channelSequence.Count; i++)
             {
@@ -34,7 +44,6 @@ namespace Camera.Services.Drivers
                 {
                     if (camera != 0 && camera != 1)
                         return "Invalid camera index in cameraSequence!";
-                    camera1Used |= camera == 0;
                     camera2Used |= camera == 1;
                 }
                 foreach (var channel in channelSequence[i])

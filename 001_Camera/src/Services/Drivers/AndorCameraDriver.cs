@@ -180,12 +180,9 @@ namespace Camera.Services.Drivers
         /// </summary>
         public string SetAOI(int width, int height, int offsetX, int offsetY)
         {
-            if (width + Math.Abs(offsetX) > SensorWidth)
-                width = SensorWidth - Math.Abs(offsetX);
-            if (height + Math.Abs(offsetY) > SensorHeight)
-                height = SensorHeight - Math.Abs(offsetY);
-            if (width < 10 || height < 10)
-                return "Offsets result in image less than 10px.";
+            var error = AcquisitionSequence.FitAOI(ref width, ref height, offsetX, offsetY, SensorWidth, SensorHeight);
+            if (error != null)
+                return error;
 
             // view2 - view1 equals the offset; an odd offset's extra pixel goes to the view that moves
             // right (or down).
@@ -204,7 +201,7 @@ namespace Camera.Services.Drivers
                     return "Error while stopping camera before setting AOI.";
             }
 
-            var error = _view1Camera.Connected ? SetAOICamera(_view1Camera, view1Left, view1Top, width, height) : null;
+            error = _view1Camera.Connected ? SetAOICamera(_view1Camera, view1Left, view1Top, width, height) : null;
             if (error == null && _view2Camera.Connected)
                 error = SetAOICamera(_view2Camera, view2Left, view2Top, width, height);
             if (error != null)
@@ -294,7 +291,7 @@ namespace Camera.Services.Drivers
             bool view1, bool view2, ReadOnlyCollection<ReadOnlyCollection<int>> cameraSequence,
             CancellationToken cancellationToken)
         {
-            var error = AcquisitionSequence.Check(channelSequence, cameraSequence, view1, view2, out _, out _);
+            var error = AcquisitionSequence.Check(channelSequence, cameraSequence, view1, view2);
             if (error != null)
                 return error;
 

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.ObjectModel;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -89,17 +88,13 @@ namespace Camera.Services.Drivers
         }
 
         /// <summary>
-        /// Clamps the area of interest to the sensor as HamamatsuCameraDriver does; the simulated
-        /// sensor needs no alignment.
+        /// Fits the area of interest to the sensor; the simulated sensor needs no alignment.
         /// </summary>
         public string SetAOI(int width, int height, int offsetX, int offsetY)
         {
-            if (width + Math.Abs(offsetX) > SensorWidth)
-                width = SensorWidth - Math.Abs(offsetX);
-            if (height + Math.Abs(offsetY) > SensorHeight)
-                height = SensorHeight - Math.Abs(offsetY);
-            if (width < 10 || height < 10)
-                return "Offsets result in image less than 10px.";
+            var error = AcquisitionSequence.FitAOI(ref width, ref height, offsetX, offsetY, SensorWidth, SensorHeight);
+            if (error != null)
+                return error;
 
             AOIOffsetX = offsetX;
             AOIOffsetY = offsetY;
@@ -121,7 +116,7 @@ namespace Camera.Services.Drivers
             bool view1, bool view2, ReadOnlyCollection<ReadOnlyCollection<int>> cameraSequence,
             CancellationToken cancellationToken)
         {
-            var error = AcquisitionSequence.Check(channelSequence, cameraSequence, view1, view2, out _, out _);
+            var error = AcquisitionSequence.Check(channelSequence, cameraSequence, view1, view2);
             if (error != null)
                 return error;
 
