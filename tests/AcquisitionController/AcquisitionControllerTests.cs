@@ -107,9 +107,9 @@ namespace MicroscopeTests
         {
             using var rig = new LightSheetRig();
 
-            var acquire = LightSheetRig.Send(rig.Acquisition, "Acquire",
-                                             new { IlluminationSettings = "561 nm", ExposureSettings = "Side 2" });
-            var ablate = LightSheetRig.Send(rig.Acquisition, "LaserAblateUV", new { PulseCount = 2 });
+            var acquire = RemoteCommands.Send(rig.Acquisition, "Acquire",
+                                              new { IlluminationSettings = "561 nm", ExposureSettings = "Side 2" });
+            var ablate = RemoteCommands.Send(rig.Acquisition, "LaserAblateUV", new { PulseCount = 2 });
 
             Assert.True((bool)acquire["Success"]);
             Assert.NotNull((double?)acquire["Time"]);

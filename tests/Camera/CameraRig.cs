@@ -6,8 +6,6 @@ using Camera;
 using Camera.Models;
 using Camera.Services.Devices;
 using ImageIO.Models;
-using MicroscopeCommon.Services.Components;
-using MicroscopeControl.UI;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -23,34 +21,28 @@ namespace MicroscopeTests
         public const string Position = "P1";
         public const string Settings = "S1";
 
-        private readonly string _settingsDirectory = Path.Combine(Path.GetTempPath(), "Camera_" + Guid.NewGuid().ToString("N"));
-        private readonly MicroscopeControlViewModel _viewModel;
+        private readonly ShippedSettingsRig _shippedSettings = new ShippedSettingsRig("Camera");
 
         /// <param name="driver">CAM's driver settings, or null for the shipped software camera.</param>
         /// <param name="editComponent">Changes CAM's component settings.</param>
         public CameraRig(string driver = null, Action<JObject> editComponent = null)
         {
-            CopyDirectory(Path.Combine(AppContext.BaseDirectory, "Settings"), _settingsDirectory);
-            CommandServerRig.RemoveCommandServer(_settingsDirectory);
             if (driver != null)
-                File.WriteAllText(Path.Combine(_settingsDirectory, "Drivers", "Software", "CAM_Driver.json"), driver);
-            Edit(Path.Combine("Microscope", "Default", "CAM_Component.json"), json => editComponent?.Invoke(json));
-            Edit(Path.Combine("User", "Default", "CAM_StorageSettings.json"), json => json["Items"][0]["Path"] = StoragePath);
+                File.WriteAllText(Path.Combine(_shippedSettings.SettingsDirectory, "Drivers", "Software", "CAM_Driver.json"), driver);
+            _shippedSettings.EditJson(Path.Combine("Microscope", "Default", "CAM_Component.json"), json => editComponent?.Invoke(json));
+            _shippedSettings.EditJson(Path.Combine("User", "Default", "CAM_StorageSettings.json"), json => json["Items"][0]["Path"] = StoragePath);
 
-            _viewModel = new MicroscopeControlViewModel(_settingsDirectory, new TestPromptService(), false);
-            Assert.Null(_viewModel.LoadApplicationSettings(out var settings));
-            Assert.Null(_viewModel.Start(settings.DefaultMicroscope, settings.DefaultObjective,
-                                         settings.DefaultDrivers, settings.DefaultUser));
-            Camera = (CameraComponent)_viewModel.Components.Single(c => c.Name == "CAM");
+            Assert.Null(_shippedSettings.Start());
+            Camera = _shippedSettings.Get<CameraComponent>("CAM");
         }
 
         public CameraComponent Camera { get; }
 
         public CameraDevice Device => Camera.Device;
 
-        public string StoragePath => Path.Combine(_settingsDirectory, "Images");
+        public string StoragePath => Path.Combine(_shippedSettings.SettingsDirectory, "Images");
 
-        public string ObjectiveFile => Path.Combine(_settingsDirectory, "Objective", "Water immersion 20X", "CAM_Objective.json");
+        public string ObjectiveFile => Path.Combine(_shippedSettings.SettingsDirectory, "Objective", "Water immersion 20X", "CAM_Objective.json");
 
         /// <summary>
         /// Acquires a stack of the planes in every channel (one after the other in each plane) at position P1 with
@@ -71,36 +63,12 @@ namespace MicroscopeTests
             Assert.Null(Device.WaitReady(30000).Error);
         }
 
-        public JObject Send(string commandName, object arguments = null) => LightSheetRig.Send(Camera, commandName, arguments);
+        public JObject Send(string commandName, object arguments = null) => RemoteCommands.Send(Camera, commandName, arguments);
 
         public void Dispose()
         {
-            foreach (var component in _viewModel.Components.OfType<IDeviceComponent>().Reverse())
-            {
-                component.Device.Dispose();
-            }
-            Directory.Delete(_settingsDirectory, true);
-        }
-
-        private void Edit(string file, Action<JObject> edit)
-        {
-            var path = Path.Combine(_settingsDirectory, file);
-            var json = JObject.Parse(File.ReadAllText(path));
-            edit(json);
-            File.WriteAllText(path, json.ToString());
-        }
-
-        private static void CopyDirectory(string source, string destination)
-        {
-            Directory.CreateDirectory(destination);
-            foreach (var file in Directory.GetFiles(source))
-            {
-                File.Copy(file, Path.Combine(destination, Path.GetFileName(file)));
-            }
-            foreach (var directory in Directory.GetDirectories(source))
-            {
-                CopyDirectory(directory, Path.Combine(destination, Path.GetFileName(directory)));
-            }
+            _shippedSettings.DisposeDevices();
+            _shippedSettings.Dispose();
         }
     }
 }

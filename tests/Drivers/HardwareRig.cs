@@ -1,17 +1,13 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Threading;
 using AcquisitionController;
 using FilterWheel;
 using IlluminationModule;
-using MicroscopeCommon.Services.Components;
-using MicroscopeControl.UI;
 using NetworkDevices;
 using Newtonsoft.Json.Linq;
 using SerialDevices;
 using StageXYZ;
-using Xunit;
 
 namespace MicroscopeTests
 {
@@ -29,9 +25,7 @@ namespace MicroscopeTests
 
         private static int _lastMCS2Port = 10000;
 
-        private readonly string _settingsDirectory =
-            Path.Combine(Path.GetTempPath(), "Hardware_" + Guid.NewGuid().ToString("N"));
-        private MicroscopeControlViewModel _viewModel;
+        private readonly ShippedSettingsRig _shippedSettings;
 
         /// <param name="editDriver">Changes a driver's settings (component name, settings) after they are pointed at
         /// the stand-ins.</param>
@@ -39,17 +33,12 @@ namespace MicroscopeTests
         {
             try
             {
-                CopyDirectory(Path.Combine(AppContext.BaseDirectory, "Settings"), _settingsDirectory);
-                // The command server's fixed port is its own tests' (as CommandServerRig.RemoveCommandServer does).
-                var microscope = Path.Combine(_settingsDirectory, "Microscope", "Default", "MicroscopeSettings.json");
-                var components = JObject.Parse(File.ReadAllText(microscope));
-                ((JArray)components["Components"]).Where(c => (string)c == "COMSERV").ToList().ForEach(c => c.Remove());
-                File.WriteAllText(microscope, components.ToString());
+                _shippedSettings = new ShippedSettingsRig("Hardware");
                 RTC1 = new RTC1StandIn();
                 StageMCS = new MCSStandIn();
                 IlluminationMCS = new MCSStandIn();
                 MAC6000 = new MAC6000StandIn();
-                SerialWheel = new FilterWheelStandIn(Path.Combine(_settingsDirectory, "ilfw"));
+                SerialWheel = new FilterWheelStandIn(Path.Combine(_shippedSettings.SettingsDirectory, "ilfw"));
 
                 EditDriver("ACQ", driver => driver["Port"] = RTC1.Port, editDriver);
                 EditDriver("STAGE", driver => driver["Port"] = StageMCS.Port, editDriver);
@@ -79,15 +68,15 @@ namespace MicroscopeTests
 
         public FilterWheelStandIn SerialWheel { get; }
 
-        public StageXYZComponent Stage => Get<StageXYZComponent>("STAGE");
+        public StageXYZComponent Stage => _shippedSettings.Get<StageXYZComponent>("STAGE");
 
-        public IlluminationModuleComponent Illumination1 => Get<IlluminationModuleComponent>("ILUM1");
+        public IlluminationModuleComponent Illumination1 => _shippedSettings.Get<IlluminationModuleComponent>("ILUM1");
 
-        public FilterWheelComponent IlluminationWheel => Get<FilterWheelComponent>("ILFW");
+        public FilterWheelComponent IlluminationWheel => _shippedSettings.Get<FilterWheelComponent>("ILFW");
 
-        public FilterWheelComponent EmissionWheel => Get<FilterWheelComponent>("EMFW");
+        public FilterWheelComponent EmissionWheel => _shippedSettings.Get<FilterWheelComponent>("EMFW");
 
-        public AcquisitionControllerComponent Acquisition => Get<AcquisitionControllerComponent>("ACQ");
+        public AcquisitionControllerComponent Acquisition => _shippedSettings.Get<AcquisitionControllerComponent>("ACQ");
 
         /// <summary>
         /// A port no other MCS2 controller of this test run has, so that the library stand-in's controller at
@@ -99,29 +88,17 @@ namespace MicroscopeTests
         /// Starts the program with the default microscope, objective and user sets and the Hardware drivers set.
         /// </summary>
         /// <returns>The start's error, or null.</returns>
-        public string Start()
-        {
-            _viewModel = new MicroscopeControlViewModel(_settingsDirectory, new TestPromptService(), false);
-            Assert.Null(_viewModel.LoadApplicationSettings(out var settings));
-            return _viewModel.Start(settings.DefaultMicroscope, settings.DefaultObjective, DriversSet, settings.DefaultUser);
-        }
+        public string Start() => _shippedSettings.Start(DriversSet);
 
         public void Dispose()
         {
-            foreach (var component in _viewModel?.Components.OfType<IDeviceComponent>().Reverse() ?? Enumerable.Empty<IDeviceComponent>())
-            {
-                component.Device?.Dispose();
-            }
-
+            _shippedSettings?.DisposeDevices();
             RTC1?.Dispose();
             StageMCS?.Dispose();
             IlluminationMCS?.Dispose();
             MAC6000?.Dispose();
             SerialWheel?.Dispose();
-            if (Directory.Exists(_settingsDirectory))
-            {
-                Directory.Delete(_settingsDirectory, true);
-            }
+            _shippedSettings?.Dispose();
         }
 
         /// <summary>
@@ -131,26 +108,11 @@ namespace MicroscopeTests
 
         private void EditDriver(string name, Action<JObject> pointAtStandIn, Action<string, JObject> edit)
         {
-            var file = Path.Combine(_settingsDirectory, "Drivers", DriversSet, name + "_Driver.json");
-            var driver = JObject.Parse(File.ReadAllText(file));
-            pointAtStandIn(driver);
-            edit?.Invoke(name, driver);
-            File.WriteAllText(file, driver.ToString());
-        }
-
-        private T Get<T>(string name) => (T)_viewModel.Components.Single(c => c.Name == name);
-
-        private static void CopyDirectory(string source, string destination)
-        {
-            Directory.CreateDirectory(destination);
-            foreach (var file in Directory.GetFiles(source))
+            _shippedSettings.EditJson(Path.Combine("Drivers", DriversSet, name + "_Driver.json"), driver =>
             {
-                File.Copy(file, Path.Combine(destination, Path.GetFileName(file)));
-            }
-            foreach (var directory in Directory.GetDirectories(source))
-            {
-                CopyDirectory(directory, Path.Combine(destination, Path.GetFileName(directory)));
-            }
+                pointAtStandIn(driver);
+                edit?.Invoke(name, driver);
+            });
         }
     }
 }

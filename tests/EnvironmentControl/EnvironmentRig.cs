@@ -10,7 +10,6 @@ using EnvironmentControl.Services.SettingsConverter;
 using SerialDevices;
 using SoftwareCommon.Services;
 using SoftwareCommon.Services.PermissionManager;
-using SoftwareCommon.Services.Prompt;
 using SoftwareCommon.Services.SettingsConverter;
 using SoftwareCommon.Services.SettingsManager;
 using SoftwareCommon.Utilities;
@@ -31,11 +30,7 @@ namespace MicroscopeTests
         public EnvironmentRig(double co2Reading = 415, double o2Reading = 20.92)
         {
             SettingsDirectory = Path.Combine(Path.GetTempPath(), "EnvironmentControl_" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(SettingsDirectory);
-            foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Settings", "Environment")))
-            {
-                File.Copy(file, Path.Combine(SettingsDirectory, Path.GetFileName(file)));
-            }
+            ShippedSettingsRig.CopyDirectory(Path.Combine(ShippedSettingsRig.ShippedSettingsDirectory, "Environment"), SettingsDirectory);
 
             CO2Sensor = GasSensorStandIn.CO2(co2Reading, Path.Combine(SettingsDirectory, "co2"));
             O2Sensor = GasSensorStandIn.O2(o2Reading, Path.Combine(SettingsDirectory, "o2"));
@@ -140,19 +135,5 @@ namespace MicroscopeTests
                 Thread.Sleep(20);
             }
         }
-    }
-
-    /// <summary>
-    /// Headless prompts: nothing is shown and every question is answered no.
-    /// </summary>
-    internal sealed class TestPromptService : IPromptService
-    {
-        public void ShowError(string message) { }
-
-        public void ShowWarning(string message) { }
-
-        public void ShowInfo(string message) { }
-
-        public bool AskYesNoQuestion(string question) => false;
     }
 }

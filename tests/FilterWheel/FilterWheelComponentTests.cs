@@ -95,16 +95,16 @@ namespace MicroscopeTests
         [Fact]
         public void RemoteMoveAndMoveToAnswerWithTheirFields()
         {
-            var move = DeviceComponentRig.Execute(Device, "{\"ComponentName\":\"ILFW\",\"CommandName\":\"Move\",\"FilterName\":\"RFP\"}");
+            var move = RemoteCommands.Execute(Device, "{\"ComponentName\":\"ILFW\",\"CommandName\":\"Move\",\"FilterName\":\"RFP\"}");
             Assert.True((bool) move["Success"]);
             Assert.Null((string) move["ErrorMessage"]);
             Assert.NotNull((double?) move["Time"]);
             Assert.Equal(4, Device.CurrentPosition);
 
-            var outside = DeviceComponentRig.Execute(Device, "{\"ComponentName\":\"ILFW\",\"CommandName\":\"MoveTo\",\"Position\":7}");
+            var outside = RemoteCommands.Execute(Device, "{\"ComponentName\":\"ILFW\",\"CommandName\":\"MoveTo\",\"Position\":7}");
             Assert.Equal((false, "Filter position must be larger or equal to 1 and smaller or equal to 6."),
                          ((bool) outside["Success"], (string) outside["ErrorMessage"]));
-            var moveTo = DeviceComponentRig.Execute(Device, "{\"ComponentName\":\"ILFW\",\"CommandName\":\"MoveTo\",\"Position\":3,\"Force\":true}");
+            var moveTo = RemoteCommands.Execute(Device, "{\"ComponentName\":\"ILFW\",\"CommandName\":\"MoveTo\",\"Position\":3,\"Force\":true}");
             Assert.True((bool) moveTo["Success"]);
             Assert.Equal(("GFP", 3), (Device.CurrentFilter, Device.CurrentPosition));
         }

@@ -41,8 +41,8 @@ namespace MicroscopeTests
             using var rig = new LightSheetRig();
             var offsets = new { Branch = 1, Scanner1Offset = 0.5, Scanner2Offset = -0.25, Scanner3Offset = 1.0, Scanner4Offset = 2.0 };
 
-            var set = LightSheetRig.Send(rig.Illumination1, "OffsetsBaseSet", new { OffsetsBase = new[] { offsets } });
-            var got = LightSheetRig.Send(rig.Illumination1, "OffsetBaseGet");
+            var set = RemoteCommands.Send(rig.Illumination1, "OffsetsBaseSet", new { OffsetsBase = new[] { offsets } });
+            var got = RemoteCommands.Send(rig.Illumination1, "OffsetBaseGet");
 
             Assert.True((bool)set["Success"]);
             Assert.True(JToken.DeepEquals(JArray.FromObject(new[] { offsets }), got["OffsetsBase"]));
@@ -57,13 +57,13 @@ namespace MicroscopeTests
             using var rig = new LightSheetRig();
             var position = rig.Stage.Device.PositionSettings.Names.First();
 
-            var set = LightSheetRig.Send(rig.Illumination1, "IlluminationSet",
-                                         new { Name = "Default", TranslationX = 5.0, TranslationZ = 2.0, SetDevice = true });
-            var get = LightSheetRig.Send(rig.Illumination1, "IlluminationGet", new { Name = "Default" });
-            var current = LightSheetRig.Send(rig.Illumination1, "CurrentIlluminationGet");
-            var alignmentSet = LightSheetRig.Send(rig.Illumination1, "PositionAlignmentSet",
-                                                  new { Name = position, TranslationZ = 3.0, Enable = true });
-            var alignmentGet = LightSheetRig.Send(rig.Illumination1, "PositionAlignmentGet", new { Name = position });
+            var set = RemoteCommands.Send(rig.Illumination1, "IlluminationSet",
+                                          new { Name = "Default", TranslationX = 5.0, TranslationZ = 2.0, SetDevice = true });
+            var get = RemoteCommands.Send(rig.Illumination1, "IlluminationGet", new { Name = "Default" });
+            var current = RemoteCommands.Send(rig.Illumination1, "CurrentIlluminationGet");
+            var alignmentSet = RemoteCommands.Send(rig.Illumination1, "PositionAlignmentSet",
+                                                   new { Name = position, TranslationZ = 3.0, Enable = true });
+            var alignmentGet = RemoteCommands.Send(rig.Illumination1, "PositionAlignmentGet", new { Name = position });
 
             Assert.True((bool)set["Success"]);
             Assert.NotNull((double?)set["Time"]);
@@ -115,7 +115,7 @@ namespace MicroscopeTests
         {
             using var rig = new LightSheetRig();
 
-            var get = LightSheetRig.Send(rig.Illumination1, "IlluminationGet", new { Name = "None" });
+            var get = RemoteCommands.Send(rig.Illumination1, "IlluminationGet", new { Name = "None" });
 
             Assert.Equal("Settings 'None' does not exit.", rig.Illumination1.Device.Set("None").Error);
             Assert.Equal("Default", rig.Illumination1.Device.CurrentIllumination);
@@ -129,7 +129,7 @@ namespace MicroscopeTests
             using var rig = new LightSheetRig();
             var offsets = new { Branch = 1, Scanner1Offset = 0.5, Scanner2Offset = 0.0, Scanner3Offset = 0.0, Scanner4Offset = 0.0 };
 
-            var set = LightSheetRig.Send(rig.Illumination1, "OffsetsBaseSet", new { OffsetsBase = new[] { offsets, offsets } });
+            var set = RemoteCommands.Send(rig.Illumination1, "OffsetsBaseSet", new { OffsetsBase = new[] { offsets, offsets } });
 
             Assert.False((bool)set["Success"]);
             Assert.Equal("Base offset for branch 1 defined more than once.", (string)set["ErrorMessage"]);

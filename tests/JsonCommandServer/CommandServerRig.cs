@@ -1,12 +1,10 @@
 using System;
 using System.Collections.ObjectModel;
-using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using MicroscopeCommon.Services.Components;
-using MicroscopeControl.UI;
 using Newtonsoft.Json.Linq;
 using StageXYZ;
 using Xunit;
@@ -16,7 +14,7 @@ namespace MicroscopeTests
     /// <summary>
     /// The tests that start the JSON command server, which always listens on 127.0.0.1:16951: they run one after
     /// the other and apart from every other test. The other rigs that start the shipped settings take the server
-    /// out of their copy (<see cref="CommandServerRig.RemoveCommandServer"/>).
+    /// out of their copy (<see cref="ShippedSettingsRig"/>).
     /// </summary>
     [CollectionDefinition(Name, DisableParallelization = true)]
     public class CommandServerCollection
@@ -33,7 +31,7 @@ namespace MicroscopeTests
     {
         public const int Port = 16951;
 
-        private readonly MicroscopeControlViewModel _viewModel;
+        private readonly ShippedSettingsRig _shippedSettings = new ShippedSettingsRig("CommandServer", withCommandServer: true);
         private bool _stopped;
 
         public CommandServerRig() : this(null)
@@ -43,23 +41,16 @@ namespace MicroscopeTests
         /// <param name="prepare">Changes the settings copy (the Settings folder) before the start.</param>
         internal CommandServerRig(Action<string> prepare)
         {
-            CopyDirectory(Path.Combine(AppContext.BaseDirectory, "Settings"), SettingsDirectory);
-            WriteUserSettings("STAGE_PositionSettings.json", @"{ ""Items"": [
-                { ""Name"": ""Position 1"", ""PositionX"": 0.0, ""PositionY"": 0.0, ""PositionZ"": 0.0, ""SkipPosition"": false },
-                { ""Name"": ""Position 2"", ""PositionX"": 100.0, ""PositionY"": 50.0, ""PositionZ"": 10.0, ""SkipPosition"": false } ],
-                ""Version"": ""3.0.0.0"" }");
+            _shippedSettings.WriteUserSettings("STAGE_PositionSettings.json", ShippedSettingsRig.TwoStagePositions);
             prepare?.Invoke(SettingsDirectory);
 
-            _viewModel = new MicroscopeControlViewModel(SettingsDirectory, new TestPromptService(), false);
-            Assert.Null(_viewModel.LoadApplicationSettings(out var settings));
-            Assert.Null(_viewModel.Start(settings.DefaultMicroscope, settings.DefaultObjective,
-                                         settings.DefaultDrivers, settings.DefaultUser));
-            Components = _viewModel.Components;
+            Assert.Null(_shippedSettings.Start());
+            Components = _shippedSettings.Components;
         }
 
-        public string SettingsDirectory { get; } = Path.Combine(Path.GetTempPath(), "CommandServer_" + Guid.NewGuid().ToString("N"));
+        public string SettingsDirectory => _shippedSettings.SettingsDirectory;
 
-        public string UserDirectory => Path.Combine(SettingsDirectory, "User", "Default");
+        public string UserDirectory => _shippedSettings.UserDirectory;
 
         /// <summary>
         /// The started components; kept after the stop.
@@ -75,7 +66,7 @@ namespace MicroscopeTests
         public string Stop()
         {
             _stopped = true;
-            var error = _viewModel.Stop();
+            var error = _shippedSettings.ViewModel.Stop();
             Get<StageXYZComponent>("STAGE").Device.Dispose();
             return error;
         }
@@ -86,37 +77,7 @@ namespace MicroscopeTests
             {
                 Stop();
             }
-            Directory.Delete(SettingsDirectory, true);
-        }
-
-        /// <summary>
-        /// Takes the command server out of the components of a settings copy's default microscope, so that a test
-        /// outside <see cref="CommandServerCollection"/> does not open the server's port.
-        /// </summary>
-        internal static void RemoveCommandServer(string settingsDirectory)
-        {
-            var file = Path.Combine(settingsDirectory, "Microscope", "Default", "MicroscopeSettings.json");
-            var json = JObject.Parse(File.ReadAllText(file));
-            ((JArray)json["Components"]).Where(t => (string)t == "COMSERV").ToList().ForEach(t => t.Remove());
-            File.WriteAllText(file, json.ToString());
-        }
-
-        private void WriteUserSettings(string file, string json)
-        {
-            File.WriteAllText(Path.Combine(UserDirectory, file), json);
-        }
-
-        private static void CopyDirectory(string source, string destination)
-        {
-            Directory.CreateDirectory(destination);
-            foreach (var file in Directory.GetFiles(source))
-            {
-                File.Copy(file, Path.Combine(destination, Path.GetFileName(file)));
-            }
-            foreach (var directory in Directory.GetDirectories(source))
-            {
-                CopyDirectory(directory, Path.Combine(destination, Path.GetFileName(directory)));
-            }
+            _shippedSettings.Dispose();
         }
     }
 

@@ -5,7 +5,6 @@ using MicroscopeControl.UI;
 using Newtonsoft.Json.Linq;
 using PyMCSLauncher;
 using StageXYZ;
-using SoftwareCommon.Services.Prompt;
 using Xunit;
 
 namespace MicroscopeTests
@@ -18,20 +17,20 @@ namespace MicroscopeTests
     [Collection(CommandServerCollection.Name)]
     public class MicroscopeControlStartTests : IDisposable
     {
-        private readonly string _settingsDirectory =
-            Path.Combine(Path.GetTempPath(), "MicroscopeControlStart_" + Guid.NewGuid().ToString("N"));
+        private readonly ShippedSettingsRig _shippedSettings = new ShippedSettingsRig("MicroscopeControlStart", withCommandServer: true);
+        private readonly string _settingsDirectory;
         private readonly MicroscopeControlViewModel _viewModel;
 
         public MicroscopeControlStartTests()
         {
-            CopyDirectory(Path.Combine(AppContext.BaseDirectory, "Settings"), _settingsDirectory);
-            _viewModel = new MicroscopeControlViewModel(_settingsDirectory, new QuietPromptService(), false);
+            _settingsDirectory = _shippedSettings.SettingsDirectory;
+            _viewModel = _shippedSettings.ViewModel;
         }
 
         public void Dispose()
         {
             _viewModel.Stop();
-            Directory.Delete(_settingsDirectory, true);
+            _shippedSettings.Dispose();
         }
 
         [Fact]
@@ -95,47 +94,12 @@ namespace MicroscopeTests
             Assert.Null(_viewModel.Stop());
         }
 
-        private string StartWithDefaults()
-        {
-            Assert.Null(_viewModel.LoadApplicationSettings(out var settings));
-            return _viewModel.Start(settings.DefaultMicroscope, settings.DefaultObjective,
-                                    settings.DefaultDrivers, settings.DefaultUser);
-        }
+        private string StartWithDefaults() => _shippedSettings.Start();
 
         private void EditPyMCSComponentFile(Action<JObject> edit)
         {
             Assert.Null(_viewModel.LoadApplicationSettings(out var settings));
-            var file = Path.Combine(_settingsDirectory, "Microscope", settings.DefaultMicroscope, "PYMCS_Component.json");
-            var json = JObject.Parse(File.ReadAllText(file));
-            edit(json);
-            File.WriteAllText(file, json.ToString());
-        }
-
-        private static void CopyDirectory(string source, string destination)
-        {
-            Directory.CreateDirectory(destination);
-            foreach (var file in Directory.GetFiles(source))
-            {
-                File.Copy(file, Path.Combine(destination, Path.GetFileName(file)));
-            }
-            foreach (var directory in Directory.GetDirectories(source))
-            {
-                CopyDirectory(directory, Path.Combine(destination, Path.GetFileName(directory)));
-            }
-        }
-
-        /// <summary>
-        /// Headless prompts: nothing is shown and every question is answered no.
-        /// </summary>
-        private class QuietPromptService : IPromptService
-        {
-            public void ShowError(string message) { }
-
-            public void ShowWarning(string message) { }
-
-            public void ShowInfo(string message) { }
-
-            public bool AskYesNoQuestion(string question) => false;
+            _shippedSettings.EditJson(Path.Combine("Microscope", settings.DefaultMicroscope, "PYMCS_Component.json"), edit);
         }
     }
 }

@@ -64,9 +64,9 @@ namespace MicroscopeTests
             using var rig = new LightSheetRig();
             var offsets = new { Scanner1Offset = 0.1, Scanner2Offset = -0.2, Scanner3Offset = 0.3, Scanner4Offset = 0.4 };
 
-            var set = LightSheetRig.Send(rig.Photomanipulation, "OffsetsBaseSet", new { OffsetsBase = offsets, OffsetsInternal = false });
-            var external = LightSheetRig.Send(rig.Photomanipulation, "OffsetsBaseGet", new { OffsetsInternal = false });
-            var @internal = LightSheetRig.Send(rig.Photomanipulation, "OffsetsBaseGet");
+            var set = RemoteCommands.Send(rig.Photomanipulation, "OffsetsBaseSet", new { OffsetsBase = offsets, OffsetsInternal = false });
+            var external = RemoteCommands.Send(rig.Photomanipulation, "OffsetsBaseGet", new { OffsetsInternal = false });
+            var @internal = RemoteCommands.Send(rig.Photomanipulation, "OffsetsBaseGet");
 
             Assert.True((bool)set["Success"]);
             Assert.True(JToken.DeepEquals(JObject.FromObject(offsets), external["OffsetsBase"]));

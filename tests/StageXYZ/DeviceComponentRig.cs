@@ -1,16 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using MicroscopeCommon.Models.Commands;
 using MicroscopeCommon.Services;
 using MicroscopeCommon.Services.Components;
 using MicroscopeCommon.Services.Devices;
 using MicroscopeCommon.Services.SettingsManager;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using SoftwareCommon.Services.PermissionManager;
-using SoftwareCommon.Utilities;
 using Xunit;
 
 namespace MicroscopeTests
@@ -60,18 +55,6 @@ namespace MicroscopeTests
             Assert.Null(component.LoadDependencies(new List<IComponent> { component }.AsReadOnly()));
             Assert.Null(component.Start());
             return component;
-        }
-
-        /// <summary>
-        /// Runs a remote command as the JSON command server does: the command type is the device's
-        /// command named CommandName + "Command", the reply is the response serialized to JSON.
-        /// </summary>
-        public static JObject Execute(IDevice device, string json)
-        {
-            var commandName = (string) JObject.Parse(json)["CommandName"] + "Command";
-            var commandType = device.CommandsType.Single(t => t.Name == commandName);
-            Assert.Null(Json.TryLoadFromJsonString(json, commandType, out var command));
-            return JObject.Parse(JsonConvert.SerializeObject(device.Execute((ICommand) command)));
         }
 
         public void Dispose()

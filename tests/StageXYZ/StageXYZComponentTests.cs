@@ -269,18 +269,18 @@ namespace MicroscopeTests
         {
             var device = Start().Device;
 
-            var names = DeviceComponentRig.Execute(device, "{\"ComponentName\":\"STAGE\",\"CommandName\":\"PositionNamesGet\"}");
+            var names = RemoteCommands.Execute(device, "{\"ComponentName\":\"STAGE\",\"CommandName\":\"PositionNamesGet\"}");
             Assert.Equal(new[] { "Center", "Left" }, names["Names"].ToObject<string[]>());
-            var position = DeviceComponentRig.Execute(device, "{\"ComponentName\":\"STAGE\",\"CommandName\":\"PositionGet\",\"Name\":\"Center\"}");
+            var position = RemoteCommands.Execute(device, "{\"ComponentName\":\"STAGE\",\"CommandName\":\"PositionGet\",\"Name\":\"Center\"}");
             Assert.True((bool) position["Success"]);
             Assert.Equal((1000.0, 2000.0, 300.0, false),
                          ((double) position["PositionX"], (double) position["PositionY"], (double) position["PositionZ"], (bool) position["SkipPosition"]));
-            var unknown = DeviceComponentRig.Execute(device, "{\"ComponentName\":\"STAGE\",\"CommandName\":\"PositionGet\",\"Name\":\"Nowhere\"}");
+            var unknown = RemoteCommands.Execute(device, "{\"ComponentName\":\"STAGE\",\"CommandName\":\"PositionGet\",\"Name\":\"Nowhere\"}");
             Assert.Equal((false, "Position settings 'Nowhere' does not exist."), ((bool) unknown["Success"], (string) unknown["ErrorMessage"]));
 
-            var stacks = DeviceComponentRig.Execute(device, "{\"ComponentName\":\"STAGE\",\"CommandName\":\"GetZStackNames\"}");
+            var stacks = RemoteCommands.Execute(device, "{\"ComponentName\":\"STAGE\",\"CommandName\":\"GetZStackNames\"}");
             Assert.Equal(new[] { "Stack" }, stacks["Names"].ToObject<string[]>());
-            var stack = DeviceComponentRig.Execute(device, "{\"ComponentName\":\"STAGE\",\"CommandName\":\"GetZStack\",\"Name\":\"Stack\"}");
+            var stack = RemoteCommands.Execute(device, "{\"ComponentName\":\"STAGE\",\"CommandName\":\"GetZStack\",\"Name\":\"Stack\"}");
             Assert.Equal(("Stack", 2.0, 5), ((string) stack["Name"], (double) stack["Step"], (int) stack["Planes"]));
         }
 
@@ -289,19 +289,19 @@ namespace MicroscopeTests
         {
             var device = Start().Device;
 
-            var underscore = DeviceComponentRig.Execute(device, "{\"ComponentName\":\"STAGE\",\"CommandName\":\"PositionSet\",\"Name\":\"Center\",\"NewName\":\"Center_2\"}");
+            var underscore = RemoteCommands.Execute(device, "{\"ComponentName\":\"STAGE\",\"CommandName\":\"PositionSet\",\"Name\":\"Center\",\"NewName\":\"Center_2\"}");
             Assert.Equal((false, "Name cannot contain '_' character."), ((bool) underscore["Success"], (string) underscore["ErrorMessage"]));
-            var outside = DeviceComponentRig.Execute(device, "{\"ComponentName\":\"STAGE\",\"CommandName\":\"PositionSet\",\"Name\":\"Center\",\"PositionY\":-20001}");
+            var outside = RemoteCommands.Execute(device, "{\"ComponentName\":\"STAGE\",\"CommandName\":\"PositionSet\",\"Name\":\"Center\",\"PositionY\":-20001}");
             Assert.Equal("Position Y is out of range (-20000µm to 20000µm).", (string) outside["ErrorMessage"]);
-            var renamed = DeviceComponentRig.Execute(device,
+            var renamed = RemoteCommands.Execute(device,
                 "{\"ComponentName\":\"STAGE\",\"CommandName\":\"PositionSet\",\"Name\":\"Center\",\"NewName\":\"Middle\",\"PositionX\":100,\"SkipPosition\":true}");
             Assert.True((bool) renamed["Success"]);
             var middle = device.PositionSettings.GetItem("Middle");
             Assert.Equal((100.0, 2000.0, true), (middle.PositionX, middle.PositionY, middle.SkipPosition));
 
-            var planes = DeviceComponentRig.Execute(device, "{\"ComponentName\":\"STAGE\",\"CommandName\":\"SetZStack\",\"Name\":\"Stack\",\"Planes\":0}");
+            var planes = RemoteCommands.Execute(device, "{\"ComponentName\":\"STAGE\",\"CommandName\":\"SetZStack\",\"Name\":\"Stack\",\"Planes\":0}");
             Assert.Equal((false, "Planes value '0' must be between 1 and 1000."), ((bool) planes["Success"], (string) planes["ErrorMessage"]));
-            var stack = DeviceComponentRig.Execute(device, "{\"ComponentName\":\"STAGE\",\"CommandName\":\"SetZStack\",\"Name\":\"Stack\",\"NewName\":\"Fine\",\"Step\":0.5,\"Planes\":11}");
+            var stack = RemoteCommands.Execute(device, "{\"ComponentName\":\"STAGE\",\"CommandName\":\"SetZStack\",\"Name\":\"Stack\",\"NewName\":\"Fine\",\"Step\":0.5,\"Planes\":11}");
             Assert.True((bool) stack["Success"]);
             Assert.Equal((0.5, 11), (device.ZStackSettings.GetItem("Fine").Step, device.ZStackSettings.GetItem("Fine").Planes));
         }
@@ -311,15 +311,15 @@ namespace MicroscopeTests
         {
             var device = Start().Device;
 
-            var move = DeviceComponentRig.Execute(device,
+            var move = RemoteCommands.Execute(device,
                 "{\"ComponentName\":\"STAGE\",\"CommandName\":\"Move\",\"Name\":\"Center\",\"ZStackName\":\"Stack\",\"Plane\":3,\"Offset\":[10,20,5]}");
             Assert.True((bool) move["Success"]);
             Assert.NotNull((double?) move["Time"]);
             Assert.Equal(("Center", "Stack", 3), (device.CurrentPosition, device.CurrentZStack, device.CurrentPlane));
-            var shortOffset = DeviceComponentRig.Execute(device, "{\"ComponentName\":\"STAGE\",\"CommandName\":\"Move\",\"Name\":\"Center\",\"Offset\":[10,20]}");
+            var shortOffset = RemoteCommands.Execute(device, "{\"ComponentName\":\"STAGE\",\"CommandName\":\"Move\",\"Name\":\"Center\",\"Offset\":[10,20]}");
             Assert.Equal((false, "Offset must contain 3 values (X, Y, Z)."), ((bool) shortOffset["Success"], (string) shortOffset["ErrorMessage"]));
 
-            var forget = DeviceComponentRig.Execute(device, "{\"ComponentName\":\"STAGE\",\"CommandName\":\"ForgetCurrentPosition\"}");
+            var forget = RemoteCommands.Execute(device, "{\"ComponentName\":\"STAGE\",\"CommandName\":\"ForgetCurrentPosition\"}");
             Assert.True((bool) forget["Success"]);
             Assert.Null(device.CurrentPosition);
             Assert.Equal((990.0, 1980.0, 295.0), (device.CurrentPositionX.Value, device.CurrentPositionY.Value, device.CurrentPositionZ.Value));
@@ -330,12 +330,12 @@ namespace MicroscopeTests
         public void RemoteBaseCommandsAndATaskRefusedWhileDisconnected()
         {
             var device = Start().Device;
-            JObject Run(string command) => DeviceComponentRig.Execute(device, "{\"ComponentName\":\"STAGE\",\"CommandName\":\"" + command + "\"}");
+            JObject Run(string command) => RemoteCommands.Execute(device, "{\"ComponentName\":\"STAGE\",\"CommandName\":\"" + command + "\"}");
 
             Assert.True((bool) Run("Ping")["Success"]);
             Assert.True((bool) Run("Disconnect")["Success"]);
             Assert.Equal("The device is disconnected.", (string) Run("Ping")["ErrorMessage"]);
-            var move = DeviceComponentRig.Execute(device, "{\"ComponentName\":\"STAGE\",\"CommandName\":\"Move\",\"Name\":\"Center\"}");
+            var move = RemoteCommands.Execute(device, "{\"ComponentName\":\"STAGE\",\"CommandName\":\"Move\",\"Name\":\"Center\"}");
             Assert.Equal((false, "The device is disconnected."), ((bool) move["Success"], (string) move["ErrorMessage"]));
             Assert.Equal("Device is disconnected.", (string) Run("WaitReady")["ErrorMessage"]);
             Assert.True((bool) Run("Connect")["Success"]);

@@ -1,13 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using System.Reflection;
-using System.Threading;
-using MicroscopeCommon.Services;
 using MicroscopeCommon.Services.Components;
-using MicroscopeCommon.Services.Devices;
-using MicroscopeControl.UI;
 using Newtonsoft.Json.Linq;
 using StageXYZ;
 using StageXYZ.Services.Drivers;
@@ -38,18 +32,12 @@ namespace MicroscopeTests
                                   ""Positions"": [], ""TimePoints"": [] },
           ""Version"": ""3.0.0.0"" }";
 
-        private readonly string _settingsDirectory = Path.Combine(Path.GetTempPath(), "TimeLapse_" + Guid.NewGuid().ToString("N"));
-        private readonly MicroscopeControlViewModel _viewModel;
+        private readonly ShippedSettingsRig _shippedSettings = new ShippedSettingsRig("TimeLapse");
 
         /// <param name="edit">Changes the settings copy before the start (see <see cref="EditUserSettings"/>).</param>
         public TimeLapseRig(Action<TimeLapseRig> edit = null)
         {
-            CopyDirectory(Path.Combine(AppContext.BaseDirectory, "Settings"), _settingsDirectory);
-            CommandServerRig.RemoveCommandServer(_settingsDirectory);
-            WriteUserSettings("STAGE_PositionSettings.json", @"{ ""Items"": [
-                { ""Name"": ""Position 1"", ""PositionX"": 0.0, ""PositionY"": 0.0, ""PositionZ"": 0.0, ""SkipPosition"": false },
-                { ""Name"": ""Position 2"", ""PositionX"": 100.0, ""PositionY"": 50.0, ""PositionZ"": 10.0, ""SkipPosition"": false } ],
-                ""Version"": ""3.0.0.0"" }");
+            WriteUserSettings("STAGE_PositionSettings.json", ShippedSettingsRig.TwoStagePositions);
             WriteUserSettings("STAGE_ZStackSettings.json", @"{ ""Items"": [ { ""Name"": ""Stack"", ""Step"": 2.0, ""Planes"": 3 } ], ""Version"": ""3.0.0.0"" }");
             WriteUserSettings("TLAPSE_AcquisitionSettings.json", AcquisitionSettings);
             EditUserSettings("Drivers/CAM_Driver.json", json =>
@@ -72,21 +60,16 @@ namespace MicroscopeTests
             });
             edit?.Invoke(this);
 
-            _viewModel = new MicroscopeControlViewModel(_settingsDirectory, new TestPromptService(), false);
-            Assert.Null(_viewModel.LoadApplicationSettings(out var settings));
-            Assert.Null(_viewModel.Start(settings.DefaultMicroscope, settings.DefaultObjective,
-                                         settings.DefaultDrivers, settings.DefaultUser));
+            Assert.Null(_shippedSettings.Start());
 
-            Component = (TimeLapseControllerComponent)_viewModel.Components.Single(c => c.Name == "TLAPSE");
-            Stage = (StageXYZComponent)_viewModel.Components.Single(c => c.Name == "STAGE");
-            var driverProperty = typeof(BaseDevice<IStageXYZDriver>).GetProperty("Driver", BindingFlags.Instance | BindingFlags.NonPublic);
-            StageDriver = new RecordingStageDriver((IStageXYZDriver)driverProperty.GetValue(Stage.Device));
-            driverProperty.SetValue(Stage.Device, StageDriver);
+            Component = _shippedSettings.Get<TimeLapseControllerComponent>("TLAPSE");
+            Stage = _shippedSettings.Get<StageXYZComponent>("STAGE");
+            StageDriver = ShippedSettingsRig.WrapDriver(Stage.Device, driver => new RecordingStageDriver(driver));
         }
 
-        public string StoragePath => Path.Combine(_settingsDirectory, "Images");
+        public string StoragePath => Path.Combine(_shippedSettings.SettingsDirectory, "Images");
 
-        public IReadOnlyList<IComponent> Components => _viewModel.Components;
+        public IReadOnlyList<IComponent> Components => _shippedSettings.Components;
 
         public TimeLapseControllerComponent Component { get; }
 
@@ -99,11 +82,8 @@ namespace MicroscopeTests
         public void Dispose()
         {
             Component.Dispose();
-            foreach (var component in _viewModel.Components.OfType<IDeviceComponent>().Reverse())
-            {
-                component.Device.Dispose();
-            }
-            Directory.Delete(_settingsDirectory, true);
+            _shippedSettings.DisposeDevices();
+            _shippedSettings.Dispose();
         }
 
         /// <summary>
@@ -111,7 +91,7 @@ namespace MicroscopeTests
         /// </summary>
         public JObject Send(string commandName, object arguments = null)
         {
-            return LightSheetRig.Send(Component, commandName, arguments);
+            return RemoteCommands.Send(Component, commandName, arguments);
         }
 
         /// <summary>
@@ -122,20 +102,12 @@ namespace MicroscopeTests
             WaitFor(() => Controller.Command == TimeLapseControllerCommand.Ready);
         }
 
-        public static void WaitFor(Func<bool> condition)
-        {
-            var timeout = DateTime.UtcNow.AddSeconds(30);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < timeout, "Timed out.");
-                Thread.Sleep(10);
-            }
-        }
+        /// <summary>
+        /// Waits up to 30 s for a condition the controller's thread brings about.
+        /// </summary>
+        public static void WaitFor(Func<bool> condition) => EnvironmentRig.WaitFor(condition, 30000);
 
-        public void WriteUserSettings(string file, string json)
-        {
-            File.WriteAllText(Path.Combine(_settingsDirectory, "User", "Default", file), json);
-        }
+        public void WriteUserSettings(string file, string json) => _shippedSettings.WriteUserSettings(file, json);
 
         /// <summary>
         /// Edits a settings file: a user settings file, or "Microscope/..." or "Drivers/..." of the default sets.
@@ -143,72 +115,42 @@ namespace MicroscopeTests
         public void EditUserSettings(string file, Action<JObject> edit)
         {
             var path = file.StartsWith("Microscope/") || file.StartsWith("Drivers/")
-                ? Path.Combine(_settingsDirectory, file.Replace("Microscope/", "Microscope/Default/").Replace("Drivers/", "Drivers/Software/"))
-                : Path.Combine(_settingsDirectory, "User", "Default", file);
-            var json = JObject.Parse(File.ReadAllText(path));
-            edit(json);
-            File.WriteAllText(path, json.ToString());
-        }
-
-        private static void CopyDirectory(string source, string destination)
-        {
-            Directory.CreateDirectory(destination);
-            foreach (var file in Directory.GetFiles(source))
-            {
-                File.Copy(file, Path.Combine(destination, Path.GetFileName(file)));
-            }
-            foreach (var directory in Directory.GetDirectories(source))
-            {
-                CopyDirectory(directory, Path.Combine(destination, Path.GetFileName(directory)));
-            }
+                ? file.Replace("Microscope/", "Microscope/Default/").Replace("Drivers/", "Drivers/Software/")
+                : Path.Combine("User", "Default", file);
+            _shippedSettings.EditJson(path, edit);
         }
 
         /// <summary>
         /// Hands everything on to the stage's driver and keeps the positions it is moved to.
         /// </summary>
-        internal sealed class RecordingStageDriver : IStageXYZDriver
+        internal sealed class RecordingStageDriver : ForwardingDriver<IStageXYZDriver>, IStageXYZDriver
         {
-            private readonly IStageXYZDriver _driver;
-
-            public RecordingStageDriver(IStageXYZDriver driver)
+            public RecordingStageDriver(IStageXYZDriver driver) : base(driver)
             {
-                _driver = driver;
             }
 
             public List<(double X, double Y, double Z)> Moves { get; } = new List<(double X, double Y, double Z)>();
-
-            public bool IsConnected => _driver.IsConnected;
-
-            public string Initialize(string name, MicroscopeAppServices services) => _driver.Initialize(name, services);
-
-            public string Connect() => _driver.Connect();
-
-            public string Disconnect() => _driver.Disconnect();
-
-            public string Ping() => _driver.Ping();
-
-            public string Update() => _driver.Update();
 
             public string Move(double x, double y, double z)
             {
                 lock (Moves)
                     Moves.Add((x, y, z));
-                return _driver.Move(x, y, z);
+                return Driver.Move(x, y, z);
             }
 
-            public string MoveX(double x) => _driver.MoveX(x);
+            public string MoveX(double x) => Driver.MoveX(x);
 
-            public string MoveY(double y) => _driver.MoveY(y);
+            public string MoveY(double y) => Driver.MoveY(y);
 
-            public string MoveZ(double z) => _driver.MoveZ(z);
+            public string MoveZ(double z) => Driver.MoveZ(z);
 
-            public string SetSpeedX(double speedX) => _driver.SetSpeedX(speedX);
+            public string SetSpeedX(double speedX) => Driver.SetSpeedX(speedX);
 
-            public string SetSpeedY(double speedY) => _driver.SetSpeedY(speedY);
+            public string SetSpeedY(double speedY) => Driver.SetSpeedY(speedY);
 
-            public string SetSpeedZ(double speedZ) => _driver.SetSpeedZ(speedZ);
+            public string SetSpeedZ(double speedZ) => Driver.SetSpeedZ(speedZ);
 
-            public string GetPosition(out double x, out double y, out double z) => _driver.GetPosition(out x, out y, out z);
+            public string GetPosition(out double x, out double y, out double z) => Driver.GetPosition(out x, out y, out z);
         }
     }
 }
