@@ -363,7 +363,7 @@ namespace Camera.Services.Devices
         public override void Dispose()
         {
             // Saving is aborted before base disposal while the buffer it reads is still present.
-            _imageSaver.AbortSavingImages();
+            _imageSaver?.AbortSavingImages();
             base.Dispose();
         }
 
