@@ -298,7 +298,7 @@ namespace EnvironmentControl.Services.Drivers
 						{
 							// The first device whose serial number starts with any listed prefix
 							// wins.
-							if (device.SN.StartsWith(sn))
+							if (device.SN != null && device.SN.StartsWith(sn))
 							{
 								return device.COM;
 							}
