@@ -1,5 +1,7 @@
 using System.Globalization;
 using System.Linq;
+using System.Threading;
+using EnvironmentControl.Services.PIDController;
 using Xunit;
 
 namespace MicroscopeTests
@@ -91,7 +93,7 @@ namespace MicroscopeTests
     public class EnvironmentUnmatchedReplyTests
     {
         [Fact]
-        public void UnmatchedReplyGivesNoReadingAndThePIDControllerStops()
+        public void UnmatchedReplyGivesNoReadingAndThePIDControllerWaitsForIt()
         {
             using (var rig = new EnvironmentRig())
             {
@@ -102,14 +104,18 @@ namespace MicroscopeTests
                 Assert.True(environment.CanSetCO2);
                 Assert.Null(environment.ConcentrationCO2);
 
-                // Without a reading the CO2 controller resets itself at its first pass and leaves the valve.
+                // Without a reading the CO2 controller skips its first pass, leaves the valve and keeps running.
                 rig.CO2PID.Start();
-                EnvironmentRig.WaitFor(() => !rig.CO2PID.Running);
+                Thread.Sleep(500);
+                Assert.True(rig.CO2PID.Running);
                 Assert.DoesNotContain(rig.ValveBlock.Requests, r => r.StartsWith("CO2 "));
 
                 rig.CO2Sensor.ReplyFormat = "Z {0:00000}";
                 EnvironmentRig.WaitFor(() => environment.ConcentrationCO2 != null);
                 Assert.Equal(4.15, environment.ConcentrationCO2.Value, 6);
+                // Its next pass, one update interval later, commands the valve again.
+                EnvironmentRig.WaitFor(() => rig.ValveBlock.Requests.Any(r => r.StartsWith("CO2 ")),
+                                       (PIDController.UpdateInterval + 2) * 1000);
             }
         }
     }

@@ -387,7 +387,7 @@ namespace EnvironmentControl.Services.PIDController
 
         /// <summary>
         /// One pass runs immediately, then one runs every UpdateInterval seconds until stopped. A
-        /// missing reading ends the thread and clears all state.
+        /// missing reading skips the pass and restarts the integration delay.
         /// </summary>
         private void Run()
         {
@@ -419,11 +419,11 @@ namespace EnvironmentControl.Services.PIDController
 
                 if (currentValue == null)
                 {
-                    // Without a reading, the controller resets itself and the thread ends, so the
-                    // controller stops until Start is called again. The last commanded flow is not
-                    // changed here.
-                    ResetPID();
-                    return;
+                    // Without a reading, the pass is skipped and the integration delay restarts,
+                    // so the controller keeps running and resumes on the next reading. The last
+                    // commanded flow is not changed here.
+                    isDelayed = true;
+                    continue;
                 }
 
                 // Readings outside the integration window, or with the lid not reported closed,
