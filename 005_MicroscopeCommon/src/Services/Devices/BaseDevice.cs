@@ -77,6 +77,7 @@ namespace MicroscopeCommon.Services.Devices {
 		private Func<string> _pendingTask;
 		private ReadOnlyCollection<DeviceStatus> _pendingTaskSupportedStatus;
 		private string _pendingTaskName;
+		private Action<DeviceTaskState> _pendingTaskCallback;
 
 
 		public string Name { get; private set; }
@@ -233,6 +234,7 @@ namespace MicroscopeCommon.Services.Devices {
 				throw new ArgumentNullException(nameof(supportedStatus));
 			}
 
+			DeviceTaskState ownState = null;
 			while (true) {
 				// The completed flag is checked and reset under the lock, so two callers cannot
 				// both claim the single slot.
@@ -241,6 +243,7 @@ namespace MicroscopeCommon.Services.Devices {
 						_pendingTask = task;
 						_pendingTaskName = taskName;
 						_pendingTaskSupportedStatus = supportedStatus;
+						_pendingTaskCallback = state => ownState = state;
 						_taskCompletedEvent.Reset();
 						_taskPendingEvent.Set();
 						break;
@@ -257,10 +260,10 @@ namespace MicroscopeCommon.Services.Devices {
 			}
 
 
-			// Reads the state the device thread published before it set the completed event.
+			// Reads the state the device thread handed to this task before it set the completed event.
 			if (synchronous) {
 				_taskCompletedEvent.Wait();
-				return new DeviceTaskResult(DeviceTaskState.Error, DeviceTaskState.ExecutionTime);
+				return new DeviceTaskResult(ownState.Error, ownState.ExecutionTime);
 			}
 
 			return new DeviceTaskResult();
@@ -284,6 +287,7 @@ namespace MicroscopeCommon.Services.Devices {
 					Func<string> task;
 					string taskName;
 					ReadOnlyCollection<DeviceStatus> supportedStatus;
+					Action<DeviceTaskState> callback;
 
 					lock (ObjectLock) {
 						task = _pendingTask;
@@ -292,6 +296,8 @@ namespace MicroscopeCommon.Services.Devices {
 						_pendingTask = null;
 						_pendingTaskName = null;
 						_pendingTaskSupportedStatus = null;
+						callback = _pendingTaskCallback;
+						_pendingTaskCallback = null;
 						_taskPendingEvent.Reset();
 					}
 
@@ -325,6 +331,7 @@ namespace MicroscopeCommon.Services.Devices {
 					}
 
 					// Signal that the task has been processed
+					callback?.Invoke(DeviceTaskState);
 					_taskCompletedEvent.Set();
 				}
 
