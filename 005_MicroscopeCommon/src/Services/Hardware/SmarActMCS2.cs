@@ -380,13 +380,13 @@ namespace MicroscopeCommon.Services.Hardware
         }
 
         /// <summary>
-        /// Polls with timeout 0 until no event is left. Any result other than timeout keeps the
-        /// loop going.
+        /// Polls with timeout 0 until no event is left. Any result other than success ends the
+        /// loop.
         /// </summary>
         private void FlushEvents()
         {
-            uint receive = (uint)0;
-            while (receive != SmarActCTL.ERROR_TIMEOUT)
+            uint receive = SmarActCTL.ERROR_NONE;
+            while (receive == SmarActCTL.ERROR_NONE)
             {
                 uint e;
                 uint eventType;
