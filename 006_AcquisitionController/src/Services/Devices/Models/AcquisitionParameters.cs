@@ -338,8 +338,8 @@ namespace AcquisitionController.Services.Devices.Models
             if (!ExposureTime.HasValue) return "Exposure time must be set.";
             // The bounds are compared in the same unit as ExposureTime.
             // CalculateAcquisitionCommand treats that unit as milliseconds and multiplies it by
-            // 1000, so the limits are not the 10 ms and 1 s the message states.
-            if (ExposureTime < 10000 || ExposureTime > 1000000) return "Exposure time must be between 10ms and 1s.";
+            // 1000, so the limits are the 10 ms and 1 s the message states.
+            if (ExposureTime < 10 || ExposureTime > 1000) return "Exposure time must be between 10ms and 1s.";
 
             return null;
         }
