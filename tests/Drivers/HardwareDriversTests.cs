@@ -44,6 +44,21 @@ namespace MicroscopeTests
         }
 
         [Fact]
+        public void AcquisitionWithAStepTooLongForTheRTC1ControllerIsRefused()
+        {
+            using var rig = new HardwareRig();
+            Assert.Null(rig.Start());
+
+            // 400 ms are 80,000 samples of 5 µs, more than a step holds.
+            Assert.Equal("A step of the acquisition command is too long for the RTC 1 controller.",
+                         rig.Acquisition.Device.Acquire("488 nm", "Both sides", true, true, exposureTime: 400).Error);
+
+            // Only the readout program, which does not depend on the exposure, reached the controller.
+            Assert.Single(rig.RTC1.Programs);
+            Assert.Equal(DeviceStatus.Ready, rig.Acquisition.Device.DeviceStatus);
+        }
+
+        [Fact]
         public void StageReachesANamedPositionOnMCSAndReadsItBack()
         {
             using var rig = new HardwareRig();

@@ -76,7 +76,15 @@ namespace AcquisitionController.Services.Drivers
                 return "The acquisition controller device is not connected.";
             }
 
-            byte[] message = RTC1Commands.OutputCommand(command, settings);
+            byte[] message;
+            try
+            {
+                message = RTC1Commands.OutputCommand(command, settings);
+            }
+            catch (OverflowException)
+            {
+                return "A step of the acquisition command is too long for the RTC 1 controller.";
+            }
             connection.Send(message);
             if (!ResponseOK())
             {

@@ -66,8 +66,8 @@ namespace AcquisitionController.Services.Drivers.Models
                     if (offsetEncoding)
                     {
                         // Durations are converted to 5 µs samples, for example T = 1000 gives 200.
-                        // Remainders are cut off, and durations above 327675 µs wrap around in the
-                        // ushort cast.
+                        // Remainders are cut off, and durations above 327675 µs throw an
+                        // OverflowException in the ushort cast.
                         InsertAOCommand(commandBytes, s.T / 5, (ushort)(65535d * s.Vo / voltageRange), (int)(4294967295d * s.Vd / voltageRange * 5));
 
                     }
@@ -110,21 +110,21 @@ namespace AcquisitionController.Services.Drivers.Models
 
         private static void InsertAOCommand(List<byte[]> command, int smaples, short Vo, int Vd)
         {
-            command.Add(BitConverter.GetBytes((ushort)smaples));
+            command.Add(BitConverter.GetBytes(checked((ushort)smaples)));
             command.Add(BitConverter.GetBytes(Vo));
             command.Add(BitConverter.GetBytes(Vd));
         }
 
         private static void InsertAOCommand(List<byte[]> command, int smaples, ushort Vo, int Vd)
         {
-            command.Add(BitConverter.GetBytes((ushort)smaples));
+            command.Add(BitConverter.GetBytes(checked((ushort)smaples)));
             command.Add(BitConverter.GetBytes(Vo));
             command.Add(BitConverter.GetBytes(Vd));
         }
 
         private static void InsertDOCommand(List<byte[]> command, int samples, byte value)
         {
-            command.Add(BitConverter.GetBytes((ushort)samples));
+            command.Add(BitConverter.GetBytes(checked((ushort)samples)));
             command.Add(new byte[2] { value, 0 });
         }
     }
