@@ -100,10 +100,27 @@ namespace MicroscopeTests
             Assert.Null(device.WaitReady().Error);
             Assert.Equal(304.0, DriverPosition(device).Item3);
 
-            // MoveZ takes Z alone to the plane.
+            // MoveZ takes Z alone to the plane; the next check finds XY away from the position and drops it
+            // with its stack.
             Assert.Null(device.Move("Left").Error);
             Assert.Null(device.MoveZ("Center", "Stack", 2).Error);
             Assert.Equal((-500.0, 0.0, 302.0), DriverPosition(device));
+            WaitUntil(() => device.CurrentPosition == null && device.CurrentZStack == null && device.CurrentPlane == null);
+        }
+
+        [Fact]
+        public void StageLeftOffItsPlaneIsNoLongerInTheStack()
+        {
+            var device = Start().Device;
+            Assert.Null(device.Move("Center", "Stack", 1).Error);
+            // The checks every half second find the stage on plane 1, 4 µm above the position with direction 1.
+            Thread.Sleep(1000);
+            Assert.Equal(("Center", "Stack", 1), (device.CurrentPosition, device.CurrentZStack, device.CurrentPlane));
+
+            device.PositionSettings.GetItem("Center").PositionZ = 310;
+
+            WaitUntil(() => device.CurrentZStack == null && device.CurrentPlane == null);
+            Assert.Equal("Center", device.CurrentPosition);
         }
 
         [Fact]
@@ -312,7 +329,7 @@ namespace MicroscopeTests
             var device = Start().Device;
 
             var move = RemoteCommands.Execute(device,
-                "{\"ComponentName\":\"STAGE\",\"CommandName\":\"Move\",\"Name\":\"Center\",\"ZStackName\":\"Stack\",\"Plane\":3,\"Offset\":[10,20,5]}");
+                "{\"ComponentName\":\"STAGE\",\"CommandName\":\"Move\",\"Name\":\"Center\",\"ZStackName\":\"Stack\",\"Plane\":3,\"Offset\":[10,20,0.25]}");
             Assert.True((bool) move["Success"]);
             Assert.NotNull((double?) move["Time"]);
             Assert.Equal(("Center", "Stack", 3), (device.CurrentPosition, device.CurrentZStack, device.CurrentPlane));
@@ -322,8 +339,8 @@ namespace MicroscopeTests
             var forget = RemoteCommands.Execute(device, "{\"ComponentName\":\"STAGE\",\"CommandName\":\"ForgetCurrentPosition\"}");
             Assert.True((bool) forget["Success"]);
             Assert.Null(device.CurrentPosition);
-            Assert.Equal((990.0, 1980.0, 295.0), (device.CurrentPositionX.Value, device.CurrentPositionY.Value, device.CurrentPositionZ.Value));
-            Assert.Equal((990.0, 1980.0, 295.0), DriverPosition(device));
+            Assert.Equal((990.0, 1980.0, 299.75), (device.CurrentPositionX.Value, device.CurrentPositionY.Value, device.CurrentPositionZ.Value));
+            Assert.Equal((990.0, 1980.0, 299.75), DriverPosition(device));
         }
 
         [Fact]

@@ -314,7 +314,7 @@ namespace StageXYZ.Services.Devices
                     CurrentPosition = stagepos;
                 else
                     CurrentPosition = null;
-                if (result.Item1 == true)
+                if (result.Item1 == true && result.Item2 == true)
                 {
                     CurrentZStack = stagestack;
                     CurrentPlane = stageplane;
@@ -350,15 +350,15 @@ namespace StageXYZ.Services.Devices
                 if (zStack == null)
                     pz = pos.PositionZ;
                 else
-                    pz = pos.PositionZ - (zStack.Planes - 1) * zStack.Step / 2 + (plane.Value - 1) * zStack.Step;
+                    pz = pos.PositionZ + ZStackDirection * ((zStack.Planes - 1) * zStack.Step / 2 - (plane.Value - 1) * zStack.Step);
             }
 
             // The XY offset of the last move is taken away from the stored position, so a stage
             // moved with an offset still counts as being at that position. Z gets no offset here.
             ComputePositionWithOffset(ref px, ref py, ref pz, _moveOffsetX, _moveOffsetY, 0);
 
-            // XY is matched within 20 on each axis. Only Item1 is read by Update, so the Z result
-            // does not affect CurrentPosition.
+            // XY is matched within 20 on each axis. Update uses Item1 for CurrentPosition and
+            // both for the stack and plane.
             bool isXYOk = Math.Abs(x - px) <= PositionXYMaxDistance && Math.Abs(y - py) <= PositionXYMaxDistance;
             bool isZOk = zStackName != null && Math.Abs(z - pz) <= PositionZMaxDistance;
             return Tuple.Create(isXYOk, isZOk);
