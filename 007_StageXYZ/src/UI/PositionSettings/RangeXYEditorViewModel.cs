@@ -543,6 +543,8 @@ namespace StageXYZ.UI.PositionSettings
             {
                 _tileCount = null;
                 _tileOverlapXY = null;
+                OnPropertyChanged(nameof(TileXYEditDisplay));
+                OnPropertyChanged(nameof(TileOverlapXYEditDisplay));
                 return;
             }
 
