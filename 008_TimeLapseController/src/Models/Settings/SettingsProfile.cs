@@ -88,7 +88,7 @@ public class SettingsProfile : ModifiableObject, ICloneable
 	public bool PositionsAll => Positions == null;
 
 	[JsonConverter(typeof(JsonStringEnumConverter))]
-	[DefaultValue(ViewOptions.None)]
+	[DefaultValue(MicroscopeCommon.Models.ViewOptions.None)]
 	public MicroscopeCommon.Models.ViewOptions Views
 	{
 		get => GetProperty(ref _views);
@@ -153,7 +153,7 @@ public class SettingsProfile : ModifiableObject, ICloneable
 			
 			Positions = null;
 			
-			Views = ViewOptions.None;
+			Views = MicroscopeCommon.Models.ViewOptions.None;
 
 			foreach (var item in DeviceSettings)
 			{
