@@ -199,7 +199,7 @@ namespace FilterWheel.Services.Drivers {
                         foreach(string sn in settings.SNs) {
                             // Serial numbers match by prefix; a port matching two listed prefixes
                             // counts as multiple matches.
-                            if (port.SN.StartsWith(sn)) {
+                            if (port.SN != null && port.SN.StartsWith(sn)) {
                                 if (portName == null) { portName = port.COM; }
                                 else { return "Multiple matching serial ports found."; }
                             }
