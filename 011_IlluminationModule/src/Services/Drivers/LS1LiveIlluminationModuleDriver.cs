@@ -109,6 +109,7 @@ namespace IlluminationModule.Services.Drivers
             }
 
             IsConnected = true;
+            branch = 0;
             return null;
         }
 
