@@ -209,7 +209,7 @@ namespace ImageIO.Models
         this.VoxelXSize == other.VoxelXSize &&
         this.VoxelYSize == other.VoxelYSize &&
         this.VoxelZSize == other.VoxelZSize &&
-        (this.Coordinates?.Equals(other.Coordinates) ?? false) &&
+        object.Equals(this.Coordinates, other.Coordinates) &&
         this.ZStackDirection == other.ZStackDirection &&
         this.ImageSize.Equals(other.ImageSize) &&
         this.ChannelNames.SequenceEqual(other.ChannelNames) &&
@@ -239,10 +239,22 @@ namespace ImageIO.Models
       hashCode = hashCode * -1521134295 + EqualityComparer<Tuple<double, double, double>>.Default.GetHashCode(this.Coordinates);
       hashCode = hashCode * -1521134295 + this.ZStackDirection.GetHashCode();
       hashCode = hashCode * -1521134295 + EqualityComparer<ImageSize>.Default.GetHashCode(this.ImageSize);
-      hashCode = hashCode * -1521134295 + EqualityComparer<ReadOnlyCollection<string>>.Default.GetHashCode(this.ChannelNames);
-      hashCode = hashCode * -1521134295 + EqualityComparer<ReadOnlyCollection<ImageColor>>.Default.GetHashCode(this.ChannelColors);
+      hashCode = hashCode * -1521134295 + SequenceHashCode(this.ChannelNames);
+      hashCode = hashCode * -1521134295 + SequenceHashCode(this.ChannelColors);
       hashCode = hashCode * -1521134295 + this.ImageType.GetHashCode();
       return hashCode;
+    }
+
+    private static int SequenceHashCode<T>(IEnumerable<T> items)
+    {
+      if (items == null)
+        return 0;
+
+      int hash = 17;
+      foreach (T item in items)
+        hash = hash * 31 + EqualityComparer<T>.Default.GetHashCode(item);
+
+      return hash;
     }
   }
 }
