@@ -96,6 +96,29 @@ namespace MicroscopeTests
         }
 
         [Fact]
+        public void AFailedWriteEndsTheSavingAndLeavesTheImageUnsaved()
+        {
+            // A file stands where the experiment folder should be made.
+            File.WriteAllText(_experimentDirectory, "");
+            try
+            {
+                var buffer = new ImageBuffer(1, ImageIORig.Width * ImageIORig.Height * 2);
+                buffer.Initialize(ImageIORig.Metadata(1, 1, 1, "GFP"), true, 1, false);
+                var saver = new ImageSaver(buffer);
+                saver.StartSavingImages(_experimentDirectory, "[P]_[S]", "[CH]_[T]", Format, "None", false);
+                ImageIORig.Write(buffer, 0, 1, ImageIORig.Frame(1, 0, 1, 1));
+
+                saver.WaitSavingComplete();
+
+                Assert.False(buffer.HasSavedAllImages());
+            }
+            finally
+            {
+                File.Delete(_experimentDirectory);
+            }
+        }
+
+        [Fact]
         public void ValidatorsRefuseUnknownFormatInvalidNamesAndJetrawWithoutItsLibraries()
         {
             Assert.Equal("Format 'TIFF Image' is not supported.", ImageSaver.ValidateFormat("TIFF Image"));

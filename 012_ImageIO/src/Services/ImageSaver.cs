@@ -5,6 +5,7 @@ using ImageIO.Models;
 using ImageIO.Services.ImageProviders;
 using ImageIO.Services.ImageWriters;
 using ImageIO.Services.ImageWriters.Utilities;
+using NLog;
 
 namespace ImageIO.Services
 {
@@ -14,6 +15,8 @@ namespace ImageIO.Services
 	/// </summary>
 	public class ImageSaver
 	{
+		private static readonly Logger Log = LogManager.GetCurrentClassLogger();
+
 		private readonly ImageBuffer _imageBuffer;
 		private Thread _writerThread;
 		private bool _abortSaving;
@@ -49,7 +52,7 @@ namespace ImageIO.Services
 				_maxProjectImageWriter.InitializeWriting(experimentDirectory, directory, file, compression, maxProjectMetadata);
 			}
 
-			_writerThread = new Thread(Run);
+			_writerThread = new Thread(RunAndReport);
 			_writerThread.Priority = ThreadPriority.Normal;
 			_writerThread.Start();
 		}
@@ -116,6 +119,18 @@ namespace ImageIO.Services
 
 			var imageWriter = ImageWriterUtils.GetWriter(format);
 			return imageWriter.ValidateProject(project);
+		}
+
+		private void RunAndReport()
+		{
+			try
+			{
+				Run();
+			}
+			catch (Exception e)
+			{
+				Log.Error(e, "Image saver failed.");
+			}
 		}
 
 		private void Run()
