@@ -323,8 +323,10 @@ namespace ImageIO.Services.ImageWriters
 					var p = (IntPtr) bufferHandle;
 					// The camera preparation works in place on the caller's array, so the buffer
 					// contents change before it is appended.
-					Dpcore.dpcore_prepare_image(p, width * height, _jetrawDevice, 1.0f);
-					JetrawTiff.jetraw_tiff_append(tiffFile, p);
+					if (Dpcore.dpcore_prepare_image(p, width * height, _jetrawDevice, 1.0f) != 0)
+						return "Could not prepare image for '" + filePath + "'.";
+					if (JetrawTiff.jetraw_tiff_append(tiffFile, p) != 0)
+						return "Could not write image to '" + filePath + "'.";
 				}
 			}
 			else
