@@ -165,19 +165,19 @@ namespace StageXYZ
         private MenuItemInfo GetMinTileOverlapMenuItem(double minTileOverlap)
         {
             string header = $"{minTileOverlap:0.#}%";
-            ControlsMenuItem speedsMenuItem = new System.Windows.Controls.MenuItem
+            ControlsMenuItem minTileOverlapMenuItem = new System.Windows.Controls.MenuItem
             {
                 Header = header,
                 Command = ViewModel.SetMinTileOverlapCommand,
                 CommandParameter = minTileOverlap,
                 IsCheckable = true
             };
-            speedsMenuItem.SetBinding(System.Windows.Controls.MenuItem.IsCheckedProperty, new Binding("MinTileOverlap") { Source = ViewModel, Mode = BindingMode.OneWay, Converter = new IsEqualConverter(), ConverterParameter = minTileOverlap });
+            minTileOverlapMenuItem.SetBinding(System.Windows.Controls.MenuItem.IsCheckedProperty, new Binding("MinTileOverlap") { Source = ViewModel, Mode = BindingMode.OneWay, Converter = new IsEqualConverter(), ConverterParameter = minTileOverlap });
             // The item is greyed out while the device property is frozen, as reported by
             // CanEditMinTileOverlap.
-            speedsMenuItem.SetBinding(UIElement.IsEnabledProperty, new Binding("CanEditMinTileOverlap") { Source = ViewModel });
-            MenuItemInfo speedsMenuItemInfo = new MenuItemInfo(speedsMenuItem, new List<string> { "_Components", MenuName, MinTileOverlapMenuHeader }.AsReadOnly());
-            return speedsMenuItemInfo;
+            minTileOverlapMenuItem.SetBinding(UIElement.IsEnabledProperty, new Binding("CanEditMinTileOverlap") { Source = ViewModel });
+            MenuItemInfo minTileOverlapMenuItemInfo = new MenuItemInfo(minTileOverlapMenuItem, new List<string> { "_Components", MenuName, MinTileOverlapMenuHeader }.AsReadOnly());
+            return minTileOverlapMenuItemInfo;
         }
 
         public override void UpdateUI()

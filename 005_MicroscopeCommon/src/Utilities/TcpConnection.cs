@@ -146,7 +146,7 @@ namespace MicroscopeCommon.Utilities
                 {
                     data = data + buflen;
 
-                    bool flagF = true;
+                    bool terminationFound = true;
 
                     // Compares the tail of the received data with the terminator, e.g. data = 12
                     // and CRLF checks buffer[10] and buffer[11].
@@ -156,16 +156,16 @@ namespace MicroscopeCommon.Utilities
                         {
                             if (termination[i] != buffer[data + i - termination.Length])
                             {
-                                flagF = false;
+                                terminationFound = false;
                             }
                         }
                     }
                     else
                     {
-                        flagF = false;
+                        terminationFound = false;
                     }
 
-                    if (flagF)
+                    if (terminationFound)
                     {
                         break;
                     }
@@ -219,7 +219,7 @@ namespace MicroscopeCommon.Utilities
                 {
                     data = data + buflen;
 
-                    bool flagF = true;
+                    bool terminationFound = true;
 
                     if (data >= termination.Length)
                     {
@@ -227,16 +227,16 @@ namespace MicroscopeCommon.Utilities
                         {
                             if (termination[i] != buffer[data + i - termination.Length])
                             {
-                                flagF = false;
+                                terminationFound = false;
                             }
                         }
                     }
                     else
                     {
-                        flagF = false;
+                        terminationFound = false;
                     }
 
-                    if (flagF)
+                    if (terminationFound)
                     {
                         break;
                     }

@@ -123,17 +123,17 @@ namespace MicroscopeCommon.Services.Devices {
 			Name = name;
 			Services = services;
 
-			var driverType = services.SettingsManager.GetDriverType(name, out var driverTypeName);
-			if (driverType != null) {
-				return "Could not get driver type for component " + name + ". " + driverType;
+			var error = services.SettingsManager.GetDriverType(name, out var driverTypeName);
+			if (error != null) {
+				return "Could not get driver type for component " + name + ". " + error;
 			}
 
-			var deviceType = DriversType.FirstOrDefault(t => DriverUtils.GetDriverTypeName(t) == driverTypeName);
-			if (deviceType == null) {
+			var driverType = DriversType.FirstOrDefault(t => DriverUtils.GetDriverTypeName(t) == driverTypeName);
+			if (driverType == null) {
 				return "Unknown driver type '" + driverTypeName + "'.";
 			}
 
-			Driver = (D) Activator.CreateInstance(deviceType);
+			Driver = (D) Activator.CreateInstance(driverType);
 			string message = Driver.Initialize(name, services);
 			if (message != null) {
 				return "Could not initialize driver for component " + name + ". " + message;

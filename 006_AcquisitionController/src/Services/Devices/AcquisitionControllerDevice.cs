@@ -521,16 +521,16 @@ namespace AcquisitionController.Services.Devices
 
             // stop command
             var stopCommand = acquisitionParameters.CalculatePhotomanStopCommand(Driver, _deviceSettings);
-            var errorMessage1 = Driver.Acquire(stopCommand);
+            var stopErrorMessage = Driver.Acquire(stopCommand);
             // An error from start or a repetition takes priority over a stop error, and only one
             // message is returned.
             if (errorMessage != null)
             {
                 return errorMessage;
             }
-            if (errorMessage1 != null)
+            if (stopErrorMessage != null)
             {
-                return errorMessage1;
+                return stopErrorMessage;
             }
 
             return null;

@@ -317,21 +317,21 @@ namespace StageXYZ.UI.PositionSettings
             // Exact comparison against the extremes. Only a marker that itself sets a bound gets
             // an edge or corner type, so with two or more markers each one ends up on at least one
             // extreme.
-            var endPoints = RangeXYMarkersEdit.Where(m => MMath.Abs(m.X - maxX) < double.Epsilon).ToList();
-            var cornersX = RangeXYMarkersEdit.Where(m => MMath.Abs(m.X - minX) < double.Epsilon).ToList();
-            var cornersY = RangeXYMarkersEdit.Where(m => MMath.Abs(m.Y - minY) < double.Epsilon).ToList();
-            var cornersZ = RangeXYMarkersEdit.Where(m => MMath.Abs(m.Y - maxY) < double.Epsilon).ToList();
+            var leftMarkers = RangeXYMarkersEdit.Where(m => MMath.Abs(m.X - maxX) < double.Epsilon).ToList();
+            var rightMarkers = RangeXYMarkersEdit.Where(m => MMath.Abs(m.X - minX) < double.Epsilon).ToList();
+            var topMarkers = RangeXYMarkersEdit.Where(m => MMath.Abs(m.Y - minY) < double.Epsilon).ToList();
+            var bottomMarkers = RangeXYMarkersEdit.Where(m => MMath.Abs(m.Y - maxY) < double.Epsilon).ToList();
 
             // Markers at max X are left-side markers. One that is also at min Y becomes top-left.
             // One at max Y becomes bottom-left unless it also sits at min X, which happens when
             // all markers share one X; the next loop then types it.
-            foreach (var marker in endPoints)
+            foreach (var marker in leftMarkers)
             {
-                if (cornersY.Contains(marker))
+                if (topMarkers.Contains(marker))
                     marker.Type = RangeMarkerType.GridTopLeft;
-                else if (cornersZ.Contains(marker))
+                else if (bottomMarkers.Contains(marker))
                 {
-                    if (!cornersX.Contains(marker))
+                    if (!rightMarkers.Contains(marker))
                         marker.Type = RangeMarkerType.GridBottomLeft;
                 }
                 else
@@ -340,13 +340,13 @@ namespace StageXYZ.UI.PositionSettings
 
             // Markers at min X are right-side markers. When every marker shares one X, a marker at
             // both min and max Y is typed bottom-right here, overriding the skip above.
-            foreach (var marker in cornersX)
+            foreach (var marker in rightMarkers)
             {
-                if (cornersZ.Contains(marker))
+                if (bottomMarkers.Contains(marker))
                     marker.Type = RangeMarkerType.GridBottomRight;
-                else if (cornersY.Contains(marker))
+                else if (topMarkers.Contains(marker))
                 {
-                    if (!endPoints.Contains(marker))
+                    if (!leftMarkers.Contains(marker))
                         marker.Type = RangeMarkerType.GridTopRight;
                 }
                 else
@@ -355,15 +355,15 @@ namespace StageXYZ.UI.PositionSettings
 
             // Top and bottom edges only apply to markers not already typed as left or right, so a
             // corner never gets downgraded to a plain edge.
-            foreach (var marker in cornersY)
+            foreach (var marker in topMarkers)
             {
-                if (!endPoints.Contains(marker) && !cornersX.Contains(marker))
+                if (!leftMarkers.Contains(marker) && !rightMarkers.Contains(marker))
                     marker.Type = RangeMarkerType.GridTop;
             }
 
-            foreach (var marker in cornersZ)
+            foreach (var marker in bottomMarkers)
             {
-                if (!endPoints.Contains(marker) && !cornersX.Contains(marker))
+                if (!leftMarkers.Contains(marker) && !rightMarkers.Contains(marker))
                     marker.Type = RangeMarkerType.GridBottom;
             }
         }

@@ -43,10 +43,10 @@ namespace StageXYZ.UI.VirtualHandControllerWindow
             _stageDevice = device;
             // The labels are looked up from the list instead of formatted again, so
             // GetStepFromLabel finds an exact match.
-            var stepSizeXZLabel = AvailableStepsLabels[AvailableSteps.IndexOf(DefaultStepXY)];
+            var stepSizeXYLabel = AvailableStepsLabels[AvailableSteps.IndexOf(DefaultStepXY)];
             var stepSizeZLabel = AvailableStepsLabels[AvailableSteps.IndexOf(DefaultStepZ)];
-            StepSizeXLabel = stepSizeXZLabel;
-            StepSizeYLabel = stepSizeXZLabel;
+            StepSizeXLabel = stepSizeXYLabel;
+            StepSizeYLabel = stepSizeXYLabel;
             StepSizeZLabel = stepSizeZLabel;
 
             MoveXDecreaseCommand = new ViewModelCommand(MoveXDecrease);

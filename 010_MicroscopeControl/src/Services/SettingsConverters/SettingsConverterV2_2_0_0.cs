@@ -284,14 +284,14 @@ namespace MicroscopeControl.Services.SettingsConverters
                     var microscopeSettingsJson = microscopeSettingsPath.LoadFromJsonFile<Dictionary<string, object>>();
                     foreach (var componentTuple in NewComponentSettings)
                     {
-                        var componentLabel = componentTuple.Item1;
+                        var componentName = componentTuple.Item1;
                         var componentType = componentTuple.Item2;
-                        var componentName = componentTuple.Item3;
+                        var componentLabel = componentTuple.Item3;
                         var componentSettings = new Dictionary<string, object>();
                         componentSettings[ComponentTypeNewProperty] = componentType;
-                        componentSettings[ComponentLabelNewProperty] = componentName;
+                        componentSettings[ComponentLabelNewProperty] = componentLabel;
                         // Time-Lapse Controller
-                        if (componentLabel == TimeLapseControllerName)
+                        if (componentName == TimeLapseControllerName)
                         {
                             // This throws if VerifyCameraImageReceived is missing, because the key
                             // is removed from the microscope settings after this loop.
@@ -341,13 +341,13 @@ namespace MicroscopeControl.Services.SettingsConverters
                             }
                         }
                         // Pymcs Launcher
-                        if (componentLabel == PyMCSLauncherName)
+                        if (componentName == PyMCSLauncherName)
                         {
                             componentSettings[PyMCSPathProperty] = applicationSettingsJson[PyMCSPathProperty];
                             componentSettings[PythonInterpreterProperty] = applicationSettingsJson[PythonInterpreterProperty];
                         }
                         // Image Viewer
-                        if (componentLabel == ImageViewerName)
+                        if (componentName == ImageViewerName)
                         {
                             // This takes the first StageXYZ device. A microscope with no StageXYZ
                             // type throws KeyNotFoundException, which is returned as the message.
@@ -369,9 +369,9 @@ namespace MicroscopeControl.Services.SettingsConverters
                         }
                         // For example, TLAPSE is written as "TLAPSE_Component.json", and an
                         // existing file with that name is overwritten.
-                        var newPath = Path.Combine(microscopeDirectory, componentLabel + ComponentSuffix);
+                        var newPath = Path.Combine(microscopeDirectory, componentName + ComponentSuffix);
                         newPath.SaveToJsonFile(componentSettings);
-                        (microscopeSettingsJson[ComponentsProperty] as JArray).Add(JToken.FromObject(componentLabel));
+                        (microscopeSettingsJson[ComponentsProperty] as JArray).Add(JToken.FromObject(componentName));
                     }
                     // Remove Global Settings
                     microscopeSettingsJson.Remove(VerifyCameraImageReceivedProperty);

@@ -54,16 +54,16 @@ namespace AcquisitionController.Services.Drivers.Models
                 int voltageRange = voltageRanges[settings.AOVoltages[channel]];
                 // Ranges that start at 0 volts use the unsigned encoding. For example, with
                 // 0to10V, Vo = 5 gives 65535*5/10, which is 32767.
-                bool offsetEncoding = !settings.AOVoltages[channel].StartsWith("-");
+                bool unipolarRange = !settings.AOVoltages[channel].StartsWith("-");
                 // Only checked for bipolar ranges. For -10to10V, Vo = 0 becomes 32768 in the
                 // offset form and 0 in the signed form.
-                bool lightTTL = settings.AOOffsetEncoding[channel];
+                bool offsetEncoding = settings.AOOffsetEncoding[channel];
                 commandBytes.Add(Encoding.ASCII.GetBytes("A"));
                 commandBytes.Add(new byte[1] { channel });
                 commandBytes.Add(BitConverter.GetBytes((ushort)(command.AO[channel].Count)));
                 foreach (AcquisitionAOCommand s in command.AO[channel])
                 {
-                    if (offsetEncoding)
+                    if (unipolarRange)
                     {
                         // Durations are converted to 5 µs samples, for example T = 1000 gives 200.
                         // Remainders are cut off, and durations above 327675 µs throw an
@@ -71,7 +71,7 @@ namespace AcquisitionController.Services.Drivers.Models
                         InsertAOCommand(commandBytes, s.T / 5, (ushort)(65535d * s.Vo / voltageRange), (int)(4294967295d * s.Vd / voltageRange * 5));
 
                     }
-                    else if (lightTTL)
+                    else if (offsetEncoding)
                     {
                         InsertAOCommand(commandBytes, s.T / 5, (ushort)(32767d * s.Vo / voltageRange + 32768d), (int)(2147483647d * s.Vd / voltageRange * 5));
                     }

@@ -332,17 +332,17 @@ namespace ImageIO.Services.ImageProviders.ImageReaders
 				if (imageNameSplit == null || imageNameSplit.Length < 2)
 					return $"Could not parse image name.";
 
-				string settingsProfileName = imageNameSplit[0];
 				// Look for the user defined STG position name
-				string position = imageNameSplit[1];
+				string position = imageNameSplit[0];
+				string settingsProfileName = imageNameSplit[1];
 				var imageType = ImageType.Raw;
 				if (name.Contains("_maxZ"))
 					imageType = ImageType.MaximumProjectionZ;
 
-				if (position == "Photomanipulation")
+				if (settingsProfileName == "Photomanipulation")
 				{
 					imageType = ImageType.Photomanipulation;
-					position = null;
+					settingsProfileName = null;
 				}
 
 				int tileX = 1, tileY = 1, tileCountX = 1, tileCountY = 1;
@@ -495,8 +495,8 @@ namespace ImageIO.Services.ImageProviders.ImageReaders
 					{
 						var key = Tuple.Create(
 							timepointIndex,
-							position,
 							settingsProfileName,
+							position,
 							tileId,
 							viewIndex,
 							channelIndex,
@@ -566,8 +566,8 @@ namespace ImageIO.Services.ImageProviders.ImageReaders
 						var imageSize = new ImageSize(sizeX, sizeY, timePointCount, sizeZ, channelCount, channelViewCount, Tuple.Create(tileCountX, tileCountY), 2);
 						var metadata = new ImageMetadata(
 							1 + timePoint,
-							position,
 							settingsProfileName,
+							position,
 							tileId,
 							timeIntervals[timePoint],
 							timeIncrement,
@@ -584,7 +584,7 @@ namespace ImageIO.Services.ImageProviders.ImageReaders
 							hardwareSerialNumber,
 							softwareVersion);
 
-						var key = Tuple.Create(timePoint, position, settingsProfileName, tileId, imageType);
+						var key = Tuple.Create(timePoint, settingsProfileName, position, tileId, imageType);
 						imageMetadata[key] = metadata;
 					}
 				}
@@ -606,18 +606,18 @@ namespace ImageIO.Services.ImageProviders.ImageReaders
 						_imageFile[ifile.Key] = fullPath;
 						_imageFileOffsets[ifile.Key] = new List<long>();
 
-						int position = ifile.Key.Item1;
-						string position2 = ifile.Key.Item2;
-						string position3 = ifile.Key.Item3;
-						var position4 = ifile.Key.Item4;
-						int position5 = ifile.Key.Item5;
-						int position6 = ifile.Key.Item6;
+						int timePointIndex = ifile.Key.Item1;
+						string settingsProfileName = ifile.Key.Item2;
+						string positionName = ifile.Key.Item3;
+						var tileId = ifile.Key.Item4;
+						int viewIndex = ifile.Key.Item5;
+						int channelIndex = ifile.Key.Item6;
 
 						int sizeZ = imageOffset[ifile.Key];
 
 						for (int j = 0; j < sizeZ; j++)
 						{
-							var datasetPosition = new DatasetPosition(position + 1, position2, position3, position4, j + 1, position5 + 1, position6, ifile.Key.Item7);
+							var datasetPosition = new DatasetPosition(timePointIndex + 1, settingsProfileName, positionName, tileId, j + 1, viewIndex + 1, channelIndex, ifile.Key.Item7);
 							_datasetSize.AddDatasetPosition(datasetPosition);
 						}
 					}
