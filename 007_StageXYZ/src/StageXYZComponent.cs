@@ -155,8 +155,7 @@ namespace StageXYZ
             // the device, not just the last click. It is checked only when that speed equals
             // speedValue.
             speedsMenuItem.SetBinding(System.Windows.Controls.MenuItem.IsCheckedProperty, new Binding(currentSpeedSource) { Source = ViewModel, Mode = BindingMode.OneWay, Converter = new IsEqualConverter(), ConverterParameter = speedValue });
-            MenuItemInfo speedsMenuItemInfo = new MenuItemInfo(speedsMenuItem, new List<string> { "_Components", MenuName, parentHeader }.AsReadOnly());
-            return speedsMenuItemInfo;
+            return new MenuItemInfo(speedsMenuItem, new List<string> { "_Components", MenuName, parentHeader }.AsReadOnly());
         }
 
         /// <summary>
@@ -176,8 +175,7 @@ namespace StageXYZ
             // The item is greyed out while the device property is frozen, as reported by
             // CanEditMinTileOverlap.
             minTileOverlapMenuItem.SetBinding(UIElement.IsEnabledProperty, new Binding("CanEditMinTileOverlap") { Source = ViewModel });
-            MenuItemInfo minTileOverlapMenuItemInfo = new MenuItemInfo(minTileOverlapMenuItem, new List<string> { "_Components", MenuName, MinTileOverlapMenuHeader }.AsReadOnly());
-            return minTileOverlapMenuItemInfo;
+            return new MenuItemInfo(minTileOverlapMenuItem, new List<string> { "_Components", MenuName, MinTileOverlapMenuHeader }.AsReadOnly());
         }
 
         public override void UpdateUI()

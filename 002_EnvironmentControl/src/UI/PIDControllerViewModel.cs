@@ -22,8 +22,8 @@ namespace EnvironmentControl.UI {
             Ki = NumberToString(pidController.Ki);
             Kd = NumberToString(pidController.Kd);
             FullFlow = NumberToString(pidController.FlowFull, 2, "ml/min");
-            // The interval is a fixed 10 s label and is not read from the controller.
-            Interval = NumberToString(10, "s");
+            // The interval is the controller's fixed update interval.
+            Interval = NumberToString(PIDController.UpdateInterval, "s");
             IntegrationDelay = NumberToString(pidController.IntegrationDelay, "s");
         }
 

@@ -353,7 +353,7 @@ namespace Camera.Services.Devices
             int imageCount = DeviceSettings.BufferLength * DeviceSettings.Channels * DeviceSettings.Views;
             // Each slot fits a full-sensor image, e.g. 2048 x 2048 x 2 = 8,388,608 bytes, so any
             // AOI fits; the product is computed in int and can overflow for very large sensors.
-            int bufferSize = (int) (SensorWidth * SensorHeight * BytesPerPixel);
+            int bufferSize = SensorWidth * SensorHeight * BytesPerPixel;
             Buffer = new ImageBuffer(imageCount, bufferSize);
             _imageSaver = new ImageSaver(Buffer);
 

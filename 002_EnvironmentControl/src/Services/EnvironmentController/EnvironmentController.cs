@@ -261,9 +261,7 @@ namespace EnvironmentControl.Services.EnvironmentController
                 return null;
 
             var filePath = Path.Combine(settingsDirectory, GasSettingsFileName);
-            var error = settingsManager.SaveSettings(filePath, GasSettings);
-
-            return error;
+            return settingsManager.SaveSettings(filePath, GasSettings);
         }
 
         #endregion

@@ -571,9 +571,7 @@ namespace EnvironmentControl.Services.PIDController
 
             var gasName = GetGasName(_gasType);
             var filePath = Path.Combine(settingsDirectory, EIntegralsSettingsPrefix + gasName + ".json");
-            var error = settingsManager.SaveSettings(filePath, _eIntegralsSettings);
-
-            return error;
+            return settingsManager.SaveSettings(filePath, _eIntegralsSettings);
         }
 
         #endregion

@@ -92,8 +92,7 @@ namespace EnvironmentControl.Services.SettingsConverter
                     // The version is only accepted when it is stored as a string.
                     if (storedVersion is string storedVersionString)
                     {
-                        var storedVersionParsed = new Version(storedVersionString);
-                        return storedVersionParsed;
+                        return new Version(storedVersionString);
                     }
                 }
             }

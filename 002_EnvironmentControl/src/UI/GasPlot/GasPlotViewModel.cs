@@ -46,8 +46,8 @@ namespace EnvironmentControl.UI.GasPlot {
             _measurementsCO2.Add(_environmentController.ConcentrationCO2.GetValueOrDefault(double.NaN));
             _measurementsO2.Add(_environmentController.ConcentrationO2.GetValueOrDefault(double.NaN));
 
-            ((ItemsSeries) GasPlotModel.DataSeriesCO2).ItemsSource = _measurementsCO2.GetDataPoints(TimeInterval);
-            ((ItemsSeries) GasPlotModel.DataSeriesO2).ItemsSource = _measurementsO2.GetDataPoints(TimeInterval);
+            GasPlotModel.DataSeriesCO2.ItemsSource = _measurementsCO2.GetDataPoints(TimeInterval);
+            GasPlotModel.DataSeriesO2.ItemsSource = _measurementsO2.GetDataPoints(TimeInterval);
             // Passing true makes the series read their new ItemsSource again.
             GasPlotModel.InvalidatePlot(true);
         }

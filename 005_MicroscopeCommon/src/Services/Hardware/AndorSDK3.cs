@@ -134,9 +134,9 @@ namespace MicroscopeCommon.Services.Hardware
 
             // Maps the managed bool to the 1 or 0 the native call expects.
             if(Value)
-            { return AT_SetBool(Hndl, feature, (int)1); }
+            { return AT_SetBool(Hndl, feature, 1); }
             else
-            { return AT_SetBool(Hndl, feature, (int)0); }
+            { return AT_SetBool(Hndl, feature, 0); }
         }
 
         public static int GetFloat(int Hndl, string Feature, ref double Value)

@@ -248,7 +248,7 @@ namespace MicroscopeCommon.Services.Hardware
             pos2 = 0;
 
             long position;
-            if (SmarActCTL.GetProperty_i64(dHandle, (byte)0, SmarActCTL.PKEY_POSITION, out position) != SmarActCTL.ERROR_NONE)
+            if (SmarActCTL.GetProperty_i64(dHandle, 0, SmarActCTL.PKEY_POSITION, out position) != SmarActCTL.ERROR_NONE)
             {
                 return "Error while reading positioner position.";
             }

@@ -297,7 +297,7 @@ namespace AcquisitionController.Services.Devices.Models
                             int remainTime = exposureTime_us - (Pulses * DOnTime + (Pulses - 1) * DOffTime);
 
                             // if the ontime and offtimes are not divide evenly into scanner updates (5 us)
-                            DOnTime += Pulses * (int)((remainTime / Pulses) / Pulses);
+                            DOnTime += Pulses * ((remainTime / Pulses) / Pulses);
                             // get the the remaining time
                             remainTime = exposureTime_us - (Pulses * DOnTime + (Pulses - 1) * DOffTime);
 
@@ -348,7 +348,7 @@ namespace AcquisitionController.Services.Devices.Models
                             int remainTime = exposureTime_us / 2 - (Pulses * DOnTime + (Pulses - 1) * DOffTime);
 
                             // if the ontime and offtimes are not divide evenly into scanner updates (5 us)
-                            DOnTime += Pulses * (int)((remainTime / Pulses) / Pulses);
+                            DOnTime += Pulses * ((remainTime / Pulses) / Pulses);
                             // get the the remaining time
                             remainTime = exposureTime_us / 2 - (Pulses * DOnTime + (Pulses - 1) * DOffTime);
 
