@@ -29,7 +29,7 @@ namespace MicroscopeTests
     /// </summary>
     public sealed class CommandServerRig : IDisposable
     {
-        public const int Port = 16951;
+        public const int Port = JsonCommandServer.Services.JsonCommandServer.Port;
 
         private readonly ShippedSettingsRig _shippedSettings = new ShippedSettingsRig("CommandServer", withCommandServer: true);
         private bool _stopped;
