@@ -1,5 +1,5 @@
 // Runner of the device stand-ins (plain simulations on this machine) at the addresses of the shipped Hardware
-// drivers set (010_MicroscopeControl/Settings/Drivers/Hardware): the RTC 1 controller on 127.0.0.1:5100, the MCS
+// drivers set (MicroscopeControl/Settings/Drivers/Hardware): the RTC 1 controller on 127.0.0.1:5100, the MCS
 // controllers of the stage and of light sheet 1 on 5101 and 5102, the MAC6000 controller on 5123 and, on Linux,
 // the serial filter wheel on the pseudo-terminal linked at /tmp/microscope-ilfw. Light sheet 2's MCS2 controller
 // is simulated inside the program (stubs/SmarActCTL). Runs until Ctrl+C (or SIGTERM).

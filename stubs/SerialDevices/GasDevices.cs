@@ -1,4 +1,4 @@
-// Stand-ins for the three serial devices of the environment control (002), each on a pseudo-terminal: the CO2
+// Stand-ins for the three serial devices of the environment control, each on a pseudo-terminal: the CO2
 // sensor and the O2 sensor, which answer their request with their current reading, and the gas valve block, which
 // answers "S" with its flows and lid state and takes "CO2 n" / "N2 n" (hundredths of a percent) as new flows. The
 // reply formats and default readings are this stand-in's own.

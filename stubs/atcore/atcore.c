@@ -1,6 +1,6 @@
 /*
  * Stand-in for the native SDK3 camera library (atcore) that AndorSDK3 imports, which can't be had here. Built on
- * Linux by 001_Camera/Camera.csproj into the output as "atcore.dll", the name the imports ask for. It exports only
+ * Linux by Camera/Camera.csproj into the output as "atcore.dll", the name the imports ask for. It exports only
  * the functions AndorCameraDriver calls and simulates two cameras with 2048 x 2048 sensors and 16-bit pixels: each
  * keeps its area of interest and enumerated settings, and while acquiring, every wait for a buffer stands for one
  * external trigger and exposes the next frame into the oldest queued buffer. Feature names are UTF-16, as the
