@@ -147,6 +147,15 @@ namespace MicroscopeTests
             _client.Dispose();
         }
 
+        /// <summary>
+        /// Leaves by resetting the connection instead of closing it.
+        /// </summary>
+        public void Reset()
+        {
+            _client.LingerState = new LingerOption(true, 0);
+            _client.Dispose();
+        }
+
         private byte[] ReadBytes(int count)
         {
             var buffer = new byte[count];

@@ -1,9 +1,13 @@
 using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using Camera;
 using FilterWheel;
+using MicroscopeCommon.Models.Commands;
+using MicroscopeCommon.Models.Commands.Executors;
 using MicroscopeCommon.Services.Components;
 using Newtonsoft.Json.Linq;
 using StageXYZ;
@@ -157,6 +161,103 @@ namespace MicroscopeTests
         {
             Assert.False((bool)response["Success"]);
             Assert.Equal(expected, (string)response["ErrorMessage"]);
+        }
+    }
+
+    /// <summary>
+    /// The command server over an executor whose commands fail, wait for their cancellation or hold until
+    /// released: a failing command or a client that leaves mid-command ends neither the server nor the program.
+    /// </summary>
+    [Collection(CommandServerCollection.Name)]
+    public class CommandServerFaultTests
+    {
+        [Fact]
+        public void AFailingCommandIsAnsweredWithItsErrorOnTheSameConnection()
+        {
+            var executor = new TestExecutor();
+            using var server = Start(executor);
+            using var client = new CommandClient();
+
+            var response = client.Send("Test", "Fail");
+
+            Assert.False((bool)response["Success"]);
+            Assert.Equal("Command 'Fail' failed. The device does not answer.", (string)response["ErrorMessage"]);
+            Assert.False((bool)client.Send("Test", "Fail")["Success"]);
+        }
+
+        [Fact]
+        public void AClientThatLeavesDuringACommandOrBeforeItsAnswerResetsTheExecutorAndTheNextIsServed()
+        {
+            var executor = new TestExecutor();
+            using var server = Start(executor);
+
+            // The client closes while the command waits, and the command ends its cancellation by throwing.
+            var leaving = new CommandClient();
+            leaving.Write(@"{ ""ComponentName"": ""Test"", ""CommandName"": ""Wait"" }");
+            Assert.True(executor.Started.Wait(5000));
+            leaving.Dispose();
+            Assert.True(executor.Resets.Wait(5000));
+
+            // The client resets the connection before the answer is sent.
+            executor.Started.Reset();
+            executor.Resets.Reset();
+            var resetting = new CommandClient();
+            resetting.Write(@"{ ""ComponentName"": ""Test"", ""CommandName"": ""Hold"" }");
+            Assert.True(executor.Started.Wait(5000));
+            resetting.Reset();
+            Thread.Sleep(50);
+            executor.Release.Set();
+            Assert.True(executor.Resets.Wait(5000));
+
+            using var next = new CommandClient();
+            Assert.Equal("Command 'Fail' failed. The device does not answer.", (string)next.Send("Test", "Fail")["ErrorMessage"]);
+        }
+
+        private static JsonCommandServer.Services.JsonCommandServer Start(TestExecutor executor)
+        {
+            var server = new JsonCommandServer.Services.JsonCommandServer(
+                new ReadOnlyDictionary<string, ICommandExecutor>(new Dictionary<string, ICommandExecutor> { ["Test"] = executor }));
+            server.Start();
+            return server;
+        }
+
+        private sealed class TestExecutor : BaseCommandExecutor
+        {
+            public readonly ManualResetEventSlim Started = new ManualResetEventSlim();
+            public readonly ManualResetEventSlim Release = new ManualResetEventSlim();
+            public readonly ManualResetEventSlim Resets = new ManualResetEventSlim();
+
+            public override ReadOnlyCollection<Type> CommandsType =>
+                new List<Type> { typeof(FailCommand), typeof(WaitCommand), typeof(HoldCommand) }.AsReadOnly();
+
+            public override void ResetExecutor() => Resets.Set();
+        }
+
+        private sealed class FailCommand : BaseCommand<TestExecutor>
+        {
+            public override IResponse Apply(TestExecutor source, CancellationToken ct) =>
+                throw new InvalidOperationException("The device does not answer.");
+        }
+
+        private sealed class WaitCommand : BaseCommand<TestExecutor>
+        {
+            public override IResponse Apply(TestExecutor source, CancellationToken ct)
+            {
+                source.Started.Set();
+                ct.WaitHandle.WaitOne(5000);
+                ct.ThrowIfCancellationRequested();
+                return new BaseResponse();
+            }
+        }
+
+        private sealed class HoldCommand : BaseCommand<TestExecutor>
+        {
+            public override IResponse Apply(TestExecutor source, CancellationToken ct)
+            {
+                source.Started.Set();
+                source.Release.Wait(5000);
+                return new BaseResponse();
+            }
         }
     }
 }

@@ -209,7 +209,15 @@ namespace JsonCommandServer.Services
                 Buffer.BlockCopy(BitConverter.GetBytes((uint)response.Length), 0, sendBuffer, 0, 4);
 
                 // send the response
-                socket.Send(sendBuffer, sendBuffer.Length, SocketFlags.None);
+                try
+                {
+                    socket.Send(sendBuffer, sendBuffer.Length, SocketFlags.None);
+                }
+                catch (SocketException)
+                {
+                    // the client dropped before the response, terminate connection
+                    break;
+                }
             }
 
             // reset all executors
@@ -278,8 +286,19 @@ namespace JsonCommandServer.Services
 
             var cts = new CancellationTokenSource();
             // Executes on the thread pool so this thread can keep checking the connection and the
-            // stop flag every 200 ms.
-            var executeTask = Task.Run(() => executor.Execute(command, cts.Token));
+            // stop flag every 200 ms. A command that fails, or ends its cancellation by throwing,
+            // is answered with the exception's message.
+            var executeTask = Task.Run(() =>
+            {
+                try
+                {
+                    return executor.Execute(command, cts.Token);
+                }
+                catch (Exception e)
+                {
+                    return new BaseResponse($"Command '{commandInfo.Item2}' failed. {e.Message}");
+                }
+            });
             
             while (!executeTask.Wait(CheckConnectionSleepTime))
             {
