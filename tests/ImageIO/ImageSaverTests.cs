@@ -88,6 +88,12 @@ namespace MicroscopeTests
                 Assert.Equal(1, maxMetadata.ImageSize.Planes);
                 Assert.Equal(0.325, maxMetadata.VoxelXSize);
                 Assert.Null(maxMetadata.VoxelZSize);
+
+                // A channel that the stack does not hold is not read, and reading the experiment
+                // again finds its first time point anew.
+                Assert.False(reader.GetChannelAt(new DatasetPosition(1, "S1", "P1", Tuple.Create(1, 1), 1, 1, 2, ImageType.Raw), data));
+                reader.InitializeReading(_experimentDirectory);
+                Assert.NotNull(reader.GetImageMetadata(new DatasetPosition(1, "S1", "P1", Tuple.Create(1, 1), 1, 1, null, ImageType.Raw)));
             }
             finally
             {
@@ -152,6 +158,14 @@ namespace MicroscopeTests
             Assert.Equal(ImageIORig.Frame(1, 0, 1, 1), ImageIORig.ToPixels(data));
             Assert.Same(buffer.Metadata, provider.GetImageMetadata(plane1));
             Assert.False(provider.HasChannel(plane1.SetPlane(2)));
+
+            // An image is signalled once it can be read, and one that the full ring refuses is not.
+            Assert.True(buffer.ImageArrived.IsSet);
+            for (int plane = 2; plane <= 4; plane++)
+                ImageIORig.Write(buffer, 0, 1, ImageIORig.Frame(1, 0, 1, plane));
+            buffer.ImageArrived.Reset();
+            Assert.Throws<Exception>(() => ImageIORig.Write(buffer, 0, 1, ImageIORig.Frame(1, 0, 1, 5)));
+            Assert.False(buffer.ImageArrived.IsSet);
         }
     }
 }

@@ -147,9 +147,6 @@ namespace ImageIO.Services.ImageProviders
         public void WriteImage(int channelIndex, int viewIndex, IntPtr data, int stride, bool flipVertically = false,
             int offsetLeft = 0, int offsetTop = 0)
         {
-            // Signalled before copying, so a waiter may wake before the image can be read.
-            ImageArrived.Set();
-
             ImageSize imageSize;
             byte[] buffer;
             int start, step;
@@ -222,6 +219,9 @@ namespace ImageIO.Services.ImageProviders
                     _curIndex = 0;
                 }
             }
+
+            // Signalled once the image is copied and registered, so a waiter can read it.
+            ImageArrived.Set();
         }
 
         public DatasetSize GetDatasetSize()

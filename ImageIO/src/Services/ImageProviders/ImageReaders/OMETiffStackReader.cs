@@ -86,6 +86,7 @@ namespace ImageIO.Services.ImageProviders.ImageReaders
 				_datasetSize.Clear();
 
 				_metadataLastWriteTime.Clear();
+				_metadataTimePointCount.Clear();
 				_imageMetadata.Clear();
 				_imageFile.Clear();
 				_imageFileOffsets.Clear();
@@ -188,7 +189,8 @@ namespace ImageIO.Services.ImageProviders.ImageReaders
 
 			lock (_objectLock)
 			{
-				file = _imageFile[key];
+				if (!_imageFile.TryGetValue(key, out file))
+					return false;
 				offset = new List<long>(_imageFileOffsets[key]);
 			}
 
