@@ -421,8 +421,9 @@ namespace ImageViewer.UI {
             int x = _mouseCoordinates.Item1 - 1;
             int y = _mouseCoordinates.Item2 - 1;
             // Byte offset = (y·Width + x)·BytesPerPixel. Example: Width 512, 2 bytes, x 3, y 1
-            // gives 1030. Two bytes are always read.
-            ushort pixelIntensity = BitConverter.ToUInt16(ChannelData.Data, y * ImageSize.BytesPerPixel * ImageSize.Width + x * ImageSize.BytesPerPixel );
+            // gives 1030. A one-byte pixel is read as one byte.
+            int offset = y * ImageSize.BytesPerPixel * ImageSize.Width + x * ImageSize.BytesPerPixel;
+            int pixelIntensity = ImageSize.BytesPerPixel == 2 ? BitConverter.ToUInt16(ChannelData.Data, offset) : ChannelData.Data[offset];
             PixelIntensity = pixelIntensity.ToString();
 
             IsPixelIntensityVisible = true;
